@@ -1,0 +1,43 @@
+namespace AgentJobVisibility.Core;
+
+/// <summary>The mark drawn on a bead.</summary>
+public enum BeadBadge : byte
+{
+    None,
+    Long,
+    Canceled,
+    Failed,
+}
+
+/// <summary>How several runs merged into one bead are shown.</summary>
+public enum BeadMerge : byte
+{
+    Ring,
+    Worst,
+}
+
+/// <summary>The short note a bead carries.</summary>
+public enum BeadNote : byte
+{
+    None,
+    Long,
+    Running,
+    Canceled,
+    Failed,
+}
+
+public enum BeadShape : byte
+{
+    Dot,
+    Diamond,
+    Square,
+    Ring,
+}
+
+public enum BeadSize : byte
+{
+    Small,
+    Medium,
+    Large,
+    Huge,
+}

@@ -1,0 +1,8 @@
+namespace AgentJobVisibility.Core.Import;
+
+public enum WorkspaceMatch
+{
+    None,
+    Listed,
+    Probably,
+}

@@ -1,0 +1,10 @@
+namespace AgentJobVisibility.App.Models;
+
+public enum AuthenticationMode
+{
+    Windows,
+    SqlServer,
+    EntraInteractive,
+    EntraIntegrated,
+    EntraDefault,
+}

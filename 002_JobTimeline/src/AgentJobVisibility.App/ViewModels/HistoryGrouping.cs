@@ -1,0 +1,7 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public enum HistoryGrouping
+{
+    Server,
+    Job,
+}

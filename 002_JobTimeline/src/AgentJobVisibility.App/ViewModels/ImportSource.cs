@@ -1,0 +1,10 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public enum ImportSource
+{
+    List,
+    CentralManagementServer,
+    RegisteredServers,
+    Network,
+    Workspace,
+}

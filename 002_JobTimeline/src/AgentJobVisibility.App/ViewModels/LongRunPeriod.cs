@@ -1,0 +1,9 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public enum LongRunPeriod
+{
+    Day,
+    Week,
+    Month,
+    Quarter,
+}

@@ -1,0 +1,12 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public enum UpdateState
+{
+    Hidden,
+    Checking,
+    Available,
+    Downloading,
+    ReadyToRestart,
+    UpToDate,
+    Error,
+}

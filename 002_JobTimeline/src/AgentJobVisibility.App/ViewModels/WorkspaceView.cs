@@ -1,0 +1,14 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public enum WorkspaceView
+{
+    Jobs,
+    Running,
+    Rhythm,
+    LongRunning,
+    Problems,
+    History,
+    Settings,
+    Servers,
+    Replicas,
+}

@@ -1,0 +1,3 @@
+namespace AgentJobVisibility.App.ViewModels;
+
+public sealed record ThemeOption(string Value, string Label);

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace AgentJobVisibility.App.Views;
+
+public partial class ReplicasView : System.Windows.Controls.UserControl
+{
+    public ReplicasView()
+    {
+        this.InitializeComponent();
+    }
+}
