@@ -16,24 +16,6 @@ public enum BeadMerge : byte
     Worst,
 }
 
-/// <summary>The short note a bead carries.</summary>
-public enum BeadNote : byte
-{
-    None,
-    Long,
-    Running,
-    Canceled,
-    Failed,
-}
-
-public enum BeadShape : byte
-{
-    Dot,
-    Diamond,
-    Square,
-    Ring,
-}
-
 public enum BeadSize : byte
 {
     Small,

@@ -307,7 +307,7 @@ public static class DayFold
         }
     }
 
-    private static bool IsProblem(RunOutcome o) => o is RunOutcome.CompletedWithIssues or RunOutcome.Failed or RunOutcome.Stopped;
+    private static bool IsProblem(RunOutcome o) => o is RunOutcome.Retry or RunOutcome.Failed or RunOutcome.Canceled;
 
     /// <summary>First index whose value is ≥ <paramref name="value"/> (lower bound of a sorted array).</summary>
     private static int LowerBound(DateTime[] sorted, DateTime value)

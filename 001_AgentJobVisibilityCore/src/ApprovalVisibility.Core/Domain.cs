@@ -12,6 +12,11 @@ public sealed class ServerSnapshot
     public string? ContainedGroup { get; set; }
 
     /// <summary>
+    ///     True when the connection is inside a contained availability group.
+    /// </summary>
+    public bool IsContainedSession => ContainedGroupId is not null;
+
+    /// <summary>
     ///     The contained availability group when there is one, otherwise the server's own name.
     /// </summary>
     public string WorkspaceIdentity =>

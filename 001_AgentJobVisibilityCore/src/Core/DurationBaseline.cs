@@ -189,7 +189,7 @@ public static class DurationBaselines
         {
             Run = run,
             Baseline = baseline,
-            Severity = extreme ? LongRunSeverity.Extreme : LongRunSeverity.Elevated,
+            Severity = extreme ? LongRunSeverity.Critical : LongRunSeverity.Warning,
         };
     }
 

@@ -135,7 +135,7 @@ public static class DiagnosticsProbe
             await ExecuteAsync(conn, permissions, SqlScripts.Get(permissions.Script), database: database, commandTimeoutSeconds, ct);
             probe.Results.Add(permissions);
 
-            var source = new JobSource(database, JobOwner: null);
+            var source = new JobSource(database, AvailabilityGroup: null);
             foreach (var (name, script) in MsdbProbes)
             {
                 var result = new ProbeResult { Name = name, Database = database, Script = script };

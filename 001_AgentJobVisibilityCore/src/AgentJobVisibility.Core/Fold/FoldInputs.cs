@@ -29,7 +29,7 @@ public sealed class FoldJobInfo
 /// <summary>
 /// One run from the step ledger — the server sees every outcome, so the fold decides nothing else.
 /// An outcome never spans a cadence (DESIGN §53), so the day fold is a floor only for
-/// <see cref="RunOutcome.Executing"/>, which has no close in the ledger at all: it is the one
+/// <see cref="RunOutcome.Running"/>, which has no close in the ledger at all: it is the one
 /// per-day state that extends to <see cref="FoldResult.Now"/>, where every other outcome ended
 /// within a day of its start.
 /// </summary>

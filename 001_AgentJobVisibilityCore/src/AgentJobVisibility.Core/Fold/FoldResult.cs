@@ -45,10 +45,10 @@ public sealed class FoldDensity
 {
     public FoldDensity(int lanes)
     {
-        Max = new int[FoldRules.MinutesPerDay + 1];
+        Max = new int[DayFold.MinutesPerDay + 1];
         PerLane = new int[lanes][];
         for (var lane = 0; lane < lanes; lane++)
-            PerLane[lane] = new int[FoldRules.MinutesPerDay + 1];
+            PerLane[lane] = new int[DayFold.MinutesPerDay + 1];
     }
 
     public int[] Max { get; }

@@ -198,7 +198,7 @@ public sealed class JobRun
     public JobKey Key => new JobKey(Server, SourceDatabase, JobId);
 
     public DateTime End => Start + Duration;
-    public bool IsProblem => Outcome is RunOutcome.Failed or RunOutcome.Cancelled or RunOutcome.Retry;
+    public bool IsProblem => Outcome is RunOutcome.Failed or RunOutcome.Canceled or RunOutcome.Retry;
     public StepRun? FailingStep => Steps.LastOrDefault(s => s.Outcome != RunOutcome.Succeeded);
 
     /// <summary>Copy with a corrected name.</summary>

@@ -23,7 +23,7 @@ public sealed class ReaderOptions
     /// Test hook: an injected session identity (server uuid and product version).
     /// <c>null</c> (the default): no injection.
     /// </summary>
-    public (Guid ServerUuid, string ProductVersion)? ContainedSessionForTests { get; init; }
+    public (Guid GroupId, string GroupName)? ContainedSessionForTests { get; init; }
 
     /// <summary>
     /// Test hook: the server name to record on the snapshot.

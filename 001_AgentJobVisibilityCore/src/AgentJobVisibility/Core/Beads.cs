@@ -266,4 +266,17 @@ public static class BeadClustering
         while (step * perTick < minBucket && step < long.MaxValue / 4) step *= 2;
         return TimeSpan.FromTicks(step);
     }
+
+    /// The first bead in [<paramref name="lo"/>, <paramref name="hi"/>) that starts at or after
+    /// <paramref name="startTicks"/>, else <paramref name="hi"/>; -1 for hi means the end.
+    public static int FirstAtOrAfter(Bead[] beads, long startTicks, int lo = 0, int hi = -1)
+    {
+        if (hi < 0) hi = beads.Length;
+        while (lo < hi)
+        {
+            int mid = (lo + hi) / 2;
+            if (beads[mid].StartTicks < startTicks) lo = mid + 1; else hi = mid;
+        }
+        return lo;
+    }
 }

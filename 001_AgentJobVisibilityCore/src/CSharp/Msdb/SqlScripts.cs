@@ -41,7 +41,7 @@ public static class SqlScripts
     /// <summary>
     /// Re-point the queries at another database by replacing their msdb qualifier.
     /// </summary>
-    public static string ForSource(string fileName, Sources.JobSource source)
+    public static string ForSource(string fileName, JobSource source)
     {
         var text = Get(fileName);
         return source.QueryDatabase.Equals("msdb", StringComparison.OrdinalIgnoreCase)

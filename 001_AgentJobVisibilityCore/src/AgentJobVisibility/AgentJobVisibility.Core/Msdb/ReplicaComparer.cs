@@ -253,7 +253,7 @@ public static class ReplicaComparer
                         if (missing.Count > 0)
                         {
                             var severity = missing.Any(r => r.Takeover == Takeover.Automatic)
-                                ? FindingSeverity.Critical : FindingSeverity.Attention;
+                                ? FindingSeverity.Risk : FindingSeverity.Attention;
                             Find(ReplicaFindingKind.MissingOnReplica, targetsGroup ? severity : severity - 1, missing);
                         }
                         var toEnable = others.Where(c => NeedsEnabling(onPrimary.Job, c.Job))
@@ -301,7 +301,7 @@ public static class ReplicaComparer
             if (unguarded.Count > 0)
                 Find(ReplicaFindingKind.EnabledOnSecondary,
                     unguarded.All(c => c.LastRun is { Outcome: RunOutcome.Succeeded })
-                        ? FindingSeverity.Attention : FindingSeverity.Critical,
+                        ? FindingSeverity.Attention : FindingSeverity.Risk,
                     unguarded.Select(c => c.Replica));
 
             if (copies.Count > 1)
@@ -324,9 +324,9 @@ public static class ReplicaComparer
             }
 
             if (job.Contained is { } containedJob)
-                Find(ReplicaFindingKind.ContainedWithoutRedundancy,
+                Find(ReplicaFindingKind.ContainedAndInstance,
                     !containedJob.Enabled || !copies.Any(c => c.Job.Enabled)
-                        ? FindingSeverity.Attention : FindingSeverity.Critical,
+                        ? FindingSeverity.Attention : FindingSeverity.Risk,
                     copies.Select(c => c.Replica));
 
             job.Findings = findings;
@@ -351,7 +351,7 @@ public static class ReplicaComparer
                 f.Kind == ReplicaFindingKind.DisabledOnReplica && f.Replicas.Contains(r));
         }
         foreach (var r in replicas.Where(r => !r.InWorkspace && r.Takeover != Takeover.Never))
-            Note(GroupNoteKind.NotInWorkspace,
+            Note(GroupNoteKind.ReplicaNotInWorkspace,
                 // Attention for the primary or an automatic failover partner.
                 r.IsPrimary || r.Takeover == Takeover.Automatic ? FindingSeverity.Attention : FindingSeverity.Note, [r]);
         foreach (var r in workspaceReplicas.Where(r => !r.JobsRead))

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text;
-using AgentJobVisibility.Models;
 using Microsoft.Data.SqlClient;
 
 namespace AgentJobVisibility.Core.Msdb;

@@ -184,7 +184,7 @@ internal static class DaySlots
             if (d.Run is null && d.Ghost is { } g && g.Has(FoldFlags.NotChecked) && g.Start <= cutoff) notChecked.Add(d.Lane);
         notChecked.ExceptWith(ran);             // a day that *ran* is a day whatever a ghost said
         slot.DaysDue = fold.MomentsByLane(slot.Minute)
-            .Count(t => !notChecked.Contains(t.Lane) && (t.Moment <= cutoff || ran.Contains(t.Lane)));  // a day that has not come due yet is not a day it missed
+            .Count(t => !notChecked.Contains(t.Lane) && (t.At <= cutoff || ran.Contains(t.Lane)));  // a day that has not come due yet is not a day it missed
         slot.HasRhythm = scheduled;
     }
 

@@ -36,5 +36,8 @@ public sealed class LicenseState
     public bool HasKey => !string.IsNullOrWhiteSpace(LicenseKey);
 
     [JsonIgnore]
+    public bool HasTrial => !string.IsNullOrWhiteSpace(TrialKey) && TrialExpiresUtc is not null;
+
+    [JsonIgnore]
     public bool Unreadable { get; set; }
 }

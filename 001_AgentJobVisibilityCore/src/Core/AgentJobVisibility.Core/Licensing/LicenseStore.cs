@@ -12,6 +12,39 @@ public sealed class LicenseStore(string? path = null)
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
+    /// <summary>
+    /// Reads the file: a new state when there is none, one marked unreadable when it cannot be
+    /// parsed. The file is left as it is.
+    /// </summary>
+    public LicenseState Load()
+    {
+        if (!File.Exists(Path)) return new LicenseState();
+
+        // the file may be held by a save for a moment, so retry before giving up
+        string text;
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                text = File.ReadAllText(Path);
+                break;
+            }
+            catch (IOException) when (attempt < 2)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        try
+        {
+            return JsonSerializer.Deserialize<LicenseState>(text, Json) ?? new LicenseState { Unreadable = true };
+        }
+        catch (JsonException)
+        {
+            return new LicenseState { Unreadable = true };
+        }
+    }
+
     public void Save(LicenseState state)
     {
         string dir = System.IO.Path.GetDirectoryName(Path)!;
