@@ -53,7 +53,7 @@ public partial class App : Application
             licensePreview ?? new LicenseStore(Path.Combine(SettingsStore.Folder, "license.json")),
             new LicenseClient(Settings.LicenseServiceUrl),
             AppVersion.Current,
-            trialMarker: licensePreview == null && !SettingsStore.IsOverridden ? new RegistryTrialMarker() : null);
+            marker: licensePreview == null && !SettingsStore.IsOverridden ? new RegistryTrialMarker() : null);
         bool firstRun = license.EnsureTrial();
         license.RegisterStart();
 
@@ -230,7 +230,7 @@ public partial class App : Application
             }
             if (Environment.GetEnvironmentVariable("AJV_FAKE_UPDATE") == "1")
             {
-                await Main.Update.CheckAsync();
+                await Main.Update.CheckAsync(false);
             }
             if (Environment.GetEnvironmentVariable("AJV_SNAPSHOT_KIND") is { Length: > 0 } kind)
             {
@@ -267,7 +267,7 @@ public partial class App : Application
             // actually drawn.
             if (Main.ActiveView == WorkspaceView.Rhythm)
             {
-                await Main.Rhythm.ApplySnapshotSwitchesAsync(selectAFailedRun: false);
+                await Main.Rhythm.ApplySnapshotSwitchesAsync(afterExpand: false);
             }
 
             // AJV_SNAPSHOT_SELECT picks a row on the replicas page by its position.
@@ -297,7 +297,7 @@ public partial class App : Application
             }
             if (Main.ActiveView == WorkspaceView.Rhythm)
             {
-                await Main.Rhythm.ApplySnapshotSwitchesAsync(selectAFailedRun: true);
+                await Main.Rhythm.ApplySnapshotSwitchesAsync(afterExpand: true);
             }
 
             // Before the hover capture, deliberately: a hover tooltip represents a pointer that
@@ -414,7 +414,7 @@ public partial class App : Application
         {
             var results = await Main.Workspace.AddManyAsync(
                 ReplicaTestEstate.Connections(agCount).Select(c => (c, (string?)null)).ToList(),
-                keepSavedEntries: true);
+                keepUnreachable: true);
             problems.AddRange(results.Results
                 .Where(r => r.Outcome == BulkAddOutcome.Failed)
                 .Select(r => $"{r.Server}: {r.Detail}"));
@@ -430,7 +430,7 @@ public partial class App : Application
                     ?? new ConnectionInfo { Server = s.Server, ConnectTimeout = 5 }, (string?)s.Group)).ToList();
             var clock = System.Diagnostics.Stopwatch.StartNew();
             var run = await Main.Workspace.AddManyAsync(items,
-                keepSavedEntries: Environment.GetEnvironmentVariable("AJV_IMPORT_KEEP") != "0");
+                keepUnreachable: Environment.GetEnvironmentVariable("AJV_IMPORT_KEEP") != "0");
             var results = run.Results;
             var file = new List<string>
             {
@@ -458,11 +458,11 @@ public partial class App : Application
             }, (string?)groups[i % groups.Length])).ToList();
             var process = System.Diagnostics.Process.GetCurrentProcess();
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            var results = (await Main.Workspace.AddManyAsync(items, keepSavedEntries: true)).Results;
+            var results = (await Main.Workspace.AddManyAsync(items, keepUnreachable: true)).Results;
             var added = clock.Elapsed;
             await System.Threading.Tasks.Task.Delay(2500);
 
-            var lines = new List<string> { $"servers asked {count}; added {results.Count(r => r.Outcome is BulkAddOutcome.Added or BulkAddOutcome.AddedRefreshing)}; failed {results.Count(r => r.Outcome == BulkAddOutcome.Failed)}" };
+            var lines = new List<string> { $"servers asked {count}; added {results.Count(r => r.Outcome is BulkAddOutcome.Added or BulkAddOutcome.AddedWithWarnings)}; failed {results.Count(r => r.Outcome == BulkAddOutcome.Failed)}" };
             lines.Add($"bulk add took {added.TotalSeconds:0.0} s");
             lines.Add($"jobs {Main.Workspace.Current.Jobs.Count}; runs {Main.Workspace.Servers.Sum(s => s.Runs.Count)}; step rows {Main.Workspace.Servers.Sum(s => s.Runs.Sum(r => r.Steps.Count))}; scopes {Main.Workspace.Current.ScopeReader.Count}");
             lines.Add($"after the add, with the {Main.ActiveView} view: {Mem()}");

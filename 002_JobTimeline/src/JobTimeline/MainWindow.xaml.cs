@@ -35,12 +35,6 @@ public partial class MainWindow : FluentWindow
         {
             SystemThemeWatcher.Watch(this, Wpf.Ui.Controls.WindowBackdropType.Mica, true);
         }
-
-        MainViewModel? vm = this.DataContext as MainViewModel;
-        if (vm is not null && !vm.IsExpressEdition)
-        {
-            _ = vm.FetchMemoryLimitAsync();
-        }
     }
 
     private void OnClosing(object? sender, CancelEventArgs e)

@@ -13,8 +13,8 @@ public sealed class AgentJob
     public string? Owner { get; init; }
     public DateTime DateCreated { get; init; }
     public DateTime DateModified { get; init; }
-    public List<JobStep> Steps { get; } = new();
-    public List<JobSchedule> Schedules { get; } = new();
+    public List<JobStep> Steps { get; init; } = new();
+    public List<JobSchedule> Schedules { get; init; } = new();
 
     /// <summary>Availability groups the job targets.</summary>
     public List<string> TargetAvailabilityGroups { get; } = [];

@@ -1,3 +1,4 @@
+using System.IO;
 using AgentJobVisibility.Core;
 using AgentJobVisibility.Core.Diagnostics;
 using AgentJobVisibility.Core.Msdb;

@@ -1,3 +1,4 @@
+using System.IO;
 using AgentJobVisibility.App.Models;
 using AgentJobVisibility.Core;
 using AgentJobVisibility.Core.Msdb;

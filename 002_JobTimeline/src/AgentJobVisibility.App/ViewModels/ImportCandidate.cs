@@ -20,10 +20,10 @@ public partial class ImportCandidate : ObservableObject
         group = server.Group;
         Source = server.Source;
         Detail = server.Detail ?? "";
-        ShownAs = match == WorkspaceMatch.New ? null : shownAs;
+        ShownAs = match == WorkspaceMatch.None ? null : shownAs;
         Match = match;
         Suggested = server.Suggested;
-        isSelected = match == WorkspaceMatch.New && server.Suggested;
+        isSelected = match == WorkspaceMatch.None && server.Suggested;
     }
 
     public string Server { get; }
@@ -41,17 +41,17 @@ public partial class ImportCandidate : ObservableObject
     public string? ShownAs { get; }
 
     public WorkspaceMatch Match { get; }
-    public bool IsNew => Match == WorkspaceMatch.New;
+    public bool IsNew => Match == WorkspaceMatch.None;
 
     /// <summary>
     /// A server already in the list has no checkbox - there is nothing to tick.
     /// </summary>
-    public bool CanSelect => Match != WorkspaceMatch.AlreadyListed;
+    public bool CanSelect => Match != WorkspaceMatch.Listed;
 
     public string Status => Match switch
     {
-        WorkspaceMatch.New => "new",
-        WorkspaceMatch.AlreadyListed => "already in the list",
+        WorkspaceMatch.None => "new",
+        WorkspaceMatch.Listed => "already in the list",
         _ => $"probably {ShownAs} (already shown)",
     };
 

@@ -121,12 +121,12 @@ public partial class JobsViewModel : WorkspaceViewModel
         SelectedRow = keepSelection is { } k ? shown.FirstOrDefault(r => r.Key == k) : null;
     }
 
-    private static string KindText(JobKind kind) => kind switch
+    internal static string KindText(JobKind kind) => kind switch
     {
-        JobKind.FullBackup => "Full / diff backup",
-        JobKind.LogBackup => "Log backup",
-        JobKind.IndexMaintenance => "Index maintenance",
-        JobKind.IntegrityCheck => "Integrity check",
+        JobKind.BackupFull => "Full / diff backup",
+        JobKind.BackupLog => "Log backup",
+        JobKind.Index => "Index maintenance",
+        JobKind.Integrity => "Integrity check",
         JobKind.Statistics => "Statistics",
         _ => "Other",
     };

@@ -76,12 +76,12 @@ public partial class LicenseViewModel : ObservableObject
     public string StatusText => _manager.StatusText;
     public bool IsAllowed => _manager.IsAllowed;
     public bool IsLicensed => _manager.IsLicensed;
-    public bool IsTrial => Status is LicenseStatus.TrialActive or LicenseStatus.TrialExpired;
+    public bool IsTrial => Status is LicenseStatus.Trial or LicenseStatus.TrialExpired;
     public bool HasKey => _manager.State.HasKey;
     public int? DaysLeft => _manager.DaysLeft;
     public string LicensedTo => _manager.State.LicensedTo ?? "";
     public string MachineName => _manager.State.MachineName;
-    public string ExpiresText => Status is LicenseStatus.TrialActive or LicenseStatus.TrialExpired or LicenseStatus.Licensed or LicenseStatus.Expired or LicenseStatus.VerificationPending
+    public string ExpiresText => Status is LicenseStatus.Trial or LicenseStatus.TrialExpired or LicenseStatus.Licensed or LicenseStatus.Expired or LicenseStatus.Unverified
         && _manager.EffectiveExpiryUtc is { } expiry && expiry != DateTime.MinValue && expiry.Year < 2100
             ? expiry.ToLocalTime().ToString("d")
             : "-";
@@ -95,23 +95,23 @@ public partial class LicenseViewModel : ObservableObject
     /// <summary>For the status line under the Licensing tab.</summary>
     public string ShortStatus => Status switch
     {
-        LicenseStatus.TrialActive => $"Trial · {DaysLeft} day(s) left",
+        LicenseStatus.Trial => $"Trial · {DaysLeft} day(s) left",
         LicenseStatus.Licensed => string.IsNullOrWhiteSpace(LicensedTo) ? "Licensed" : "Licensed to " + LicensedTo,
-        LicenseStatus.VerificationPending => "License verification pending",
+        LicenseStatus.Unverified => "License verification pending",
         LicenseStatus.TrialExpired => "Trial expired",
         LicenseStatus.Expired => "License expired",
         LicenseStatus.Deactivated => "License deactivated",
-        LicenseStatus.Unreadable => "Trial data damaged",
+        LicenseStatus.Tampered => "Trial data damaged",
         _ => "No valid license",
     };
 
     /// <summary>Banner / InfoBar severity for the current status.</summary>
     public InfoBarSeverity Severity => RenewalDue ? InfoBarSeverity.Warning : Status switch
     {
-        LicenseStatus.TrialActive when DaysLeft is > 7 => InfoBarSeverity.Informational,
-        LicenseStatus.TrialActive => InfoBarSeverity.Warning,
+        LicenseStatus.Trial when DaysLeft is > 7 => InfoBarSeverity.Informational,
+        LicenseStatus.Trial => InfoBarSeverity.Warning,
         LicenseStatus.Licensed => InfoBarSeverity.Success,
-        LicenseStatus.VerificationPending => InfoBarSeverity.Warning,
+        LicenseStatus.Unverified => InfoBarSeverity.Warning,
         LicenseStatus.TrialExpired => ServersNotRead > 0 ? InfoBarSeverity.Warning : InfoBarSeverity.Informational,
         _ => InfoBarSeverity.Error,
     };
@@ -133,25 +133,25 @@ public partial class LicenseViewModel : ObservableObject
 
     public bool ShowBanner => !IsBannerDismissed && (Status switch
     {
-        LicenseStatus.TrialActive => RenewalDue || DaysLeft is <= 7,
+        LicenseStatus.Trial => RenewalDue || DaysLeft is <= 7,
         LicenseStatus.Licensed => RenewalDue,
         LicenseStatus.TrialExpired => RenewalDue || ServersNotRead > 0,
-        LicenseStatus.Expired or LicenseStatus.Deactivated or LicenseStatus.Unreadable or LicenseStatus.VerificationPending => true,
+        LicenseStatus.Expired or LicenseStatus.Deactivated or LicenseStatus.Tampered or LicenseStatus.Unverified => true,
         _ => true,
     });
 
     public string BannerTitle => RenewalDue ? "Your license ends " + _manager.EndsText : Status switch
     {
-        LicenseStatus.TrialActive => "Your trial ends " + _manager.EndsText,
+        LicenseStatus.Trial => "Your trial ends " + _manager.EndsText,
         LicenseStatus.TrialExpired => ServersNotRead == 1
             ? "1 server is not read: the trial has ended"
             : $"{ServersNotRead} servers are not read: the trial has ended",
         LicenseStatus.Expired => "Your license has expired",
         LicenseStatus.Deactivated => "Your license has been deactivated",
-        LicenseStatus.VerificationPending => _manager.State.LastValidatedUtc is null
+        LicenseStatus.Unverified => _manager.State.LastValidatedUtc is null
             ? "License not verified yet"
             : "License could not be verified lately",
-        LicenseStatus.Unreadable => _manager.State.Unreadable
+        LicenseStatus.Tampered => _manager.State.Unreadable
             ? "The license file could not be read"
             : "Trial information is damaged",
         _ when HasKey => _manager.State.LastValidatedUtc is null
@@ -162,7 +162,7 @@ public partial class LicenseViewModel : ObservableObject
 
     public string BannerMessage => Status switch
     {
-        LicenseStatus.TrialActive =>
+        LicenseStatus.Trial =>
             $"After the trial the tool stays free for up to {Limit} servers. Enter a license key or buy one online to keep reading all of them.",
         _ when RenewalDue =>
             $"Renew it online to keep reading more than {Limit} servers. Without a renewal the tool reads the first {Limit} included servers from {ExpiresText}; nothing else changes.",
@@ -175,7 +175,7 @@ public partial class LicenseViewModel : ObservableObject
     /// edition is reading; null otherwise.</summary>
     public string? TrialNote => Status switch
     {
-        LicenseStatus.TrialActive => $"Any number of servers until {ExpiresText}. After the trial the tool stays free for up to {Limit} servers; more servers need a license.",
+        LicenseStatus.Trial => $"Any number of servers until {ExpiresText}. After the trial the tool stays free for up to {Limit} servers; more servers need a license.",
         _ when !IsAllowed => $"Free edition: the first {Limit} included servers are read, in the order they were added. More servers need a license.",
         _ => null,
     };
@@ -256,7 +256,7 @@ public partial class LicenseViewModel : ObservableObject
             var status = await _manager.ApplyKeyAsync(KeyInput);
             LastResult = _manager.StatusText
                          + (_manager.SaveFailed ? " The key could not be saved on this computer yet; it is tried again within the hour." : "");
-            LastResultSeverity = status is LicenseStatus.VerificationPending ? InfoBarSeverity.Warning
+            LastResultSeverity = status is LicenseStatus.Unverified ? InfoBarSeverity.Warning
                                : status is LicenseStatus.Licensed ? InfoBarSeverity.Success
                                : InfoBarSeverity.Error;
             IsBannerDismissed = false;

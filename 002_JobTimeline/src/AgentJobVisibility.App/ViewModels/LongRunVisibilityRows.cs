@@ -5,7 +5,6 @@ using AgentJobVisibility.Core;
 
 namespace AgentJobVisibility.App.ViewModels;
 
-using AgentJobVisibility.Core.Learning;
 using AgentJobVisibility.App.Converters;
 
 public sealed class LongRunRow

@@ -10,6 +10,7 @@ using AgentJobVisibility.App.Views;
 using AgentJobVisibility.App.Windows;
 using AgentJobVisibility.Core;
 using AgentJobVisibility.Core.Licensing;
+using LicenseManager = AgentJobVisibility.Core.Licensing.LicenseManager;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -22,10 +23,10 @@ public partial class MainViewModel : ObservableObject
     public static readonly IReadOnlyList<KindOption> Kinds =
     [
         new(null, "All kinds"),
-        new(JobKind.Backup, "Full / diff backups"),
-        new(JobKind.LogBackup, "Log backups"),
-        new(JobKind.IndexMaintenance, "Index maintenance"),
-        new(JobKind.IntegrityCheck, "Integrity checks"),
+        new(JobKind.BackupFull, "Full / diff backups"),
+        new(JobKind.BackupLog, "Log backups"),
+        new(JobKind.Index, "Index maintenance"),
+        new(JobKind.Integrity, "Integrity checks"),
         new(JobKind.Statistics, "Statistics"),
         new(JobKind.Other, "Other jobs"),
     ];
@@ -322,16 +323,16 @@ public partial class MainViewModel : ObservableObject
     {
         get
         {
-            var errors = ReplicaCount(FindingSeverity.Error);
+            var errors = ReplicaCount(FindingSeverity.Risk);
             if (errors > 0) return errors.ToString();
-            var warnings = ReplicaCount(FindingSeverity.Warning);
+            var warnings = ReplicaCount(FindingSeverity.Attention);
             return warnings > 0 ? warnings.ToString() : null;
         }
     }
     public Brush ReplicaBadgeBrush
-        => ReplicaCount(FindingSeverity.Error) > 0 ? Palette.Red : Palette.Amber;
+        => ReplicaCount(FindingSeverity.Risk) > 0 ? Palette.Red : Palette.Amber;
     public string ReplicaBadgeTip
-        => ReplicaCount(FindingSeverity.Error) is var errors and > 0
+        => ReplicaCount(FindingSeverity.Risk) is var errors and > 0
             ? $"{errors} job{(errors == 1 ? "" : "s")} would not run, or run wrongly, after a failover"
             : "Jobs or replicas that need a look before the next failover";
 
@@ -393,6 +394,16 @@ public partial class MainViewModel : ObservableObject
         if (Kind.Kind is { } kind && job.Kind != kind) return false;
         var text = Search.Trim();
         return text.Length == 0 || job.Name.Contains(text, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>The same predicate for a run: its job's kind and name, else the name the run carries.</summary>
+    public bool Matches(JobRun run, WorkspaceSnapshot s)
+    {
+        if (FocusKeys is { Count: > 0 } f && !f.Contains(run.Key)) return false;
+        var job = s.Job(run.Key);
+        if (Kind.Kind is { } kind && job?.Kind != kind) return false;
+        var text = Search.Trim();
+        return text.Length == 0 || (job?.Name ?? run.JobName).Contains(text, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -470,7 +481,24 @@ public partial class MainViewModel : ObservableObject
             RememberConnection(info);
             ready.Add(info);
         }
-        await Workspace.AddManyAsync(ready);
+        await Workspace.AddManyAsync(ready.Select(info => (info, "")).ToList(), keepUnreachable: true);
+    }
+
+    /// <summary>
+    /// Adds the servers an import chose, each into its group, with the same licence check as
+    /// adding one server.
+    /// </summary>
+    public async Task<BulkAddRun> AddConnectionAsync(List<(ConnectionInfo Connection, string? Group)> servers,
+        IProgress<BulkAddProgress> progress, bool keepUnreachable = true, CancellationToken ct = default)
+    {
+        Workspace.SetServerLimit(License.Manager.ServerLimit);
+        if (Workspace.ServerLimit is { } limit
+            && Workspace.Servers.Count(s => s.Included) >= limit
+            && !await License.RequireAsync($"Adding more than {limit} servers"))
+            return new BulkAddRun([], $"Only {limit} servers are read without a license key.");
+
+        foreach (var (info, _) in servers) RememberConnection(info);
+        return await Workspace.AddManyAsync(servers.Select(s => (s.Connection, s.Group ?? "")).ToList(), keepUnreachable, progress, ct);
     }
 
     /// <summary>

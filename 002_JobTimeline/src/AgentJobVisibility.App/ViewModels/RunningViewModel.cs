@@ -195,7 +195,7 @@ public partial class RunningViewModel : WorkspaceViewModel
         var s = Snapshot;
         if (mark.Count > 1 && mark.Lead < 0)
             return $"{row.Label}\n{mark.Count} runs · {new DateTime(mark.SpanStart):HH:mm} – {new DateTime(mark.SpanEnd):HH:mm}" +
-                (mark.Notes.Any ? "\n" + BeadWords.Exceptions(mark.Notes, lead: false) : "");
+                (mark.Notes.Any ? "\n" + BeadWords.Exceptions(mark.Notes, shortForm: false) : "");
 
         var bead = row.Beads[mark.Anchor];
         var occurrence = row.Runs[bead.Run];

@@ -78,7 +78,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task CheckNowAsync()
     {
-        await Update.CheckAsync(manual: true);
+        await Update.CheckAsync(userInitiated: true);
         OnPropertyChanged(nameof(LastCheckText));
     }
 
@@ -88,7 +88,7 @@ public partial class SettingsViewModel : ObservableObject
 
     [RelayCommand]
     private void ShowNotices()
-        => LegalTextWindow.Show("Third-party notices", LegalTexts.ThirdPartyNotices, _main.Owner, withThirdPartyLinks: true);
+        => LegalTextWindow.Show("Third-party notices", LegalTexts.ThirdPartyNotices, _main.Owner, monospace: true);
 
     [RelayCommand]
     private void OpenWebsite()
@@ -176,7 +176,7 @@ public partial class SettingsViewModel : ObservableObject
         DiagnosticsStatus = "Collecting: connecting to every server in the list (read-only)…";
         try
         {
-            return await DiagnosticsService.BuildAsync(_main, AnonymiseDiagnostics, deepCollection: true);
+            return await DiagnosticsService.BuildAsync(_main, AnonymiseDiagnostics, runProbe: true);
         }
         catch (Exception ex)
         {

@@ -10,7 +10,7 @@ namespace AgentJobVisibility.App.ViewModels;
 /// </summary>
 public sealed class BucketRunRow
 {
-    internal LocalRun Run      { get; init; } = null!;
+    internal LocalRun Run      { get; init; }
     internal int      Index    { get; init; }
     public BeadLegendKind Mark { get; init; }
     public string Job          { get; init; } = "";

@@ -124,7 +124,7 @@ public partial class ProblemsViewModel : WorkspaceViewModel
 
         int failed = rows.Count(r => r.Outcome == RunOutcome.Failed);
         int canceled = rows.Count(r => r.Outcome == RunOutcome.Canceled);
-        int retried = rows.Count(r => r.Outcome == RunOutcome.Retried);
+        int retried = rows.Count(r => r.Outcome == RunOutcome.Retry);
         int slow = rows.Count(r => r.IsLong);
         int servers = rows.Select(r => r.Key.Server).Distinct(StringComparer.OrdinalIgnoreCase).Count();
 

@@ -47,6 +47,75 @@ public partial class ReplicasViewModel : WorkspaceViewModel
 
     // ---- Projections -----------------------------------------------------------------------------
 
+    protected override void Recalculate(WorkspaceSnapshot s)
+    {
+        var groups = s.ReplicaComparison;
+        var rows = new List<ReplicaFindingRow>();
+        foreach (var group in groups)
+        {
+            var label = Label(group);
+            foreach (var finding in group.Findings)
+            {
+                if (OnlyInGroup && !finding.Job.TargetsGroup) continue;
+                if (HideNotes && finding.Severity == FindingSeverity.Note) continue;
+                if (!MatchesJob(finding.Job)) continue;
+                rows.Add(new ReplicaFindingRow
+                {
+                    Id = $"{group.GroupId:N}|{finding.Kind}|{finding.Job.Name}",
+                    Group = label,
+                    Finding = finding.Title,
+                    Brush = SeverityBrush(finding.Severity),
+                    SeverityRank = Rank(finding.Severity),
+                    Job = finding.Job.Name,
+                    Where = string.Join(", ", finding.Replicas.Select(r => r.DisplayName)),
+                    InGroup = finding.Job.TargetsGroup ? "yes" : "",
+                    Copies = $"{finding.Job.Copies.Count} of {group.Replicas.Count}",
+                    Detail = finding.Describe(),
+                    Source = finding,
+                    Comparison = group,
+                });
+            }
+
+            // Notes on the group itself: the main filter is about jobs, so it does not hide them.
+            if (HideNotes) continue;
+            foreach (var note in group.Notes)
+                rows.Add(new ReplicaFindingRow
+                {
+                    Id = $"{group.GroupId:N}|{note.Kind}|{string.Join(",", note.Replicas.Select(r => r.ServerName))}",
+                    Group = label,
+                    Finding = note.Title,
+                    Brush = SeverityBrush(note.Severity),
+                    SeverityRank = Rank(note.Severity),
+                    Where = string.Join(", ", note.Replicas.Select(r => r.DisplayName)),
+                    Detail = NoteText(note),
+                    Comparison = group,
+                });
+        }
+
+        rows.Sort((a, b) => a.SeverityRank != b.SeverityRank
+            ? a.SeverityRank.CompareTo(b.SeverityRank)
+            : string.Compare(a.Group + a.Job, b.Group + b.Job, StringComparison.OrdinalIgnoreCase));
+
+        HasGroups = groups.Count > 0;
+        ShowGroup = groups.Count > 1;
+        CanAddReplicas = groups.Any(g => g.Replicas.Any(r => !r.InWorkspace));
+        var risks = rows.Count(r => r.SeverityRank == Rank(FindingSeverity.Risk));
+        var attention = rows.Count(r => r.SeverityRank == Rank(FindingSeverity.Attention));
+        Summary = HasGroups
+            ? $"{groups.Count} availability group{(groups.Count == 1 ? "" : "s")} · {risks} risk{(risks == 1 ? "" : "s")} · {attention} to look at · {FilterSentence(s)}"
+            : "";
+        EmptyTitle = HasGroups ? "Nothing to report" : "No availability groups";
+        EmptyText = HasGroups
+            ? "The jobs of the compared replicas agree, as far as the filters show."
+            : "None of the servers read reports an availability group with replicas to compare.";
+
+        var selected = SelectedRow?.Id;
+        Rows = rows;
+        var kept = selected is null ? null : rows.FirstOrDefault(r => r.Id == selected);
+        if (!ReferenceEquals(kept, SelectedRow)) SelectedRow = kept;
+        else ShowSelection(s);
+    }
+
     private void ShowSelection(WorkspaceSnapshot s)
     {
         var finding = SelectedRow?.Source;
@@ -62,9 +131,9 @@ public partial class ReplicasViewModel : WorkspaceViewModel
             var label = Label(group);
             foreach (var replica in group.Replicas)
             {
-                var copy = finding?.Job.CopyOn(replica);
-                if (copy is not null) keys.Add(copy.Job.Key);
-                replicas.Add(ReplicaRowOf(label, replica, replica.InWorkspace ? null : Listed(replica), finding, copy, s));
+                var jobCopy = finding?.Job.CopyOn(replica);
+                if (jobCopy is not null) keys.Add(jobCopy.Job.Key);
+                replicas.Add(ReplicaRowOf(label, replica, replica.InWorkspace ? null : Listed(replica), finding, jobCopy, s));
             }
 
             // A contained AG keeps its jobs inside itself, so they appear once for the group rather
@@ -122,8 +191,8 @@ public partial class ReplicasViewModel : WorkspaceViewModel
     private static System.Windows.Media.Brush SeverityBrush(FindingSeverity severity)
         => severity switch
         {
-            FindingSeverity.Error => Palette.Red,
-            FindingSeverity.Warning => Palette.Amber,
+            FindingSeverity.Risk => Palette.Red,
+            FindingSeverity.Attention => Palette.Amber,
             _ => Palette.Gray,
         };
 
@@ -175,8 +244,8 @@ public partial class ReplicasViewModel : WorkspaceViewModel
             Failover = replica.IsPrimary ? "–" : replica.Takeover switch
             {
                 Takeover.Automatic => "Automatic",
-                Takeover.ManualSynchronous => "Manual, synchronous",
-                Takeover.ManualAsynchronous => "Forced, asynchronous",
+                Takeover.Planned => "Manual, synchronous",
+                Takeover.Forced => "Forced, asynchronous",
                 Takeover.Never => "Never",
                 _ => replica.ModeText is { Length: > 0 } m ? char.ToUpperInvariant(m[0]) + m[1..] : "Unknown",
             },
@@ -208,7 +277,7 @@ public partial class ReplicasViewModel : WorkspaceViewModel
     {
         // One replica the comparison could not relate, and the server list has its name: say what
         // its row there shows.
-        if (note.Kind == GroupNoteKind.ReplicaUnmatched && note.Replicas.Count == 1
+        if (note.Kind == GroupNoteKind.ReplicaNotInWorkspace && note.Replicas.Count == 1
             && Listed(note.Replicas[0]) is { } listed)
         {
             var head = note.Replicas[0].DisplayName + (note.Replicas[0].IsPrimary ? ", the primary of this group," : "");

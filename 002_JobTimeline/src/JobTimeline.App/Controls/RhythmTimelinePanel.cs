@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using AgentJobVisibility.App.Converters;
 using AgentJobVisibility.Core;
-using AgentJobVisibility.Core.Inspection;
 using WpfUi = Wpf.Ui.Appearance;
 
 namespace AgentJobVisibility.App.Controls;

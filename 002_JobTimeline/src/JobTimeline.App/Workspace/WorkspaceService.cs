@@ -783,6 +783,29 @@ public partial class WorkspaceService : ObservableObject
         SettingsStore.Save(_settings);
     }
 
+    /// <summary>
+    /// Marks the included servers past the limit, in the order they were added, as not read.
+    /// Returns the servers that were over the limit and no longer are, so they can be read.
+    /// </summary>
+    private IReadOnlyList<ServerSession> ApplyServerLimit()
+    {
+        var released = new List<ServerSession>();
+        int included = 0;
+        foreach (ServerSession session in Servers.ToList())
+        {
+            bool over = session.Included && ServerLimit is { } limit && ++included > limit;
+            if (session.OverLimit && !over) released.Add(session);
+            session.SetLimitState(over, limited: ServerLimit.HasValue);
+        }
+
+        if (ServersOverLimit != _reportedOverLimit)
+        {
+            _reportedOverLimit = ServersOverLimit;
+            OnPropertyChanged(nameof(ServersOverLimit));
+        }
+        return released;
+    }
+
     private bool WithinServerLimit(ServerSession session) =>
         !ServerLimit.HasValue || session.IsRead;
 

@@ -67,10 +67,10 @@ public partial class ImportViewModel
             string? reported = session.Snapshot is { IsContainedSession: false } snapshot
                 ? ServerNameKey.Of(snapshot.ServerName) : null;
             WorkspaceMatch match = ImportRules.Match(key, ServerNameKey.Of(session.Connection.Server), reported);
-            if (match == WorkspaceMatch.Known) return (session.DisplayName, match);
-            if (match == WorkspaceMatch.Probable && probable == null) probable = session.DisplayName;
+            if (match == WorkspaceMatch.Listed) return (session.DisplayName, match);
+            if (match == WorkspaceMatch.Probably && probable == null) probable = session.DisplayName;
         }
-        return probable != null ? (probable, WorkspaceMatch.Probable) : (null, WorkspaceMatch.None);
+        return probable != null ? (probable, WorkspaceMatch.Probably) : (null, WorkspaceMatch.None);
     }
 
     /// <summary>Applies the filter to <see cref="CandidatesView"/>.</summary>

@@ -50,7 +50,7 @@ public partial class ImportViewModel
                 ProgressText = $"{p.Done} of {p.Total} · {p.Added} added"
                                + (p.Duplicates > 0 ? $" · {p.Duplicates} already there" : "")
                                + (p.Failed > 0 ? $" · {p.Failed} failed" : "");
-            }));
+            }), KeepUnreachable, _run.Token);
 
             // Servers now in the workspace, or already shown there, leave the
             // list of candidates.

@@ -15,8 +15,8 @@ public partial class ImportViewModel
     /// <summary>How many servers the selection is, and out of how many.</summary>
     public string SelectionText => Candidates.Count == 0 ? ""
         : $"{SelectedCount} of {Candidates.Count} ticked"
-          + (Candidates.Count(c => c.Match == WorkspaceMatch.Known) is int known and > 0 ? $" · {known} already in the list" : "")
-          + (Candidates.Count(c => c.Match == WorkspaceMatch.Probable) is int probable and > 0 ? $" · {probable} probably shown already" : "");
+          + (Candidates.Count(c => c.Match == WorkspaceMatch.Listed) is int known and > 0 ? $" · {known} already in the list" : "")
+          + (Candidates.Count(c => c.Match == WorkspaceMatch.Probably) is int probable and > 0 ? $" · {probable} probably shown already" : "");
 
     /// <summary>The text of the add button.</summary>
     public string AddText => IsRunning ? "Adding…"

@@ -73,7 +73,7 @@ public partial class ServersViewModel : WorkspaceViewModel
         main.Workspace.Servers.CollectionChanged += (_, _) => Invalidate();
         main.Workspace.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is "Stale" or nameof(Workspace.IncludedCount)) Invalidate();
+            if (e.PropertyName is "Stale" or nameof(WorkspaceService.IncludedCount)) Invalidate();
         };
         main.PropertyChanged += (_, e) =>
         {

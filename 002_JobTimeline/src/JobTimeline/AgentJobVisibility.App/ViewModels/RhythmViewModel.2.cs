@@ -131,15 +131,4 @@ public partial class RhythmViewModel : WorkspaceViewModel
     }
 
     private sealed record Scope(string Key, string Label, Brush Color, int TotalJobs);
-
-    private sealed partial record Question(
-        int Window,
-        int Origin,
-        DurationEstimate Estimate,
-        bool FoldFrequent,
-        bool CrossOnly,
-        int FrequentMinutes,
-        string Search,
-        JobKind? Kind,
-        HashSet<JobKey> Focus);
 }

@@ -1,6 +1,3 @@
-using AgentJobVisibility.Core.Interpretation;
-using AgentJobVisibility.Core.Models;
-
 namespace AgentJobVisibility.App.Services;
 
 /// <summary>One instance's progress through a bulk add — what the UI shows as live increments.</summary>

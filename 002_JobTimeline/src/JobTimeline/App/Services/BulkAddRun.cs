@@ -1,6 +1,3 @@
-using AgentJobVisibility.Core.Interpretation;
-using AgentJobVisibility.Core.Models;
-
 namespace AgentJobVisibility.App.Services;
 
 /// <summary>The result of a whole bulk-add run.</summary>

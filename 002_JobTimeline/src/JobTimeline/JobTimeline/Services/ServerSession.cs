@@ -263,8 +263,8 @@ public partial class ServerSession : ObservableObject
     public DateTime NowLocal => Snapshot is { } s ? ToLocal(s.ServerNow) : DateTime.Now;
 
     public IReadOnlyList<JobRun> Runs => Data.Runs;
-    public IReadOnlyList<JobRun> Running => Snapshot?.Running ?? Array.Empty<JobRun>();
-    public IReadOnlyList<AgentJob> Jobs => Snapshot?.Jobs ?? Array.Empty<AgentJob>();
+    public IReadOnlyList<JobRun> Running => (IReadOnlyList<JobRun>?)Snapshot?.Running ?? Array.Empty<JobRun>();
+    public IReadOnlyList<AgentJob> Jobs => (IReadOnlyList<AgentJob>?)Snapshot?.Jobs ?? Array.Empty<AgentJob>();
     public IReadOnlyDictionary<JobKey, DurationBaseline> Baselines => Data.Baselines;
 
     internal void RebuildClock()
@@ -347,7 +347,7 @@ public partial class ServerSession : ObservableObject
         _workspace.OnInclusionChanged(this);
     }
 
-    [RelayCommand] private Task Refresh() => _workspace.RefreshAsync(this, manual: true);
+    [RelayCommand] private Task Refresh() => _workspace.RefreshAsync(this, full: true);
     [RelayCommand] private Task Remove() => _workspace.RemoveAsync(this);
     [RelayCommand] private Task Edit() => _workspace.EditAsync(this);
     [RelayCommand] private void Solo() => _workspace.Solo(this);

@@ -187,7 +187,7 @@ public static class DiagnosticsService
         try
         {
             return await Task.Run(() => DiagnosticsProbe.RunAsync(
-                connectionString, msdb, timeoutSeconds: 30, commandTimeoutSeconds: 120, ct), ct);
+                connectionString, msdb, commandTimeoutSeconds: 30, overallTimeoutSeconds: 120, ct: ct), ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -379,7 +379,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
     {
         RunOutcome.Failed => BeadLegendKind.Failed,
         RunOutcome.Retry or RunOutcome.Canceled => BeadLegendKind.Canceled,
-        RunOutcome.Running or RunOutcome.Crashed => isLong ? BeadLegendKind.RunningLong : BeadLegendKind.Running,
+        RunOutcome.Running or RunOutcome.InProgress => isLong ? BeadLegendKind.RunningLong : BeadLegendKind.Running,
         _ => isLong ? BeadLegendKind.Long : BeadLegendKind.Succeeded,
     };
 
@@ -389,9 +389,9 @@ public partial class HistoryViewModel : WorkspaceViewModel
         var norm = b.Long && b.Ratio > 0 ? " · " + ScheduleDescriber.Factor(b.Ratio) + " its norm" : "";
         return b.Shape switch
         {
-            BeadShape.Failed => (run.FailingStep is { } step ? $"failed at step {step.StepId}" : "failed") + norm,
-            BeadShape.Canceled => (run.Outcome == RunOutcome.Retry ? "retried" : "canceled") + norm,
-            BeadShape.Running => "running" + norm,
+            BeadShape.Diamond => (run.FailingStep is { } step ? $"failed at step {step.StepId}" : "failed") + norm,
+            BeadShape.Square => (run.Outcome == RunOutcome.Retry ? "retried" : "canceled") + norm,
+            BeadShape.Ring => "running" + norm,
             _ => Palette.OutcomeText(run.Outcome).ToLowerInvariant() + norm,
         };
     }
@@ -535,7 +535,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
 
         switch (zoom.Kind)
         {
-            case BeadZoomKind.Half:
+            case BeadZoomKind.Step:
             {
                 // Right after an internal step, this one replaces it rather than stacking.
                 if (_zoom.Count > 0 && _zoom[^1].Internal)
@@ -766,7 +766,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
 
         var step = BeadDensity.StepFor(to - from);
         var stepTicks = step.Ticks;
-        var everything = new BeadDensity.Builder(from.Ticks, to.Ticks, stepTicks, recordDays: true);
+        var everything = new BeadDensity.Builder(from.Ticks, to.Ticks, stepTicks, countMostAtOnce: true);
         bool headers = Grouping == HistoryGrouping.Server && s.IsMultiServer;
         var serverBuilds = new Dictionary<string, ServerBuild>(StringComparer.OrdinalIgnoreCase);
         var serverOrder = new List<ServerBuild>();
@@ -791,7 +791,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
             if (headers && !serverBuilds.TryGetValue(g.Key.Server, out build))
             {
                 serverBuilds[g.Key.Server] = build = new ServerBuild(g.Key.Server, g.scope, g.Session.Color,
-                    new BeadDensity.Builder(from.Ticks, to.Ticks, stepTicks, recordDays: false));
+                    new BeadDensity.Builder(from.Ticks, to.Ticks, stepTicks, countMostAtOnce: false));
                 serverOrder.Add(build);
             }
 
@@ -894,8 +894,8 @@ public partial class HistoryViewModel : WorkspaceViewModel
                 Kind = BeadRowKind.Server,
                 Height = 26,
                 Label = build.Label,
-                Note = BeadWords.Exceptions(notables, summary: true),
-                ShortNote = BeadWords.Exceptions(notables, summary: true),
+                Note = BeadWords.Exceptions(notables, shortForm: true),
+                ShortNote = BeadWords.Exceptions(notables, shortForm: true),
                 Accent = build.Color,
                 Group = build.Scope,
                 Beads = beads,
@@ -1210,7 +1210,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
             else
             {
                 sb.Append($" · {run.Start.ToString("ddd d MMM HH:mm:ss", culture)} – {run.End.ToString(run.End.Date == run.Start.Date ? "HH:mm:ss" : "ddd HH:mm:ss", culture)} · took {ScheduleDescriber.Duration(run.Run.Duration)} · {OutcomeWords(bead, run.Run)}");
-                if (bead.Shape == BeadShape.Failed && r0.FailingStep is { } fs && fs.StepName is { Length: > 0 })
+                if (bead.Shape == BeadShape.Diamond && r0.FailingStep is { } fs && fs.StepName is { Length: > 0 })
                 {
                     sb.Append($" ({fs.StepName})");
                 }
@@ -1387,7 +1387,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
     private static RunDetail BuildDetail(LocalRun r, WorkspaceSnapshot s)
     {
         var run = r.Run;
-        bool live = run.Outcome is RunOutcome.Running or RunOutcome.Crashed;
+        bool live = run.Outcome is RunOutcome.Running or RunOutcome.InProgress;
         var steps = run.Steps
             .OrderBy(st => st.Start).ThenBy(st => st.StepId)
             .Select(st => new StepDetailRow

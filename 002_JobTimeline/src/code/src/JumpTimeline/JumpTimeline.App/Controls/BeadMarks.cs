@@ -239,7 +239,7 @@ internal static class BeadMarks
         dc.PushTransform(new MatrixTransform(scale, 0, 0, scale, Math.Round(c.X), Math.Round(c.Y)));
 
         // an overdue run's count is ringed in red
-        var countPen = badge == BeadBadge.RunningOverdue ? t.CountFailedPen : t.CountPen;
+        var countPen = badge == BeadBadge.Failed ? t.CountFailedPen : t.CountPen;
         dc.DrawEllipse(t.Surface, null, Origin, r + 1, r + 1);
         dc.DrawEllipse(t.Pale, countPen, Origin, r - countPen.Thickness / 2, r - countPen.Thickness / 2);
         var style = label.Length >= 4 ? TextStyle.CountSmall : TextStyle.Count;
@@ -250,13 +250,13 @@ internal static class BeadMarks
         {
             var d = label.Length switch { >= 3 => 9.5, _ => 8.5 };
             dc.PushTransform(new TranslateTransform(d, -d));
-            if (badge == BeadBadge.RunningOverdue)
+            if (badge == BeadBadge.Failed)
             {
                 // a red diamond on a surface diamond
                 dc.DrawGeometry(t.Surface, null, Diamond(6.6));
                 dc.DrawGeometry(t.Red, null, Diamond(5));
             }
-            else if (badge == BeadBadge.LateMark)
+            else if (badge == BeadBadge.Canceled)
             {
                 // an amber square on a surface square
                 dc.DrawRectangle(t.Surface, null, new Rect(-5, -5, FailedHalf, FailedHalf));
@@ -342,7 +342,7 @@ internal static class BeadMarks
     public static void DrawKnot(DrawingContext dc, double x, double y, BeadThread kind)
     {
         var t = Current;
-        var width = kind is BeadThread.Solid or BeadThread.Dotted ? 1d : 2d;
+        var width = kind is BeadThread.Plain or BeadThread.Dotted ? 1d : 2d;
         dc.PushGuidelineSet(new GuidelineSet([x - width / 2, x + width / 2], [y - 3.5, y + 3.5]));
         dc.DrawRectangle(t.ThreadPens[(int)kind].Brush, null, new Rect(x - width / 2, y - 3.5, width, 7));
         dc.Pop();

@@ -1,0 +1,40 @@
+// Stand-in for WPF-UI's theme dictionary: the theme brushes Job Timeline reads, for light and dark.
+using System.Windows;
+using System.Windows.Media;
+
+namespace Wpf.Ui.Appearance;
+
+/// <summary>Holds the five theme brushes of the chosen <see cref="Theme"/>.</summary>
+public class ThemesDictionary : ResourceDictionary
+{
+    private ApplicationTheme _theme;
+
+    public ThemesDictionary() => Fill();
+
+    public ApplicationTheme Theme
+    {
+        get => _theme;
+        set
+        {
+            _theme = value;
+            Fill();
+        }
+    }
+
+    private void Fill()
+    {
+        var dark = _theme == ApplicationTheme.Dark;
+        Set("ControlFillColorDefaultBrush", dark ? 0x0FFFFFFFu : 0xB3FFFFFFu);
+        Set("ControlStrokeColorDefaultBrush", dark ? 0x12FFFFFFu : 0x0F000000u);
+        Set("TextFillColorPrimaryBrush", dark ? 0xFFFFFFFF : 0xE4000000);
+        Set("TextFillColorSecondaryBrush", dark ? 0xC5FFFFFF : 0x9E000000);
+        Set("SubtleFillColorSecondaryBrush", dark ? 0x0FFFFFFFu : 0x09000000u);
+    }
+
+    private void Set(string key, uint argb)
+    {
+        var brush = new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
+        brush.Freeze();
+        this[key] = brush;
+    }
+}
