@@ -220,6 +220,22 @@ public sealed class BeadNotables
     }
 
     public static BeadNotables Empty { get; } = new([], new int[4]);
+
+    /// The beads that carry a note, in order, with the running counts per note before each.
+    public static BeadNotables Of(Bead[] beads)
+    {
+        var places = new List<int>();
+        for (var i = 0; i < beads.Length; i++)
+            if (beads[i].Note != BeadNote.None) places.Add(i);
+
+        var before = new int[4 * (places.Count + 1)];
+        for (var p = 0; p < places.Count; p++)
+        {
+            Array.Copy(before, 4 * p, before, 4 * (p + 1), 4);
+            before[4 * (p + 1) + Slot(beads[places[p]].Note)]++;
+        }
+        return new(places.ToArray(), before);
+    }
 }
 
 /// <summary>

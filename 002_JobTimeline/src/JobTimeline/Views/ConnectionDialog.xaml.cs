@@ -30,6 +30,22 @@ public partial class ConnectionDialog : FluentWindow
         return ok == true ? vm.ToInfo() : null;
     }
 
+    /// <summary>
+    /// Whether a connection can be tried as it stands: a server, a user name where the
+    /// authentication needs one, and a password for SQL Server authentication. Says what is
+    /// missing when not.
+    /// </summary>
+    public static bool CheckReady(Window? owner, ConnectionInfo info, string title)
+    {
+        string? missing = !info.IsConfigured
+            ? string.IsNullOrWhiteSpace(info.Server) ? "a server name" : "a user name"
+            : info.RequiresCredentials && string.IsNullOrEmpty(info.Password) ? "a password" : null;
+        if (missing is null) return true;
+        _ = AgentJobVisibility.App.Services.DialogService.ShowErrorAsync(title,
+            $"The connection to {(string.IsNullOrWhiteSpace(info.Server) ? "this server" : info.Server)} needs {missing}.");
+        return false;
+    }
+
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
         this.DialogResult = true;
