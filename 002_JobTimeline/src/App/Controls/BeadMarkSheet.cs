@@ -120,11 +120,11 @@ internal sealed class BeadMarkSheet : Border
             }
 
             Title("Selected", x - 20, 0);
-            BeadMarks.DrawBead(dc, new Point(x, row0), BeadSize.Ten, false);
-            BeadMarks.DrawSelection(dc, new Point(x, row0), BeadMarks.BeadDiameter(BeadSize.Ten, false));
+            BeadMarks.DrawBead(dc, new Point(x, row0), BeadSize.Medium, false);
+            BeadMarks.DrawSelection(dc, new Point(x, row0), BeadMarks.BeadDiameter(BeadSize.Medium, false));
             x += Cell;
-            BeadMarks.DrawBead(dc, new Point(x, row0), BeadSize.Day, true);
-            BeadMarks.DrawSelection(dc, new Point(x, row0), BeadMarks.BeadDiameter(BeadSize.Day, true));
+            BeadMarks.DrawBead(dc, new Point(x, row0), BeadSize.Huge, true);
+            BeadMarks.DrawSelection(dc, new Point(x, row0), BeadMarks.BeadDiameter(BeadSize.Huge, true));
             x += 80;
 
             Title("Failed · canceled or retried", x - 20, 0);
@@ -179,11 +179,11 @@ internal sealed class BeadMarkSheet : Border
             x += 34;
             BeadMarks.DrawRunning(dc, new Point(x, runRow), 1.7, 13 / BeadMarks.RunningDiameter(1.7));
             x += 34;
-            BeadMarks.DrawBead(dc, new Point(x, runRow), BeadSize.Ten, true, 13 / BeadMarks.BeadDiameter(BeadSize.Ten, true));
+            BeadMarks.DrawBead(dc, new Point(x, runRow), BeadSize.Medium, true, 13 / BeadMarks.BeadDiameter(BeadSize.Medium, true));
             x += 34;
-            BeadMarks.DrawBead(dc, new Point(x, runRow), BeadSize.Day, true, 13 / BeadMarks.BeadDiameter(BeadSize.Day, true));
+            BeadMarks.DrawBead(dc, new Point(x, runRow), BeadSize.Huge, true, 13 / BeadMarks.BeadDiameter(BeadSize.Huge, true));
             x += 34;
-            BeadMarks.DrawCount(dc, new Point(x, runRow), 12, _dpi, BeadBadge.Mixed, 13 / BeadMarks.CountDiameter(12));
+            BeadMarks.DrawCount(dc, new Point(x, runRow), 12, _dpi, BeadBadge.Long, 13 / BeadMarks.CountDiameter(12));
 
             // Several runs (1.10): the quiet ring, the count beside it, the badges.
             const double countRow = 212;
@@ -197,8 +197,8 @@ internal sealed class BeadMarkSheet : Border
             }
             foreach ((int shown, BeadBadge badge) in new[]
             {
-                (12, BeadBadge.Failed), (12, BeadBadge.Canceled), (12, BeadBadge.Mixed),
-                (288, BeadBadge.Failed), (288, BeadBadge.Canceled), (1440, BeadBadge.Mixed),
+                (12, BeadBadge.Failed), (12, BeadBadge.Canceled), (12, BeadBadge.Long),
+                (288, BeadBadge.Failed), (288, BeadBadge.Canceled), (1440, BeadBadge.Long),
             })
             {
                 BeadMarks.DrawCount(dc, new Point(x, countRow), shown, _dpi, badge);
@@ -209,7 +209,7 @@ internal sealed class BeadMarkSheet : Border
             BeadMarks.DrawSelection(dc, new Point(x, countRow), BeadMarks.CountDiameter(12));
             Note("selected", x, countRow + Gap);
             x += Cell;
-            BeadMarks.DrawCount(dc, new Point(x, countRow), 288, _dpi, BeadBadge.Mixed);
+            BeadMarks.DrawCount(dc, new Point(x, countRow), 288, _dpi, BeadBadge.Long);
             BeadMarks.DrawSelection(dc, new Point(x, countRow), BeadMarks.CountDiameter(288));
             Note("selected", x, countRow + Gap);
             // Rhythm (1.14, 5.13): slot, predicted, missed, late, unscheduled, pearls.
@@ -224,7 +224,7 @@ internal sealed class BeadMarkSheet : Border
             }
             foreach ((BeadSize size, int out7d) in new[]
             {
-                (BeadSize.Minute, 3), (BeadSize.Ten, 1), (BeadSize.Hour, 1), (BeadSize.Hour, 3), (BeadSize.Hour, 6), (BeadSize.Day, 4)
+                (BeadSize.Small, 3), (BeadSize.Medium, 1), (BeadSize.Large, 1), (BeadSize.Large, 3), (BeadSize.Large, 6), (BeadSize.Huge, 4)
             })
             {
                 BeadMarks.DrawSlot(dc, new Point(x, rhythmRow), size, out7d / 7.0);
@@ -277,7 +277,7 @@ internal sealed class BeadMarkSheet : Border
             {
                 BeadMarks.DrawThread(dc, x0, x0 + 64, y0, BeadThread.Plain);
                 BeadMarks.DrawKnot(dc, x0 + 64, y0, BeadThread.Plain);
-                BeadMarks.DrawBead(dc, new Point(x0, y0), BeadSize.Hour, false);
+                BeadMarks.DrawBead(dc, new Point(x0, y0), BeadSize.Large, false);
                 Label(ScheduleDescriber.ShortDuration(TimeSpan.FromMinutes(41)), x0 + 70, y0);
             });
             Line("running, inside its norm", 756, (x0, y0) =>
@@ -296,7 +296,7 @@ internal sealed class BeadMarkSheet : Border
                 BeadMarks.DrawThread(dc, x0 + 50, x0 + 150, y0, BeadThread.Long);
                 BeadMarks.DrawKnot(dc, x0 + 150, y0, BeadThread.Long);
                 BeadMarks.DrawNode(dc, x0 + 50, y0);
-                BeadMarks.DrawBead(dc, new Point(x0, y0), BeadSize.Day, true);
+                BeadMarks.DrawBead(dc, new Point(x0, y0), BeadSize.Huge, true);
                 Label($"{ScheduleDescriber.ShortDuration(new TimeSpan(1, 46, 12))} · {ScheduleDescriber.Factor(3.0)} its norm", x0 + 157, y0, strong: true);
             });
             Line("running, past its norm", 756, (x0, y0) =>
@@ -332,18 +332,18 @@ internal sealed class BeadMarkSheet : Border
                 BeadMarks.DrawThread(dc, x0 + 14, x0 + 34, y0, BeadThread.Overlap);                           // a run running into the next slot
                 BeadMarks.DrawKnot(dc, x0 + 48, y0, BeadThread.Slot);
                 BeadMarks.DrawThread(dc, x0 + 48, x0 + 84, y0, BeadThread.Dotted);                            // the expanded row's other slot
-                BeadMarks.DrawSlot(dc, new Point(x0, y0), BeadSize.Hour, 1);
-                BeadMarks.DrawSlot(dc, new Point(x0 + 130, y0), BeadSize.Day, 1.0 / 7.0);                     // the thinner pearl of a longer size (6.2)
+                BeadMarks.DrawSlot(dc, new Point(x0, y0), BeadSize.Large, 1);
+                BeadMarks.DrawSlot(dc, new Point(x0 + 130, y0), BeadSize.Huge, 1.0 / 7.0);                     // the thinner pearl of a longer size (6.2)
                 BeadMarks.DrawThread(dc, x0 + 130, x0 + 190, y0, BeadThread.Slot);                            // a jobs overview row, further out still
                 BeadMarks.DrawKnot(dc, x0 + 190, y0, BeadThread.Slot);
-                BeadMarks.DrawSlot(dc, new Point(x0 + 130, y0), BeadSize.Day, 1.0 / 7.0);
+                BeadMarks.DrawSlot(dc, new Point(x0 + 130, y0), BeadSize.Huge, 1.0 / 7.0);
                 Label("Sun only", x0 + 197, y0);
             });
             Line("Rhythm: late, unscheduled", 756, (x0, y0) =>
             {
                 BeadMarks.DrawThread(dc, x0, x0 + 26, y0, BeadThread.Dotted);                                 // the delay, on a thread of its own
                 BeadMarks.DrawKnot(dc, x0, y0, BeadThread.Dotted);
-                BeadMarks.DrawLate(dc, new Point(x0 + 26, y0), BeadSize.Ten);
+                BeadMarks.DrawLate(dc, new Point(x0 + 26, y0), BeadSize.Medium);
                 Label("Wed 30 · started 25m late", x0 + 36, y0);
                 BeadMarks.DrawThread(dc, x0 + 200, x0 + 236, y0, BeadThread.Plain);
                 BeadMarks.DrawKnot(dc, x0 + 236, y0, BeadThread.Plain);
@@ -356,22 +356,22 @@ internal sealed class BeadMarkSheet : Border
                 double belly = y0 - 6, pendant = y0 + 7;                                                      // one thread from belly to pendant
                 BeadMarks.DrawThread(dc, x0, x0 + 40, belly, BeadThread.Slot);
                 BeadMarks.DrawKnot(dc, x0 + 40, belly, BeadThread.Slot);
-                BeadMarks.DrawSlot(dc, new Point(x0, belly), BeadSize.Hour, 1);
+                BeadMarks.DrawSlot(dc, new Point(x0, belly), BeadSize.Large, 1);
                 BeadMarks.DrawThread(dc, x0, x0 + 120, pendant, BeadThread.Long);
                 BeadMarks.DrawKnot(dc, x0 + 120, pendant, BeadThread.Long);
-                BeadMarks.DrawBead(dc, new Point(x0, pendant), BeadSize.Ten, true, 12 / BeadMarks.BeadDiameter(BeadSize.Ten, true));   // one slot inside an hour (6.1)
+                BeadMarks.DrawBead(dc, new Point(x0, pendant), BeadSize.Medium, true, 12 / BeadMarks.BeadDiameter(BeadSize.Medium, true));   // one slot inside an hour (6.1)
                 Label("Sun 4 · 1h 46m · 3.0×", x0 + 127, pendant);
-                BeadMarks.DrawSlot(dc, new Point(x0 + 262, belly), BeadSize.Ten, 1);
+                BeadMarks.DrawSlot(dc, new Point(x0 + 262, belly), BeadSize.Medium, 1);
                 BeadMarks.DrawFailed(dc, new Point(x0 + 262, pendant), false, 12 / BeadMarks.FailedDiameter(false));
                 Label("failed at step 1", x0 + 272, pendant);
             });
             Line("Rhythm: missed, predicted, pearls", 756, (x0, y0) =>
             {
                 double belly = y0 - 6, pendant = y0 + 7;
-                BeadMarks.DrawSlot(dc, new Point(x0, belly), BeadSize.Ten, 1);
-                BeadMarks.DrawMissed(dc, new Point(x0, pendant), BeadSize.Ten);
+                BeadMarks.DrawSlot(dc, new Point(x0, belly), BeadSize.Medium, 1);
+                BeadMarks.DrawMissed(dc, new Point(x0, pendant), BeadSize.Medium);
                 Label("Thu 1 · no run recorded", x0 + 10, pendant);
-                BeadMarks.DrawPredicted(dc, new Point(x0 + 160, belly), BeadSize.Ten);
+                BeadMarks.DrawPredicted(dc, new Point(x0 + 160, belly), BeadSize.Medium);
                 Label("Sun 4 · predicted", x0 + 170, belly);
                 for (int p = 0; p < 10; p++)                                                                   // the ten-per-day cap, to scale
                 {
@@ -420,7 +420,7 @@ internal sealed class BeadMarkSheet : Border
                 BeadMarks.DrawThread(dc, x + 50, x + 100, row, BeadThread.Long);
                 BeadMarks.DrawKnot(dc, x + 100, row, BeadThread.Long);
                 BeadMarks.DrawNode(dc, x + 50, row);
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Hour, true);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Large, true);
                 x += 150;
                 BeadMarks.DrawFailed(dc, new Point(x, row), false);
                 x += group;
@@ -436,37 +436,37 @@ internal sealed class BeadMarkSheet : Border
                 x += group;
                 BeadMarks.DrawCount(dc, new Point(x, row), 12, _dpi, BeadBadge.Canceled);
                 x += group;
-                BeadMarks.DrawCount(dc, new Point(x, row), 288, _dpi, BeadBadge.Mixed);
+                BeadMarks.DrawCount(dc, new Point(x, row), 288, _dpi, BeadBadge.Long);
                 x += group;
                 BeadMarks.DrawCount(dc, new Point(x, row), 1440, _dpi, BeadBadge.Failed);
                 x += group;
-                BeadMarks.DrawSlot(dc, new Point(x, row), BeadSize.Hour, 1);
+                BeadMarks.DrawSlot(dc, new Point(x, row), BeadSize.Large, 1);
                 x += group;
-                BeadMarks.DrawSlot(dc, new Point(x, row), BeadSize.Hour, 3.0 / 7.0);
+                BeadMarks.DrawSlot(dc, new Point(x, row), BeadSize.Large, 3.0 / 7.0);
                 x += group;
-                BeadMarks.DrawPredicted(dc, new Point(x, row), BeadSize.Hour);
+                BeadMarks.DrawPredicted(dc, new Point(x, row), BeadSize.Large);
                 x += group;
-                BeadMarks.DrawMissed(dc, new Point(x, row), BeadSize.Hour);
+                BeadMarks.DrawMissed(dc, new Point(x, row), BeadSize.Large);
                 x += group;
-                BeadMarks.DrawLate(dc, new Point(x, row), BeadSize.Ten);
+                BeadMarks.DrawLate(dc, new Point(x, row), BeadSize.Medium);
                 x += group;
                 BeadMarks.DrawUnscheduled(dc, new Point(x, row));
                 BeadMarks.DrawThread(dc, 640, 700, row, BeadThread.Running);
                 BeadMarks.DrawRunning(dc, new Point(640, row), 0.4);
                 x = 760;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Day, false);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Huge, false);
                 x += 18;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Day, false);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Huge, false);
                 x += 18;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Minute, false);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Small, false);
                 x += 18;
                 BeadMarks.DrawFailed(dc, new Point(x, row), false);
                 x += 18;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Hour, false);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Large, false);
                 x += 18;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Day, true);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Huge, true);
                 x += 18;
-                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Ten, false);
+                BeadMarks.DrawBead(dc, new Point(x, row), BeadSize.Medium, false);
                 x += 18;
                 BeadMarks.DrawCanceled(dc, new Point(x, row), false);
                 x += 18;
@@ -474,7 +474,7 @@ internal sealed class BeadMarkSheet : Border
                 x += 30;
                 for (int b = 0; b < 6; b++)
                 {
-                    BeadMarks.DrawCount(dc, new Point(x + b * 24, row), b == 3 ? 288 : 12, _dpi, b == 4 ? BeadBadge.Failed : b == 2 ? BeadBadge.Mixed : BeadBadge.None);
+                    BeadMarks.DrawCount(dc, new Point(x + b * 24, row), b == 3 ? 288 : 12, _dpi, b == 4 ? BeadBadge.Failed : b == 2 ? BeadBadge.Long : BeadBadge.None);
                 }
                 if (r == 2)
                 {
@@ -494,11 +494,11 @@ internal sealed class BeadMarkSheet : Border
             x += 44;
             BeadMarks.DrawCount(dc, new Point(x, lineRow), 288, _dpi, BeadBadge.None);
             x += 44;
-            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Minute, false);
+            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Small, false);
             x += 44;
-            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Day, false);
+            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Huge, false);
             x += 44;
-            BeadMarks.DrawSlot(dc, new Point(x, lineRow), BeadSize.Day, 1);
+            BeadMarks.DrawSlot(dc, new Point(x, lineRow), BeadSize.Huge, 1);
             x += 44;
             BeadMarks.DrawRunning(dc, new Point(x, lineRow), 0.7);
             x += 44;
@@ -506,21 +506,21 @@ internal sealed class BeadMarkSheet : Border
             x += 44;
             BeadMarks.DrawCanceled(dc, new Point(x, lineRow), false);
             x += 44;
-            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Ten, true);
+            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Medium, true);
             x += 44;
-            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Day, true);
+            BeadMarks.DrawBead(dc, new Point(x, lineRow), BeadSize.Huge, true);
             x += 44;
-            BeadMarks.DrawCount(dc, new Point(x, lineRow), 12, _dpi, BeadBadge.Mixed);
+            BeadMarks.DrawCount(dc, new Point(x, lineRow), 12, _dpi, BeadBadge.Long);
             x += 44;
             BeadMarks.DrawFailed(dc, new Point(x, lineRow), false);
             x += 44;
             BeadMarks.DrawFailed(dc, new Point(x, lineRow), true);
             x += 44;
-            BeadMarks.DrawPredicted(dc, new Point(x, lineRow), BeadSize.Hour);
+            BeadMarks.DrawPredicted(dc, new Point(x, lineRow), BeadSize.Large);
             x += 44;
-            BeadMarks.DrawMissed(dc, new Point(x, lineRow), BeadSize.Hour);
+            BeadMarks.DrawMissed(dc, new Point(x, lineRow), BeadSize.Large);
             x += 44;
-            BeadMarks.DrawLate(dc, new Point(x, lineRow), BeadSize.Hour);
+            BeadMarks.DrawLate(dc, new Point(x, lineRow), BeadSize.Large);
             x += 44;
             BeadMarks.DrawUnscheduled(dc, new Point(x, lineRow));
 

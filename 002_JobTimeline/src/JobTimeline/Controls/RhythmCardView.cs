@@ -223,7 +223,7 @@ public sealed class RhythmCardView : FrameworkElement
                 BeadMarks.DrawRunning(dc, c, 0.7, scale: 11d / BeadMarks.RunningDiameter());
                 break;
             case RhythmCardMark.Long:
-                BeadMarks.DrawBead(dc, c, BeadSize.Big, true, scale: ColumnGap / BeadMarks.BeadDiameter(BeadSize.Big, true));
+                BeadMarks.DrawBead(dc, c, BeadSize.Large, true, scale: ColumnGap / BeadMarks.BeadDiameter(BeadSize.Large, true));
                 break;
             // History card's two loudest states — medium size, using the same
             // marks the grid paints their days with.
