@@ -33,7 +33,7 @@ public partial class RhythmViewModel
         if (i.IsProjected)
         {
             DetailTimes = $"Scheduled {i.Start:dddd d MMMM HH:mm} – {i.End:HH:mm}  ·  expected {ScheduleDescriber.Duration(i.Duration)} ({i.DurationSource})";
-            DetailOutcome = i.Has(FoldFlags.Missing)
+            DetailOutcome = i.Has(FoldFlags.Missed)
                 ? "Scheduled, no run recorded (Agent stopped? job disabled?)"
                 : i.Match is { } m
                     ? $"Ran at {m.Start:HH:mm}"
@@ -41,8 +41,8 @@ public partial class RhythmViewModel
                             ? ""
                             : $" ({ScheduleDescriber.Duration(m.Late.Duration())} {(m.Late > TimeSpan.Zero ? "late" : "early")})")
                     : i.Has(FoldFlags.BeforeScheduleChange) ? "Before the schedule changed; not compared"
-                        : i.Has(FoldFlags.BeforeRetention) ? "Before the history that is kept of this job; not checked" : "Predicted";
-            DetailOutcomeBrush = i.Has(FoldFlags.Missing) ? Palette.Red : Palette.Gray;
+                        : i.Has(FoldFlags.BeforeHistory) ? "Before the history that is kept of this job; not checked" : "Predicted";
+            DetailOutcomeBrush = i.Has(FoldFlags.Missed) ? Palette.Red : Palette.Gray;
             DetailComparison = baseline is { SampleSize: > 0 }
                 ? $"Typical (median) {ScheduleDescriber.Duration(baseline.Median)}, 95th percentile {ScheduleDescriber.Duration(baseline.P95)}, longest {ScheduleDescriber.Duration(baseline.Max)} over {baseline.SampleSize} successful run(s)."
                 : "No successful runs yet; the assumed duration from the settings is used.";
@@ -50,17 +50,17 @@ public partial class RhythmViewModel
             return;
         }
 
-        DetailTimes = i.Has(FoldFlags.StillRunning)
+        DetailTimes = i.Has(FoldFlags.Running)
             ? $"Started {i.Start:dddd d MMMM HH:mm:ss}, running for {ScheduleDescriber.Duration(i.Duration)}"
             : $"{i.Start:dddd d MMMM HH:mm:ss} – {i.End:HH:mm:ss}  ·  {ScheduleDescriber.Duration(i.Duration)}";
         var outcome = i.Outcome ?? RunOutcome.Succeeded;
         var notes = new List<string>();
-        if (i.Has(FoldFlags.LongerThanNormal))
+        if (i.Has(FoldFlags.Long))
         {
             notes.Add("longer than its norm");
         }
 
-        if (i.Has(FoldFlags.LateStart))
+        if (i.Has(FoldFlags.Late))
         {
             notes.Add("started " + ScheduleDescriber.Duration(i.Late) + " late");
         }
@@ -73,13 +73,13 @@ public partial class RhythmViewModel
         var outcomeText = Palette.OutcomeText(outcome);
         var suffix = notes.Count > 0 ? " · " + string.Join(" · ", notes) : "";
         DetailOutcome = outcomeText + suffix;
-        DetailOutcomeBrush = i.Has(FoldFlags.Failed) ? Palette.Red
-            : i.Has(FoldFlags.LongerThanNormal) ? Palette.Purple
+        DetailOutcomeBrush = i.Has(FoldFlags.Problem) ? Palette.Red
+            : i.Has(FoldFlags.Long) ? Palette.Purple
             : Palette.ForOutcome(outcome);
         DetailComparison = baseline is null || baseline.SampleSize <= 0
             ? "No successful runs yet to compare with."
             : $"Typical (median) {ScheduleDescriber.Duration(baseline.Median)}, 95th percentile {ScheduleDescriber.Duration(baseline.P95)}, longest {ScheduleDescriber.Duration(baseline.Max)} over {baseline.SampleSize} successful run(s)."
-              + (baseline.Median.TotalSeconds > 0 && i.Has(FoldFlags.LongerThanNormal)
+              + (baseline.Median.TotalSeconds > 0 && i.Has(FoldFlags.Long)
                   ? $" This run took {i.Duration.TotalSeconds / baseline.Median.TotalSeconds:0.0}× its norm."
                   : "");
 
@@ -267,7 +267,7 @@ public partial class RhythmViewModel
     {
         if (!afterExpand)
         {
-            if ((SnapshotValue("AJV_SNAPSHOT_RHYTHM_WINDOW") ?? SnapshotValue("AJV_SNAPSHOT_WINDOW")) is { } windowSetting
+            if ((EnvironmentValue("AJV_SNAPSHOT_RHYTHM_WINDOW") ?? EnvironmentValue("AJV_SNAPSHOT_WINDOW")) is { } windowSetting
                 && RhythmWindowOf(windowSetting) is { } days
                 && Windows.FirstOrDefault(w => w.Value == days) is { } choice)
             {
@@ -275,18 +275,18 @@ public partial class RhythmViewModel
                 await ReloadAndFoldAsync();
             }
 
-            if (SnapshotValue("AJV_SNAPSHOT_DEVIATIONS") == "1")
+            if (EnvironmentValue("AJV_SNAPSHOT_DEVIATIONS") == "1")
             {
                 OnlyDeviations = true;
             }
 
-            if (SnapshotValue("AJV_SNAPSHOT_FOLD") == "0")
+            if (EnvironmentValue("AJV_SNAPSHOT_FOLD") == "0")
             {
                 FoldFrequent = false;
                 await ReloadAndFoldAsync();
             }
 
-            if (SnapshotValue("AJV_SNAPSHOT_ZOOM") is { } zoom)
+            if (EnvironmentValue("AJV_SNAPSHOT_ZOOM") is { } zoom)
             {
                 if (zoom.Equals("night", StringComparison.OrdinalIgnoreCase))
                 {
@@ -311,26 +311,26 @@ public partial class RhythmViewModel
             return;
         }
 
-        if (SnapshotValue("AJV_SNAPSHOT_DAY") is { } day && int.TryParse(day, out var lane))
+        if (EnvironmentValue("AJV_SNAPSHOT_DAY") is { } day && int.TryParse(day, out var lane))
         {
             IsolatedLane = lane < 0 ? Lanes + lane : lane;
         }
 
-        if (SnapshotValue("AJV_SNAPSHOT_FOCUS") is { } focus && Rows.FirstOrDefault(r => r.Kind == RhythmRowKind.Job && r.Key?.ToString() == focus) is { } row)
+        if (EnvironmentValue("AJV_SNAPSHOT_FOCUS") is { } focus && Rows.FirstOrDefault(r => r.Kind == RhythmRowKind.Job && r.Key?.ToString() == focus) is { } row)
         {
             RowClick(row);
         }
 
-        if (SnapshotValue("AJV_SNAPSHOT_PANEL") is { } pinnedTab && int.TryParse(pinnedTab, out var tab))
+        if (EnvironmentValue("AJV_SNAPSHOT_PANEL") is { } pinnedTab && int.TryParse(pinnedTab, out var tab))
         {
             ShowPanel = true;
             PanelTab = Math.Clamp(tab, 0, 2);
-            if (SnapshotValue("AJV_SNAPSHOT_PIN") is { } pin && TimeSpan.TryParse(pin, out var at))
+            if (EnvironmentValue("AJV_SNAPSHOT_PIN") is { } pin && TimeSpan.TryParse(pin, out var at))
             {
                 PinnedMinute = DayFold.MinuteOfDay(DateTime.Today + at, OriginMinutes);
             }
 
-            if (SnapshotValue("AJV_SNAPSHOT_SELECT") is { } index && int.TryParse(index, out var line) && line >= 0)
+            if (EnvironmentValue("AJV_SNAPSHOT_SELECT") is { } index && int.TryParse(index, out var line) && line >= 0)
             {
                 if (PanelTab == 1 && line < BusyRows.Count)
                 {
@@ -343,14 +343,14 @@ public partial class RhythmViewModel
             }
         }
 
-        if (SnapshotValue("AJV_SNAPSHOT_HOVER") is { } hover)
+        if (EnvironmentValue("AJV_SNAPSHOT_HOVER") is { } hover)
         {
             SnapshotHover = hover;
         }
 
         // a tooltip opens after the cursor rests on the flag; the detail panel then says which run it was
         await Task.Delay(400);
-        if (SnapshotValue("AJV_SNAPSHOT_KEYS") is { } keys)
+        if (EnvironmentValue("AJV_SNAPSHOT_KEYS") is { } keys)
         {
             SnapshotKeys = keys;
             await Task.Delay(600);

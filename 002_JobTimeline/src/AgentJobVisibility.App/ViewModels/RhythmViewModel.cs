@@ -28,10 +28,10 @@ public partial class RhythmViewModel : WorkspaceViewModel
             SubLabel = skyline,
             Max = fold.Estate.Max,
             PerLane = fold.Estate.PerLane,
-            DescribeMinute = m => DescribeBand(new[] { fold.Estate }, m, fold, fold.Lanes > 1)
+            DescribeMinute = m => DescribeMinute(null, m) ?? ""
         });
 
-        foreach (var sv in fold.Servers.OrderBy(s => ServerOrder(s)).ThenBy(s => s.Server, StringComparer.OrdinalIgnoreCase))
+        foreach (var sv in fold.Servers.OrderBy(s => ScopeOrder(s)).ThenBy(s => s.Server, StringComparer.OrdinalIgnoreCase))
         {
             if (!_serverRows.TryGetValue(sv.Server, out var header)) continue;
             header.IsExpanded = IsExpanded(sv.Server, sv.Jobs.Count);
@@ -54,7 +54,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
                 {
                     var predictable = agent.Schedules.FirstOrDefault(IsPredictable);
                     chips.Add(predictable?.Description ?? (agent.Enabled ? "not scheduled" : "disabled"));
-                    var kind = KindText(agent.Kind);
+                    var kind = agent.Kind == JobKind.Other ? "" : JobsViewModel.KindText(agent.Kind);
                     if (kind is { Length: > 0 }) chips.Add(kind);
                 }
                 else chips.Add("no longer exists");
@@ -100,7 +100,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
                     Fold = fold,
                     Band = pieces.Count == 0 ? null : (pieces.Min(p => p.StartMinute), pieces.Max(p => p.EndMinute)),
                     Problems = frequent.SelectMany(j => j.Pieces
-                        .Where(p => p.Instance.Has(FoldFlags.MissingSchedule)
+                        .Where(p => p.Instance.Has(FoldFlags.Problem)
                             && ReferenceEquals(p.Instance.Pieces[0], p))
                         .Select(p => new RhythmProblem(p.StartMinute, p.Lane, p.Instance, j.Info.Name))).ToList(),
                     DescribeInstance = Describe,
@@ -157,18 +157,18 @@ public partial class RhythmViewModel : WorkspaceViewModel
                 {
                     Mark = worst is not null ? MarkOf(worst.Kind) : slot.DaysRan == 0 ? RhythmCardMark.Predicted : RhythmCardMark.Ran,
                     Size = BeadSizes.Of(slot.Typical),
-                    Day = RhythmDay(slot.Minute),
+                    Day = RhythmScale.Label(slot.Minute, fold.OriginMinutes),
                     Start = days.Length > 0 ? days : slot.DaysRan == 0 ? "not yet" : fold.Lanes > 1 ? "every day" : "",
                     Text = worst is null
                         ? "~" + ScheduleDescriber.Duration(slot.Typical)
-                        : string.Join(" · ", slot.Groups.Take(2).Select(FoldWords.Group)) + (slot.Groups.Count > 2 ? " · …" : ""),
+                        : string.Join(" · ", slot.Groups.Take(2).Select(g => FoldWords.Tag(g, info, fold.Now, withDay: false))) + (slot.Groups.Count > 2 ? " · …" : ""),
                     Deviates = worst is not null && worst.Kind != FoldDeviationKind.Running
                 });
             }
             return new RhythmCard
             {
                 Title = info.Name,
-                TitleRest = $" · {ScopeLabel(job.Key)} · {slots.Count} starts {RhythmDay(slots[0].Minute)}–{RhythmDay(slots[^1].Minute)}",
+                TitleRest = $" · {ScopeLabel(job.Key)} · {slots.Count} starts {RhythmScale.Label(slots[0].Minute, fold.OriginMinutes)}–{RhythmScale.Label(slots[^1].Minute, fold.OriginMinutes)}",
                 Subtitle = string.Join(" · ", subtitle),
                 Lines = beadLines,
                 Footer = "Zoom in (Ctrl+wheel, Night, Business) to see every start as a bead."
@@ -190,7 +190,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
             var futureChip = run is null && day.IsPredicted && day.Ghost.Start > fold.DueCutoff;
             lines.Add(new RhythmCardLine
             {
-                Mark = run is null && kind is null ? (futureChip ? RhythmCardMark.Predicted : RhythmCardMark.Clear) : MarkOf(kind),
+                Mark = run is null && kind is null ? (futureChip ? RhythmCardMark.Predicted : RhythmCardMark.None) : MarkOf(kind),
                 Size = BeadSizes.Of((run ?? day.Ghost).Duration),
                 Day = FoldWords.Day(day.Day),
                 Start = run is not null ? run.Start.ToString("HH:mm:ss") : futureChip ? day.Ghost.Start.ToString("HH:mm") : "—",
@@ -217,7 +217,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
             var real = overlaps.Select(o => (o.From, To: OverlapMinute(o))).Where(o => o.To - o.From >= 1).ToList();
             var spots = real
                 .OrderByDescending(o => o.To - o.From).Take(2).OrderBy(o => o.From)
-                .Select(o => RhythmDay(o.From) + "–" + RhythmDay(o.To)).ToList();
+                .Select(o => RhythmScale.Label(o.From, fold.OriginMinutes) + "–" + RhythmScale.Label(o.To, fold.OriginMinutes)).ToList();
             if (spots.Count > 0)
             {
                 var more = real.Count > 2 ? $" (and {real.Count - 2} more stretch{(real.Count == 3 ? "" : "es")})" : "";
@@ -230,7 +230,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
         {
             Title = info.Name,
             TitleRest = " · " + ScopeLabel(job.Key) + (!slot0.HasRhythm ? " · not in the schedule"
-                : starts > 1 ? " · the " + RhythmDay(slot0.Minute) + " run" : ""),
+                : starts > 1 ? " · the " + RhythmScale.Label(slot0.Minute, fold.OriginMinutes) + " run" : ""),
             Subtitle = string.Join(" · ", subtitle),
             Lines = lines,
             Footer = string.Join("\n", footerLines)

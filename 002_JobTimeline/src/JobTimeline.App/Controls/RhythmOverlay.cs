@@ -93,7 +93,7 @@ public sealed class RhythmOverlay : FrameworkElement
         if (CursorMinute is { } cursor && cursor >= start && cursor <= end)
         {
             var x = Math.Round(RhythmScale.X(cursor, LabelWidth, plotWidth, start, end)) + 0.5;
-            dc.DrawLine(RhythmScale.FrozenPen(RhythmScale.Alpha(muted, 0.6)), new Point(x, 0), new Point(x, ActualHeight));
+            dc.DrawLine(RhythmScale.FrozenPen(RhythmScale.Alpha(muted, 0.6), 1), new Point(x, 0), new Point(x, ActualHeight));
         }
     }
 

@@ -23,14 +23,14 @@ public partial class RhythmViewModel : WorkspaceViewModel
         var median = s is not null && s.Baselines.TryGetValue(i.Key, out var bl) ? bl : null;
         if (!i.IsProjected)
         {
-            bool running = i.Has(FoldFlags.OpenRun);
+            bool running = i.Has(FoldFlags.Running);
             text.Append('\n').Append(i.Start.ToString("ddd d MMM HH:mm")).Append('–');
             text.Append(running ? "now" : i.End.ToString("HH:mm"))
                 .Append(" (").Append(ScheduleDescriber.Duration(i.Duration)).Append(running ? " so far)" : ")");
             text.Append(" · ").Append(i.Outcome is { } outcome ? Palette.OutcomeText(outcome).ToLowerInvariant() : "");
             if (median is not null && median.SampleSize > 0)
                 text.Append(" · typical ").Append(ScheduleDescriber.Duration(median.Median));
-            if (i.Has(FoldFlags.Slow) && median is not null && median.Median.TotalSeconds > 0)
+            if (i.Has(FoldFlags.Long) && median is not null && median.Median.TotalSeconds > 0)
                 text.Append(" · ").Append((i.Duration.TotalSeconds / median.Median.TotalSeconds).ToString("0.0")).Append("× its norm");
             var matched = i.Match;
             if (matched is not null)
@@ -41,11 +41,11 @@ public partial class RhythmViewModel : WorkspaceViewModel
                     ? " · started " + ScheduleDescriber.Duration(late.Duration()) + (late > TimeSpan.Zero ? " late" : " early")
                     : " · started on time");
             }
-            else if (i.Has(FoldFlags.Out))
+            else if (i.Has(FoldFlags.Unscheduled))
             {
                 text.Append("\nNot in the schedule: started by hand, sp_start_job or another job");
             }
-            else if (i.Has(FoldFlags.Stale) && s?.Job(i.Key) is { } staled)
+            else if (i.Has(FoldFlags.BeforeScheduleChange) && s?.Job(i.Key) is { } staled)
             {
                 text.Append("\nSchedule changed ").Append(s.ToLocal(staled.Key, staled.DateModified).ToString("ddd d MMM"));
                 text.Append("; earlier runs are not compared with it");
@@ -62,12 +62,12 @@ public partial class RhythmViewModel : WorkspaceViewModel
                 .Append("; ").Append(i.DurationSource).Append(')');
             if (i.Has(FoldFlags.Missed)) text.Append("\nScheduled, no run recorded (Agent stopped? job disabled? history purged?)");
             else if (i.Match is { } matched) text.Append("\nRan at ").Append(matched.Start.ToString("HH:mm"));
-            else if (i.Has(FoldFlags.Stale) && s?.Job(i.Key) is { } staled)
+            else if (i.Has(FoldFlags.BeforeScheduleChange) && s?.Job(i.Key) is { } staled)
             {
                 text.Append("\nSchedule changed ").Append(s.ToLocal(staled.Key, staled.DateModified).ToString("ddd d MMM"));
                 text.Append("; not checked before that");
             }
-            else if (i.Has(FoldFlags.Unknown)) text.Append("\nBefore the history that is kept of this job: not checked, so not counted as missed");
+            else if (i.Has(FoldFlags.BeforeHistory)) text.Append("\nBefore the history that is kept of this job: not checked, so not counted as missed");
             else if (i.Start >= (f?.Now ?? DateTime.MaxValue)) text.Append("\nPredicted");
             if (i.SkippedOnSecondary) text.Append("\nExits at once on this replica: the work is done on another replica");
         }
@@ -104,7 +104,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
             : $"{at} — up to {c} job{(c == 1 ? "" : "s")} at once";
         if (f.Lanes > 1 && lane >= 0) head += $" ({f.MomentOf(lane, m):ddd d MMM})";
         var lines = pieces.OrderBy(p => p.StartMinute).Take(MaxCardLines)
-            .Select(p => $"{(server is null ? ScopeLabel(p.Key) + " › " : "")}{s.Job(p.Key)?.Name ?? "?"} {p.Instance.Start:HH:mm}–{(p.Instance.Has(FoldFlags.OpenRun) ? "now" : p.Instance.End.ToString("HH:mm"))}{(p.Instance.IsProjected ? " (predicted)" : "")}");
+            .Select(p => $"{(server is null ? ScopeLabel(p.Key) + " › " : "")}{s.Job(p.Key)?.Name ?? "?"} {p.Instance.Start:HH:mm}–{(p.Instance.Has(FoldFlags.Running) ? "now" : p.Instance.End.ToString("HH:mm"))}{(p.Instance.IsProjected ? " (predicted)" : "")}");
         return head + "\n" + string.Join("\n", lines) + (pieces.Count > MaxCardLines ? $"\n… and {pieces.Count - MaxCardLines} more" : "");
     }
 
@@ -134,25 +134,17 @@ public partial class RhythmViewModel : WorkspaceViewModel
         BusyRows = busiest.BusyPeriods.Select(busy => new RhythmBusyRow
         {
             Period = busy,
-            Day = TimeFormats.DayAndDate(busy.Start),
-            TimeText = $"{TimeFormats.CompactClock(busy.Start)}–{TimeFormats.CompactClock(busy.End)}",
-            PeakText = busy.Peak + " at once",
-            HalfHour = busy.HalfHourText,
-            Tooltip = $"{TimeFormats.DayAndDate(busy.Start)}, {TimeFormats.CompactClock(busy.Start)}–{TimeFormats.CompactClock(busy.End)}.\nA job starts or stops at every line; at a line two jobs stop and start the same instant (back to back), they are not asked to be there at once.",
-            Jobs = busy.Jobs.Select(k => names?.Job(k)?.Name ?? k.Name).Distinct(StringComparer.OrdinalIgnoreCase)
-                .OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToArray()
+            When = $"{FoldWords.Day(busy.Start)}, {RhythmScale.Label(busy.Start.TimeOfDay.TotalMinutes, 0)}–{RhythmScale.Label(busy.End.TimeOfDay.TotalMinutes, 0)}",
+            Server = names?.ScopeLabel(busy.Server) ?? busy.Server
         }).ToList();
         var shown = OnlyAcrossServers
-            ? busiest.Pairs.Where(p => p.ServersTogether >= 2)
-            : busiest.Pairs.OrderByDescending(p => p.ServersTogether >= 2).ThenByDescending(p => p.Overlap);
+            ? busiest.Pairs.Where(p => p.CrossServer)
+            : busiest.Pairs.OrderByDescending(p => p.CrossServer).ThenByDescending(p => p.TotalOverlap);
         PairRows = shown.Select(p => new RhythmPairRow
         {
             Pair = p,
-            A = ScopeLabel(p.KeyA) + " · " + (names?.Job(p.KeyA)?.Name ?? p.KeyA.Name),
-            B = ScopeLabel(p.KeyB) + " · " + (names?.Job(p.KeyB)?.Name ?? p.KeyB.Name),
-            ServersTogether = p.ServersTogether <= 1 ? "" : p.ServersTogether + " servers together",
-            Total = TimeScale.Span(p.Overlap),
-            Detail = p.OverlappingDays + (p.OverlappingDays == 1 ? " day · worst " + TimeFormats.CompactClock(p.WorstMoment) : "")
+            JobA = ScopeLabel(p.KeyA) + " · " + (names?.Job(p.KeyA)?.Name ?? p.JobA),
+            JobB = ScopeLabel(p.KeyB) + " · " + (names?.Job(p.KeyB)?.Name ?? p.JobB)
         }).ToList();
         string scope = busiest.PerServer ? " · within each server" : "";
         BusySummary = BusyRows.Count > 0
@@ -160,7 +152,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
               (busiest.BusyPeriodsLeftOut > 0 ? $" · the {BusyRows.Count} busiest of {(BusyRows.Count + busiest.BusyPeriodsLeftOut):N0}" : "")
             : "No moment with two jobs at once" + (busiest.PerServer ? " on one server." : ".");
         PairSummary = PairRows.Count > 0
-            ? $"{PairRows.Count} pair{(PairRows.Count == 1 ? "" : "s")} · {PairRows.Sum(p => p.Pair.OverlappingDays):N0} overlaps{scope}" +
+            ? $"{PairRows.Count} pair{(PairRows.Count == 1 ? "" : "s")} · {PairRows.Sum(p => p.Pair.Count):N0} overlaps{scope}" +
               (busiest.PairsLeftOut > 0 ? $" · the {PairRows.Count} longest of {(PairRows.Count + busiest.PairsLeftOut):N0}" : "")
             : OnlyAcrossServers ? (busiest.PerServer ? $"With more than {PerServerOverlapsAbove} servers, overlapping pairs are looked for within each server only." : "No pairs across servers.") : "No overlapping pairs.";
         _restoringSelection = true;
@@ -223,13 +215,13 @@ public partial class RhythmViewModel : WorkspaceViewModel
                         var run = piece.Instance;
                         if (run.IsProjected) dots.Add(new RhythmSliceDot { Fill = Palette.Transparent, Stroke = Palette.Gray,
                             ToolTip = $"{day}: predicted {run.Start:HH:mm}–{run.End:HH:mm}" + (run.Has(FoldFlags.Missed) ? " (no run recorded)" : "") });
-                        else if (run.Has(FoldFlags.Failed)) dots.Add(new RhythmSliceDot { Fill = Palette.Red, Stroke = Palette.Red, ToolTip = $"{day}: {Palette.OutcomeText(run.Outcome.GetValueOrDefault()).ToLowerInvariant()} {run.Start:HH:mm}–{run.End:HH:mm}" });
-                        else if (run.Has(FoldFlags.OpenRun)) dots.Add(new RhythmSliceDot { Fill = Palette.Blue, Stroke = Palette.Blue, ToolTip = $"{day}: running since {run.Start:HH:mm}" });
-                        else dots.Add(new RhythmSliceDot { Fill = Palette.Gray, Stroke = Palette.Gray, ToolTip = $"{day}: ran {run.Start:HH:mm}–{run.End:HH:mm}" + (run.Has(FoldFlags.Slow) ? " (longer than its norm)" : "") });
+                        else if (run.Has(FoldFlags.Problem)) dots.Add(new RhythmSliceDot { Fill = Palette.Red, Stroke = Palette.Red, ToolTip = $"{day}: {Palette.OutcomeText(run.Outcome.GetValueOrDefault()).ToLowerInvariant()} {run.Start:HH:mm}–{run.End:HH:mm}" });
+                        else if (run.Has(FoldFlags.Running)) dots.Add(new RhythmSliceDot { Fill = Palette.Blue, Stroke = Palette.Blue, ToolTip = $"{day}: running since {run.Start:HH:mm}" });
+                        else dots.Add(new RhythmSliceDot { Fill = Palette.Gray, Stroke = Palette.Gray, ToolTip = $"{day}: ran {run.Start:HH:mm}–{run.End:HH:mm}" + (run.Has(FoldFlags.Long) ? " (longer than its norm)" : "") });
                     }
                     if (ran && anchor is not null)
                         lines.Add(new RhythmSliceLine { Key = job.Key, Job = job.Info.Name,
-                            Times = $"{anchor.Start:HH:mm}–{(anchor.Has(FoldFlags.OpenRun) ? "now" : anchor.End.ToString("HH:mm"))}", Dots = dots });
+                            Times = $"{anchor.Start:HH:mm}–{(anchor.Has(FoldFlags.Running) ? "now" : anchor.End.ToString("HH:mm"))}", Dots = dots });
                 }
             }
             if (lines.Count == 0) continue;

@@ -18,8 +18,8 @@ public partial class RhythmViewModel : WorkspaceViewModel
 
     public static readonly IReadOnlyList<RhythmChoice<DurationEstimate>> Estimates =
     [
-        new(DurationEstimate.TypicalDay, "Durations: typical (median)"),
-        new(DurationEstimate.SlowDay,    "Durations: slow day (p95)"),
+        new(DurationEstimate.Median, "Durations: typical (median)"),
+        new(DurationEstimate.P95,    "Durations: slow day (p95)"),
     ];
 
     static readonly SolidColorBrush NotThatDay = Palette.Freeze(48, 128, 128, 128);

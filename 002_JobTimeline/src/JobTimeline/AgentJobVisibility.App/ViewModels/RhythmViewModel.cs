@@ -304,7 +304,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
         };
         filtered.Options = new OverlapOptions
         {
-            Estimate = nextWeek ? Estimate.Value : DurationEstimate.DurationBasedQueueing,
+            Estimate = nextWeek ? Estimate.Value : DurationEstimate.Median,
             DefaultDuration = TimeSpan.FromMinutes(System.Math.Max(1, opts.DefaultDurationMinutes)),
             ExcludeJobsRunningEvery = FoldFrequent ? excludeFrequent : null,
         };
@@ -459,10 +459,212 @@ public partial class RhythmViewModel : WorkspaceViewModel
     }
 
     /// <summary>
+    /// The analysis, off the UI thread: counts the window against the picture's limit, folds
+    /// the runs and the projected runs onto one day, and looks for overlaps.
+    /// </summary>
+    private static RhythmViewModel.Output Compute(RhythmViewModel.Input input, CancellationToken token)
+    {
+        var s = input.Snapshot!;
+        var output = new RhythmViewModel.Output { Input = input };
+        var keys = input.Jobs.Select(j => j.Key).ToHashSet();
+        bool Wanted(JobRun run) => keys.Contains(run.Key);
+
+        if (input.NextWeek)
+        {
+            output.RunsInWindow = OverlapAnalyzer.CountProjectedStarts(input.Jobs, input.From, input.To, input.Options, stopAbove: MaxRunsInOnePicture);
+            output.TooMany = output.TooManyPredicted = output.RunsInWindow > MaxRunsInOnePicture;
+        }
+        else
+        {
+            output.RunsInWindow = s.CountRunsBetween(input.From, input.To);
+            if (output.RunsInWindow > MaxRunsInOnePicture)
+                output.TooMany = s.RunsBetween(input.From, input.To, Wanted).Skip(MaxRunsInOnePicture).Any();
+        }
+        if (output.TooMany) return output;
+
+        input.Runs = s.RunsBetween(input.From, input.To, Wanted).ToList();
+        input.Running = s.RunningNow(Wanted).ToList();
+        token.ThrowIfCancellationRequested();
+        var (projected, _) = s.ProjectIntervals(input.From, input.To, input.Options, input.Matches);
+
+        var request = new FoldRequest
+        {
+            From = input.From,
+            To = input.To,
+            Now = input.Now,
+            OriginMinutes = input.Origin,
+            LaneBase = input.LaneBase,
+            CrossServerOverlapsOnly = input.CrossOnly,
+            Jobs = input.Jobs.ToDictionary(j => j.Key, j =>
+            {
+                s.Baselines.TryGetValue(j.Key, out var baseline);
+                return new FoldJobInfo
+                {
+                    Key = j.Key,
+                    Name = j.Name,
+                    Server = j.Server,
+                    IsScheduled = j.Enabled && j.Schedules.Any(IsPredictable),
+                    DateModified = s.ToLocal(j.Key, j.DateModified),
+                    HistoryStart = s.HistoryStart(j.Key),
+                    Median = baseline is { SampleSize: > 0 } ? baseline.Median : null,
+                    Threshold = baseline is { HasBaseline: true } ? baseline.Threshold : null,
+                    IsFrequent = input.FoldFrequent && input.Frequent.Contains(j.Key),
+                };
+            }),
+            Actual = input.Runs
+                .Select(r => new FoldActual { Key = r.Key, Start = r.Start, End = r.End, Outcome = r.Run.Outcome, Source = r })
+                .Concat(input.Running.Select(r => new FoldActual
+                {
+                    Key = r.Key, Start = r.Start, End = input.Now > r.Start ? input.Now : r.Start,
+                    Outcome = RunOutcome.Running, IsRunning = true, Source = r,
+                }))
+                .ToList(),
+            Projected = projected.Select(i => new FoldProjected
+            {
+                Key = i.Key, Start = i.Start, End = i.End, DurationSource = i.DurationSource,
+                WithoutHistory = i.EstimatedWithoutHistory, SkippedOnSecondary = i.SkippedOnSecondary, Source = i,
+            }).ToList(),
+            MissedAfter = input.MissedAfter,
+        };
+        output.Fold = DayFold.Fold(request, token);
+
+        var intervals = input.NextWeek ? projected : s.HistoryIntervals(input.From, input.To, Wanted);
+        output.Overlaps = s.Sessions.Count > PerServerOverlapsAbove
+            ? OverlapAnalyzer.AnalyzePerServer(intervals, input.From, input.To, input.Options.MinimumOverlap, cancel: token)
+            : OverlapAnalyzer.Analyze(intervals, input.From, input.To, input.Options.MinimumOverlap, token);
+
+        var instances = output.Fold.Jobs.Values.SelectMany(j => j.Instances).ToList();
+        output.Instances = instances.Count;
+        output.Runs = instances.Count(i => !i.IsProjected);
+        output.Late = instances.Count(i => i.Has(FoldFlags.Late));
+        output.Missed = instances.Count(i => i.Has(FoldFlags.Missed));
+        output.Unscheduled = instances.Count(i => i.Has(FoldFlags.Unscheduled));
+        output.Failed = instances.Count(i => i.Outcome == RunOutcome.Failed);
+        output.Canceled = instances.Count(i => i.Outcome is RunOutcome.Canceled or RunOutcome.Retry);
+        output.Long = instances.Count(i => i.Has(FoldFlags.Long));
+        return output;
+    }
+
+    /// <summary>Puts a finished analysis on screen.</summary>
+    private void Apply(RhythmViewModel.Output output)
+    {
+        var input = output.Input;
+        var fold = output.Fold;
+        _fold = fold;
+        _overlaps = output.Overlaps;
+        _snapshot = input.Snapshot;
+        _scopes = input.Scopes;
+
+        Lanes = fold.Lanes;
+        LaneDates = Enumerable.Range(0, fold.Lanes).Select(fold.LaneStart).ToList();
+        Days = LaneDates.Select((day, lane) => new RhythmDay(lane, FoldWords.Day(day), day.Date == input.Now.Date)).ToList();
+        ShowDays = fold.Lanes > 1;
+        NowMinute = fold.NowLane >= 0 && fold.NowLane < fold.Lanes ? fold.NowMinute : null;
+        NowLane = fold.NowLane;
+        Peak = fold.Estate?.Peak ?? 0;
+        OriginMinutes = fold.OriginMinutes;
+        DeviatedLanes = fold.Jobs.Values.SelectMany(j => j.Instances).Where(i => i.IsDeviation)
+            .SelectMany(i => i.Pieces.Select(p => p.Lane)).ToHashSet();
+        AxisCaption = input.AxisCaption;
+        TimeBaseWarning = input.TimeBaseWarning;
+
+        var parts = new List<string> { input.NextWeek ? $"{output.Instances:N0} predicted runs" : $"{output.Runs:N0} runs" };
+        if (output.Failed > 0) parts.Add($"{output.Failed} failed");
+        if (output.Canceled > 0) parts.Add($"{output.Canceled} canceled or retried");
+        if (output.Long > 0) parts.Add($"{output.Long} long");
+        if (output.Late > 0) parts.Add($"{output.Late} late");
+        if (output.Missed > 0) parts.Add($"{output.Missed} missed");
+        if (output.Unscheduled > 0) parts.Add($"{output.Unscheduled} not in the schedule");
+        parts.Add(input.FilterText);
+        Summary = string.Join(" · ", parts);
+        EmptyText = fold.Jobs.Count == 0
+            ? input.HasFilter ? "No job matches the filter." : "The servers read have no jobs."
+            : "";
+
+        _serverRows.Clear();
+        foreach (var server in fold.Servers)
+        {
+            var scope = _scopes.FirstOrDefault(sc => sc.Key.Equals(server.Server, StringComparison.OrdinalIgnoreCase));
+            _serverRows[server.Server] = new RhythmRow
+            {
+                Kind = RhythmRowKind.Server,
+                Height = 30,
+                Label = scope?.Label ?? server.Server,
+                SubLabel = $"{server.Jobs.Count} of {scope?.TotalJobs ?? server.Jobs.Count} jobs",
+                Group = server.Server,
+                Accent = scope?.Color ?? Palette.Gray,
+                Max = server.Density?.Max,
+                PerLane = server.Density?.PerLane,
+                Fold = fold,
+                DescribeMinute = m => DescribeMinute(server, m) ?? "",
+            };
+        }
+
+        _noteNextWeek = input.NextWeek;
+        _noteFolded = input.FoldFrequent && input.Frequent.Count > 0
+            ? $"{input.Frequent.Count} frequent job{(input.Frequent.Count == 1 ? "" : "s")} folded into one row per server"
+            : "";
+        _notePrefix = fold.Lanes > 1 ? $"{fold.Lanes} days on one axis" : "";
+
+        BuildRows();
+        BuildPanelRows();
+        UpdateCursorPanel();
+        UpdateDayLegend();
+        UpdateLegendNote();
+
+        if (_presetAfterOriginChange is var (wanted, start, end) && OriginMinutes == wanted)
+        {
+            _presetAfterOriginChange = null;
+            SetView(start, end);
+        }
+    }
+
+    private void UpdateDayLegend() => ShowDayLegend = Lanes > 1 && IsolatedLane is null;
+
+    private void UpdateLegendNote()
+    {
+        var parts = new List<string>();
+        if (_notePrefix.Length > 0) parts.Add(_notePrefix);
+        if (IsolatedLane is { } lane && lane < LaneDates.Count) parts.Add($"showing {FoldWords.Day(LaneDates[lane])} only");
+        if (_noteNextWeek) parts.Add("predicted from the schedules");
+        if (_noteFolded.Length > 0) parts.Add(_noteFolded);
+        LegendNote = string.Join(" · ", parts);
+    }
+
+    public bool HasPin => PinnedMinute is not null;
+
+    /// <summary>Whether a server's job rows are shown: as the user left it, else open for a few servers or a few jobs.</summary>
+    private bool IsExpanded(string server, int jobCount)
+    {
+        if (_collapsed.Contains(server)) return false;
+        if (_expanded.Contains(server)) return true;
+        return _serverRows.Count <= 3 || jobCount <= 10;
+    }
+
+    /// <summary>A job row's height: a focused row has room for a lane per day.</summary>
+    private double JobRowHeight(bool focused) => focused ? Math.Max(56, 12 * Lanes + 16) : 34;
+
+    /// <summary>The end of an overlap stretch, in the slot's minutes.</summary>
+    private static double OverlapMinute((double From, double To) stretch) => stretch.To;
+
+    private void SetView(double start, double end)
+    {
+        ViewStart = Math.Clamp(start, 0, DayFold.MinutesPerDay);
+        ViewEnd = Math.Clamp(end, ViewStart, DayFold.MinutesPerDay);
+    }
+
+    /// <summary>Asks the analysis again for the current snapshot and waits until it is on screen.</summary>
+    private async Task ReloadAndFoldAsync()
+    {
+        Recalculate(Snapshot);
+        while (IsBusy) await Task.Delay(50);
+    }
+
+    /// <summary>
     /// An enabled schedule whose frequency gives run times that can be
     /// predicted.
     /// </summary>
     private static bool IsPredictable(JobSchedule sc) =>
-        sc.Enabled && sc.Frequency is ScheduleFrequency.OneTime or ScheduleFrequency.Daily
+        sc.Enabled && sc.Frequency is ScheduleFrequency.Once or ScheduleFrequency.Daily
             or ScheduleFrequency.Weekly or ScheduleFrequency.Monthly or ScheduleFrequency.MonthlyRelative;
 }
