@@ -277,4 +277,16 @@ public partial class ServersViewModel : WorkspaceViewModel
     {
         if (row != null) row.Session.Included = !row.Session.Included;
     }
+
+    /// <summary>
+    /// Reads the selected server's times in one of its time-zone candidates; null goes back to
+    /// the zone worked out from its offset.
+    /// </summary>
+    [RelayCommand]
+    private void SetTimeZone(string? zone)
+    {
+        if (SelectedRow is not { } row) return;
+        row.Session.SetTimeZoneOverride(zone);
+        Main.Workspace.Save();
+    }
 }
