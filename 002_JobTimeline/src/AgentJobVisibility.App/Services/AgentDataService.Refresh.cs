@@ -139,7 +139,7 @@ public partial class AgentDataService
                 {
                     // A local database read through the msdb override keeps its archive
                     // apart from that of the real msdb.
-                    var archiveSuffix = isLocalDb && MsdbOverride != null ? "." + MsdbOverride : "";
+                    var archiveSuffix = isLocalDb && MsdbOverride != "msdb" ? "." + MsdbOverride : "";
 
                     (combinedRuns, carriedOnly, carriedArchive) =
                         await CombineHistoryAsync(

@@ -70,7 +70,7 @@ public static class DiagnosticsService
                 string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AJV_SETTINGS_FOLDER"))
                     ? "default" : "overridden by AJV_SETTINGS_FOLDER"),
             new("msdb override (testing)",
-                AgentDataService.MsdbOverride is null ? "none" : "set by AJV_MSDB_OVERRIDE"),
+                AgentDataService.MsdbOverride == "msdb" ? "none" : "set by RalteVia_TIMELINE_MSDB"),
         ]);
 
         input.Settings.AddRange([
