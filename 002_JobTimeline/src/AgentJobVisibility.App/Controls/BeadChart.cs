@@ -117,8 +117,12 @@ public sealed class BeadChart : FrameworkElement
             }
             marks.Add(new BeadMark(x, i, 1, i, note, bead.StartTicks, bead.EndTicks, false));
             var endX = Math.Min(XOf(bead.EndTicks), LabelWidth + Plot);
+            var usualX = Math.Min(XOf(bead.UsualEndTicks), LabelWidth + Plot);
             shapes.Add(new BeadShapeOnRow
             {
+                NodeX = usualX,
+                Node = bead.HasNorm && bead.Long && usualX - x > BeadClustering.MinDistance / 2,
+                Ghost = bead.IsRunning && bead.HasNorm && usualX > endX,
                 X = x,
                 Radius = BeadMarks.BeadDiameter(bead.Size, bead.Long) / 2,
                 Left = x - BeadMarks.BeadDiameter(bead.Size, bead.Long) / 2,
@@ -148,12 +152,13 @@ public sealed class BeadChart : FrameworkElement
         foreach (var row in RowList)
         {
             var mid = y + row.Height / 2;
-            if (row.Striped || (HighlightKey is { } key && row.Key == key))
+            var cache = Layout(row);
+            cache.Lit = HighlightKey is { } key && row.Key == key;
+            if (row.Striped || cache.Lit)
                 dc.DrawRectangle(TimelineScale.Resource("SubtleFillColorSecondaryBrush", Brushes.Transparent), null, new Rect(0, y, ActualWidth, row.Height));
             if (row.Accent is { } accent && row.Kind == BeadRowKind.Server)
                 dc.DrawRectangle(accent, null, new Rect(0, y + 3, 3, row.Height - 6));
 
-            var cache = Layout(row);
             if (cache.TextVersion != _version)
             {
                 cache.TextVersion = _version;
@@ -162,9 +167,12 @@ public sealed class BeadChart : FrameworkElement
                 cache.Label.MaxLineCount = 1;
                 cache.Label.Trimming = TextTrimming.CharacterEllipsis;
                 cache.Note = row.ShortNote is { Length: > 0 } note ? BeadMarks.Label(note, dpi) : null;
+                cache.Sub = row.SubLabel is { Length: > 0 } sub && row.Height >= 36 ? BeadMarks.Label(sub, dpi) : null;
                 cache.TextWidth = cache.Label.Width;
             }
-            BeadMarks.DrawLabel(dc, cache.Label!, row.Indent ? 20 : 8, mid);
+            BeadMarks.DrawLabel(dc, cache.Label!, row.Indent ? 20 : 8, cache.Sub is null ? mid : mid - 7);
+            if (cache.Sub is { } subLabel) BeadMarks.DrawLabel(dc, subLabel, row.Indent ? 20 : 8, mid + 7);
+            if (row.Kind == BeadRowKind.Band) DrawRidge(dc, row, cache, y);
 
             if (row.ShowsMarks)
             {
@@ -181,6 +189,10 @@ public sealed class BeadChart : FrameworkElement
                         var shape = cache.Shapes[Math.Min(m, cache.Shapes.Length - 1)];
                         if (shape.Thread)
                             BeadMarks.DrawThread(dc, shape.X, shape.EndX, mid, shape.Running ? BeadThread.Running : row.Beads[mark.First].Long ? BeadThread.Long : BeadThread.Plain);
+                        if (shape.Ghost)
+                            BeadMarks.DrawThread(dc, shape.EndX, shape.NodeX, mid, BeadThread.Dotted);
+                        if (shape.Node || shape.Ghost)
+                            BeadMarks.DrawNode(dc, shape.NodeX, mid);
                         DrawBead(dc, row.Beads[mark.First], c, shape.Fraction);
                     }
                     if (selection is not null && ReferenceEquals(selection.Row, row) && mark.Contains(selection.Index))
@@ -195,6 +207,47 @@ public sealed class BeadChart : FrameworkElement
             var x = XOf(at.Ticks);
             dc.DrawLine(new Pen(BeadMarks.RunningBrush, 1), new Point(x, 0), new Point(x, y));
         }
+    }
+
+    /// <summary>How many runs go on at once over the window, as a filled ridge; rebuilt only when the window or size changed.</summary>
+    private void DrawRidge(DrawingContext dc, BeadRow row, BeadRowCache cache, double top)
+    {
+        if (row.Density is not { } density || density.Load.Length == 0) return;
+        var height = row.Height - 4;
+        var scale = Math.Max(1, row.DensityScale);
+        if (cache.RidgeVersion != _version || cache.RidgePlot != Plot || cache.RidgeHeight != height
+            || cache.RidgeScale != scale || cache.RidgeFrom != From.Ticks || cache.RidgeTo != To.Ticks)
+        {
+            var fill = new StreamGeometry();
+            var line = new StreamGeometry();
+            using (var f = fill.Open())
+            using (var l = line.Open())
+            {
+                var x0 = XOf(density.FromTicks);
+                f.BeginFigure(new Point(x0, height), true, true);
+                l.BeginFigure(new Point(x0, height), false, false);
+                for (var i = 0; i < density.Load.Length; i++)
+                {
+                    var yv = height - density.Load[i] / scale * height;
+                    var a = new Point(XOf(density.FromTicks + i * density.StepTicks), yv);
+                    var b = new Point(XOf(density.FromTicks + (i + 1) * density.StepTicks), yv);
+                    f.LineTo(a, false, false); f.LineTo(b, false, false);
+                    l.LineTo(a, true, false); l.LineTo(b, true, false);
+                }
+                f.LineTo(new Point(XOf(density.FromTicks + density.Load.Length * density.StepTicks), height), false, false);
+            }
+            fill.Freeze();
+            line.Freeze();
+            (cache.RidgeFill, cache.RidgeLine) = (fill, line);
+            (cache.RidgeVersion, cache.RidgePlot, cache.RidgeHeight, cache.RidgeScale, cache.RidgeFrom, cache.RidgeTo) =
+                (_version, Plot, height, scale, From.Ticks, To.Ticks);
+        }
+        dc.PushClip(new RectangleGeometry(new Rect(LabelWidth, top, Plot, row.Height)));
+        dc.PushTransform(new TranslateTransform(0, top + 2));
+        dc.DrawGeometry(new SolidColorBrush(Color.FromArgb(70, BeadMarks.RunningBrush.Color.R, BeadMarks.RunningBrush.Color.G, BeadMarks.RunningBrush.Color.B)), null, cache.RidgeFill);
+        dc.DrawGeometry(null, new Pen(BeadMarks.RunningBrush, 1), cache.RidgeLine);
+        dc.Pop();
+        dc.Pop();
     }
 
     private static void DrawBead(DrawingContext dc, Bead bead, Point c, double? fraction)
