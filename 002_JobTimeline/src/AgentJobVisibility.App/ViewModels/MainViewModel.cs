@@ -425,10 +425,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task AddServerAsync()
     {
-        Workspace.SetServerLimit(License.Manager.ServerLimit);
-        if (Workspace.ServerLimit is { } limit
-            && Workspace.Servers.Count(s => s.Included) >= limit
-            && !await License.RequireAsync($"Adding more than {limit} servers")) return;
+        if (!await MayAddServersAsync()) return;
 
         /// The next server starts from the last one connected to at all, not
         /// from the defaults.
@@ -439,6 +436,15 @@ public partial class MainViewModel : ObservableObject
         if (info is null) return;
         RememberConnection(info);
         await Workspace.AddAsync(info);
+    }
+
+    /// <summary>The licence check before adding servers: at the free limit the user is asked for a key.</summary>
+    private async Task<bool> MayAddServersAsync()
+    {
+        Workspace.SetServerLimit(License.Manager.ServerLimit);
+        return Workspace.ServerLimit is not { } limit
+            || Workspace.Servers.Count(s => s.Included) < limit
+            || await License.RequireAsync($"Adding more than {limit} servers");
     }
 
     private Task<ConnectionInfo?> EditConnectionAsync(ServerSession session)
@@ -456,10 +462,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task AddManyServersAsync()
     {
-        Workspace.SetServerLimit(License.Manager.ServerLimit);
-        if (Workspace.ServerLimit is { } limit
-            && Workspace.Servers.Count(s => s.Included) >= limit
-            && !await License.RequireAsync($"Adding more than {limit} servers")) return;
+        if (!await MayAddServersAsync()) return;
 
         var ready = new List<ConnectionInfo>();
         foreach (var info in MultipleServerConnectionsDialog.Show(Owner, Settings, s => ConnectionDialog.Show(Owner, s, this)))
@@ -491,11 +494,8 @@ public partial class MainViewModel : ObservableObject
     public async Task<BulkAddRun> AddConnectionAsync(List<(ConnectionInfo Connection, string? Group)> servers,
         IProgress<BulkAddProgress> progress, bool keepUnreachable = true, CancellationToken ct = default)
     {
-        Workspace.SetServerLimit(License.Manager.ServerLimit);
-        if (Workspace.ServerLimit is { } limit
-            && Workspace.Servers.Count(s => s.Included) >= limit
-            && !await License.RequireAsync($"Adding more than {limit} servers"))
-            return new BulkAddRun([], $"Only {limit} servers are read without a license key.");
+        if (!await MayAddServersAsync())
+            return new BulkAddRun([], $"Only {Workspace.ServerLimit} servers are read without a license key.");
 
         foreach (var (info, _) in servers) RememberConnection(info);
         return await Workspace.AddManyAsync(servers.Select(s => (s.Connection, s.Group ?? "")).ToList(), keepUnreachable, progress, ct);
