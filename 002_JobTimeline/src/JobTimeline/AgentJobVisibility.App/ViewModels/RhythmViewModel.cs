@@ -476,13 +476,14 @@ public partial class RhythmViewModel : WorkspaceViewModel
         }
         else
         {
+            // One pass over the window; past the limit it stops one run beyond it, which is too many.
             output.RunsInWindow = s.CountRunsBetween(input.From, input.To);
-            if (output.RunsInWindow > MaxRunsInOnePicture)
-                output.TooMany = s.RunsBetween(input.From, input.To, Wanted).Skip(MaxRunsInOnePicture).Any();
+            var runs = s.RunsBetween(input.From, input.To, Wanted);
+            input.Runs = (output.RunsInWindow > MaxRunsInOnePicture ? runs.Take(MaxRunsInOnePicture + 1) : runs).ToList();
+            output.TooMany = output.RunsInWindow > MaxRunsInOnePicture && input.Runs.Count > MaxRunsInOnePicture;
         }
         if (output.TooMany) return output;
 
-        input.Runs = s.RunsBetween(input.From, input.To, Wanted).ToList();
         input.Running = s.RunningNow(Wanted).ToList();
         token.ThrowIfCancellationRequested();
         var (projected, _) = s.ProjectIntervals(input.From, input.To, input.Options, input.Matches);
