@@ -244,7 +244,7 @@ public sealed class BeadChart : FrameworkElement
         }
         dc.PushClip(new RectangleGeometry(new Rect(LabelWidth, top, Plot, row.Height)));
         dc.PushTransform(new TranslateTransform(0, top + 2));
-        dc.DrawGeometry(new SolidColorBrush(Color.FromArgb(70, BeadMarks.RunningBrush.Color.R, BeadMarks.RunningBrush.Color.G, BeadMarks.RunningBrush.Color.B)), null, cache.RidgeFill);
+        dc.DrawGeometry(RhythmScale.Alpha(BeadMarks.RunningBrush, 70 / 255.0), null, cache.RidgeFill);
         dc.DrawGeometry(null, new Pen(BeadMarks.RunningBrush, 1), cache.RidgeLine);
         dc.Pop();
         dc.Pop();
