@@ -108,4 +108,17 @@ public sealed class LongRunsAndReplicasTests
         Assert.Equal([GroupNoteKind.ReplicaNotInWorkspace, GroupNoteKind.SingleReplica], alone.Notes.Select(n => n.Kind));
         Assert.Equal("SQL02", alone.Notes[0].Replicas.Single().ServerName);
     }
+
+    [Fact]
+    public void Without_a_known_primary_the_copies_are_still_compared()
+    {
+        var group = Guid.NewGuid();
+        var first = Replica("SQL01", "RESOLVING", group, AgJob("SQL01", "Backup", 20000), AgJob("SQL01", "Index", 30000));
+        var second = Replica("SQL02", "RESOLVING", group, AgJob("SQL02", "Backup", 20000));
+
+        var comparison = Assert.Single(ReplicaComparer.Compare([first, second]));
+        Assert.Null(comparison.Primary);
+        var finding = Assert.Single(comparison.Findings);
+        Assert.Equal((ReplicaFindingKind.NotOnEveryReplica, "Index"), (finding.Kind, finding.Job.Name));
+    }
 }

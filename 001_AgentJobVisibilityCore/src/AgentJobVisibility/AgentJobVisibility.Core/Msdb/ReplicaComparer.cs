@@ -175,13 +175,13 @@ public static class ReplicaComparer
         // How each replica could take over from the primary.
         foreach (var replica in replicas.Where(r => !r.IsPrimary))
             replica.Takeover =
-                replica.AvailabilityMode == ReplicaAvailabilityMode.ConfigurationOnly ? Takeover.Unknown
+                replica.AvailabilityMode == ReplicaAvailabilityMode.ConfigurationOnly ? Takeover.Never
                 : primary is null || primary.AvailabilityMode == ReplicaAvailabilityMode.Unknown
-                    || replica.AvailabilityMode == ReplicaAvailabilityMode.Unknown ? Takeover.Never
+                    || replica.AvailabilityMode == ReplicaAvailabilityMode.Unknown ? Takeover.Unknown
                 : replica.AvailabilityMode == ReplicaAvailabilityMode.AsynchronousCommit
                   || primary.AvailabilityMode == ReplicaAvailabilityMode.AsynchronousCommit ? Takeover.Forced
                 : replica.FailoverMode == ReplicaFailoverMode.Unknown
-                  || primary.FailoverMode == ReplicaFailoverMode.Unknown ? Takeover.Never
+                  || primary.FailoverMode == ReplicaFailoverMode.Unknown ? Takeover.Unknown
                 : replica.FailoverMode == ReplicaFailoverMode.Manual
                   || primary.FailoverMode == ReplicaFailoverMode.Manual ? Takeover.Planned
                 : Takeover.Automatic;
