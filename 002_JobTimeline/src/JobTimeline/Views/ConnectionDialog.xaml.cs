@@ -48,6 +48,7 @@ public partial class ConnectionDialog : FluentWindow
 
     private void Ok_Click(object sender, RoutedEventArgs e)
     {
+        if (!CheckReady(this, ((ConnectionViewModel)this.DataContext).ToInfo(), this.Title)) return;
         this.DialogResult = true;
         this.Close();
     }

@@ -56,6 +56,14 @@ public partial class ServersViewModel : WorkspaceViewModel
     [ObservableProperty]
     private ServerRow? _selectedRow;
 
+    /// <summary>The zone picked for the selected server, kept across polls until it is used.</summary>
+    [ObservableProperty]
+    private string? _pickedZone;
+    partial void OnSelectedRowChanged(ServerRow? oldValue, ServerRow? newValue)
+    {
+        if (oldValue?.Session != newValue?.Session) PickedZone = newValue?.Session.TimeZoneOverride;
+    }
+
     [ObservableProperty]
     private string _summary = "";
 
@@ -287,6 +295,7 @@ public partial class ServersViewModel : WorkspaceViewModel
     {
         if (SelectedRow is not { } row) return;
         row.Session.SetTimeZoneOverride(zone);
+        PickedZone = zone;
         Main.Workspace.Save();
     }
 }
