@@ -14,7 +14,7 @@ public sealed class LicenseStore(string? path = null)
 
     /// <summary>
     /// Reads the file: a new state when there is none, one marked unreadable when it cannot be
-    /// parsed. The file is left as it is.
+    /// parsed or read. The file is left as it is.
     /// </summary>
     public LicenseState Load()
     {
@@ -32,6 +32,10 @@ public sealed class LicenseStore(string? path = null)
             catch (IOException) when (attempt < 2)
             {
                 Thread.Sleep(100);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                return new LicenseState { Unreadable = true };
             }
         }
 
