@@ -61,8 +61,8 @@ public sealed class LicenseServer : IDisposable
 
             using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
             using var body = JsonDocument.Parse(await reader.ReadToEndAsync());
-            var product = body.RootElement.TryGetProperty("Product", out var p) ? p.GetString() : null;
-            var machine = body.RootElement.TryGetProperty("MachineName", out var m) ? m.GetString() : null;
+            var product = body.RootElement.TryGetProperty("product", out var p) ? p.GetString() : null;
+            var machine = body.RootElement.TryGetProperty("machineName", out var m) ? m.GetString() : null;
 
             var answer = JsonSerializer.SerializeToUtf8Bytes(new
             {

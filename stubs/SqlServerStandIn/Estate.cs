@@ -47,6 +47,9 @@ public sealed class Estate
         var script = first.Groups[1].Value;
         var qualifier = Regex.Match(text, @"\[((?:[^\]]|\]\])+)\]\.dbo\.");
         var database = qualifier.Success ? qualifier.Groups[1].Value.Replace("]]", "]") : "msdb";
+        // Inside a contained group, msdb is the group's own.
+        if (database.Equals("msdb", StringComparison.OrdinalIgnoreCase) && AvailabilityGroups.FirstOrDefault(g => g.Id == ContainedSessionGroup) is { } inside)
+            database = inside.Name + "_msdb";
         if (login.Denied.TryGetValue($"{script}@{database}", out var number) || login.Denied.TryGetValue(script, out number))
             return Refusal(number, script, database);
 
@@ -114,7 +117,7 @@ public sealed class Estate
                     g.Replicas.Select(r => new object?[] { g.Name, r.Server, "replica" })
                         .Concat(g.Listeners.Select(l => new object?[] { g.Name, l.Address, "listener" })))),
             "connection-test.sql" => Set([("server_name", ColumnType.NVarChar), ("product_version", ColumnType.NVarChar), ("edition", ColumnType.NVarChar), ("can_read_history", ColumnType.Int)],
-                [[ServerName, ProductVersion, Edition, login.Denied.ContainsKey("history.sql") ? 0 : 1]]),
+                [[ServerName, ProductVersion, Edition, login.Denied.ContainsKey("history.sql") || login.Denied.ContainsKey($"history.sql@{database}") ? 0 : 1]]),
             _ => Diagnostics(script, database, login, Parameter("database") as string),
         };
     }

@@ -32,7 +32,7 @@ public sealed class LicenseKeyTests : IDisposable
         var manager = ExpiredTrial(_server.ServiceUrl);
 
         Assert.Equal(LicenseStatus.Invalid, await manager.ApplyKeyAsync(Key));
-        Assert.Contains("is not valid", manager.State.Message);
+        Assert.Contains($"is not valid for {LicenseConstants.ProductName} 1.0.0 on ", manager.State.Message);
         Assert.Equal(3, manager.ServerLimit);
         Assert.Equal(1, _server.Requests);
     }

@@ -131,6 +131,18 @@ public sealed class SqlServerStandInTests : IDisposable
     }
 
     [Fact]
+    public async Task A_session_inside_a_contained_group_reads_the_groups_own_jobs_and_history()
+    {
+        _estate.ContainedSessionGroup = Cag1;
+
+        var snapshot = await new AgentReader(Connection()).LoadAsync();
+
+        Assert.Equal(Cag1, snapshot.ContainedGroupId);
+        Assert.Equal([Inside], snapshot.Jobs.Select(j => j.JobId));
+        Assert.Equal([Inside], snapshot.Runs.Select(r => r.JobId));
+    }
+
+    [Fact]
     public async Task A_wrong_password_fails_the_read()
     {
         var error = await Assert.ThrowsAsync<SqlException>(() => new AgentReader(Connection(password: "wrong")).LoadAsync());

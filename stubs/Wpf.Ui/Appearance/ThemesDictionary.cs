@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace Wpf.Ui.Appearance;
 
-/// <summary>Holds the five theme brushes of the chosen <see cref="Theme"/>.</summary>
+/// <summary>Holds the theme brushes of the chosen <see cref="Theme"/>.</summary>
 public class ThemesDictionary : ResourceDictionary
 {
     private ApplicationTheme _theme;
@@ -29,9 +29,13 @@ public class ThemesDictionary : ResourceDictionary
         Set("TextFillColorPrimaryBrush", dark ? 0xFFFFFFFF : 0xE4000000);
         Set("TextFillColorSecondaryBrush", dark ? 0xC5FFFFFF : 0x9E000000);
         Set("SubtleFillColorSecondaryBrush", dark ? 0x0FFFFFFFu : 0x09000000u);
+        Set("ApplicationBackgroundBrush", dark ? 0xFF202020 : 0xFFFAFAFA);
+        // Plain WPF lists, grids and text boxes draw on the system window colours: they follow too.
+        Set(SystemColors.WindowBrushKey, dark ? 0xFF2B2B2B : 0xFFFFFFFF);
+        Set(SystemColors.WindowTextBrushKey, dark ? 0xFFFFFFFF : 0xFF000000);
     }
 
-    private void Set(string key, uint argb)
+    private void Set(object key, uint argb)
     {
         var brush = new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
         brush.Freeze();

@@ -20,6 +20,9 @@ public class PasswordBox : ContentControl
 
     public PasswordBox()
     {
+        // The inner box takes the focus: the wrapper is no tab stop of its own.
+        IsTabStop = false;
+        Focusable = false;
         var grid = new Grid();
         grid.Children.Add(_box);
         grid.Children.Add(_placeholder);
