@@ -260,7 +260,8 @@ public static class BeadClustering
     /// The narrowest a bucket may be drawn, in pixels.
     public const double MinBucket = 24.0;
     public const double HitReach = 14.0;
-    private const int LookBack = 16;
+    /// How many beads before the window's first are looked at for runs still going on inside it.
+    public const int LookBack = 16;
 
     /// The buckets a scale picks from.
     public static readonly IReadOnlyList<TimeSpan> Steps =

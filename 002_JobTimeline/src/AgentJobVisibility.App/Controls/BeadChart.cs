@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using AgentJobVisibility.Core;
@@ -9,8 +11,10 @@ namespace AgentJobVisibility.App.Controls;
 /// <summary>
 /// The bead timeline of the History and Running pages: a row per server or job, a label column, and
 /// each run as a bead along the row's time axis. Beads closer than <see cref="BeadClustering.MinDistance"/>
-/// merge into one count mark. A click or the arrow keys select a mark; the view model is told through
-/// <see cref="SelectedMark"/>, and moves the selection itself through <see cref="Anchor"/>.
+/// merge into one count mark; a run that began before <see cref="From"/> and still goes on is pinned at the
+/// left edge. A click or the arrow keys select a mark; the view model is told through
+/// <see cref="SelectedMark"/>, and moves the selection itself through <see cref="Anchor"/>. The marks,
+/// threads and words are those of <see cref="BeadMarkSheet"/>.
 /// </summary>
 public sealed class BeadChart : FrameworkElement
 {
@@ -48,6 +52,15 @@ public sealed class BeadChart : FrameworkElement
         ToolTipService.SetInitialShowDelay(this, 200);
         _tip.PlacementTarget = this;
         _tip.Opened += (_, _) => { if (_hover is null) _tip.IsOpen = false; };
+        Loaded += (_, _) => Wpf.Ui.Appearance.ApplicationThemeManager.Changed += OnThemeChanged;
+        Unloaded += (_, _) => Wpf.Ui.Appearance.ApplicationThemeManager.Changed -= OnThemeChanged;
+    }
+
+    /// <summary>Texts and marks are coloured by hand, so they are built again and repainted when the theme changes.</summary>
+    private void OnThemeChanged(Wpf.Ui.Appearance.ApplicationTheme theme, Color accent)
+    {
+        _version++;
+        InvalidateVisual();
     }
 
     public IReadOnlyList<BeadRow>? Rows { get => (IReadOnlyList<BeadRow>?)GetValue(RowsProperty); set => SetValue(RowsProperty, value); }
@@ -72,7 +85,8 @@ public sealed class BeadChart : FrameworkElement
             (d, _) => ((BeadChart)d)._version++));
 
     private IReadOnlyList<BeadRow> RowList => Rows ?? [];
-    private double Plot => Math.Max(1, ActualWidth - LabelWidth - 12);
+    /// <summary>The time area: the rest of the row past the label column, on the same scale as <see cref="TimelineAxis"/>.</summary>
+    private double Plot => Math.Max(1, ActualWidth - LabelWidth);
 
     private double XOf(long ticks) => LabelWidth + (ticks - From.Ticks) / (double)Math.Max(1, To.Ticks - From.Ticks) * Plot;
 
@@ -83,11 +97,16 @@ public sealed class BeadChart : FrameworkElement
 
     // ---- The marks of a row -------------------------------------------------------------------
 
-    /// <summary>The row's marks for the current window and width, built again only when either changed.</summary>
+    /// <summary>
+    /// The row's marks for the current window and width, built again only when either changed, or
+    /// when the row starts or stops speaking its words.
+    /// </summary>
     private BeadRowCache Layout(BeadRow row)
     {
         var cache = row.Cache ??= new BeadRowCache();
-        if (cache.Version == _version && cache.Plot == Plot && cache.From == From.Ticks && cache.To == To.Ticks) return cache;
+        var words = SpeaksWords(row);
+        if (cache.Version == _version && cache.Plot == Plot && cache.From == From.Ticks && cache.To == To.Ticks
+            && cache.Mode == Mode && cache.Words == words) return cache;
 
         cache.Version = _version;
         cache.Plot = Plot;
@@ -95,51 +114,120 @@ public sealed class BeadChart : FrameworkElement
         cache.To = To.Ticks;
         cache.Mode = Mode;
         cache.Clip = To.Ticks;
+        cache.Words = words;
 
         var marks = new List<BeadMark>();
         var shapes = new List<BeadShapeOnRow>();
         var beads = row.Beads;
         var first = BeadClustering.FirstAtOrAfter(beads, From.Ticks);
+        // Runs that began before the window and still go on inside it, pinned at its left edge.
+        for (var i = Math.Max(0, first - BeadClustering.LookBack); i < first; i++)
+            if (beads[i].IsRunning || beads[i].EndTicks > From.Ticks) Place(i, before: true);
         for (var i = first; i < beads.Length && beads[i].StartTicks < To.Ticks; i++)
-        {
-            var bead = beads[i];
-            var x = XOf(bead.StartTicks);
-            var note = BeadCounts.Of(bead.Note);
-            if (marks.Count > 0 && x - marks[^1].X < BeadClustering.MinDistance)
-            {
-                var last = marks[^1];
-                marks[^1] = last with
-                {
-                    Count = last.Count + 1, Lead = -1, Notes = last.Notes + note,
-                    SpanEnd = Math.Max(last.SpanEnd, bead.EndTicks),
-                };
-                continue;
-            }
-            marks.Add(new BeadMark(x, i, 1, i, note, bead.StartTicks, bead.EndTicks, false));
-            var endX = Math.Min(XOf(bead.EndTicks), LabelWidth + Plot);
-            var usualX = Math.Min(XOf(bead.UsualEndTicks), LabelWidth + Plot);
-            shapes.Add(new BeadShapeOnRow
-            {
-                NodeX = usualX,
-                Node = bead.HasNorm && bead.Long && usualX - x > BeadClustering.MinDistance / 2,
-                Ghost = bead.IsRunning && bead.HasNorm && usualX > endX,
-                X = x,
-                Radius = BeadMarks.BeadDiameter(bead.Size, bead.Long) / 2,
-                Left = x - BeadMarks.BeadDiameter(bead.Size, bead.Long) / 2,
-                Right = x + BeadMarks.BeadDiameter(bead.Size, bead.Long) / 2,
-                EndX = endX,
-                Thread = endX - x > BeadClustering.MinDistance / 2,
-                Running = bead.IsRunning,
-                RingRunning = bead.IsRunning,
-                Past = Now is { } now && bead.EndTicks < now.Ticks,
-                ThreadFrom = x,
-                Fraction = bead.IsRunning && bead.HasNorm ? bead.Ratio : null,
-            });
-        }
+            Place(i, before: false);
+
         cache.Marks = [.. marks];
         cache.Shapes = [.. shapes];
+        cache.Labels = words ? Words(row, cache) : [];
         return cache;
+
+        void Place(int i, bool before)
+        {
+            var bead = beads[i];
+            var shape = ShapeOf(bead, before, XOf(cache.Clip));
+            var note = BeadCounts.Of(bead.Note);
+            if (marks.Count > 0 && marks[^1].End == i && shape.X - marks[^1].X < BeadClustering.MinDistance)
+            {
+                var last = marks[^1];
+                // On the strip a crowd that holds a running run is drawn as that run.
+                var lead = Mode == BeadChartMode.Strip
+                    ? bead.IsRunning ? i : last.Lead >= 0 && beads[last.Lead].IsRunning ? last.Lead : -1
+                    : -1;
+                marks[^1] = last with
+                {
+                    X = lead == i ? shape.X : last.X, Count = last.Count + 1, Lead = lead, Notes = last.Notes + note,
+                    SpanEnd = Math.Max(last.SpanEnd, bead.EndTicks), Before = last.Before || before,
+                };
+                if (lead == i) shapes[^1] = shape;
+                return;
+            }
+            marks.Add(new BeadMark(shape.X, i, 1, i, note, bead.StartTicks, bead.EndTicks, before));
+            shapes.Add(shape);
+        }
     }
+
+    /// <summary>Where one run's mark, thread, norm and expected end stand on the row; <paramref name="clipX"/> is the right edge.</summary>
+    private BeadShapeOnRow ShapeOf(Bead bead, bool before, double clipX)
+    {
+        double? fraction = bead.IsRunning && bead.HasNorm ? bead.Ratio : null;
+        var radius = bead.Shape switch
+        {
+            BeadShape.Diamond => BeadMarks.FailedDiameter(bead.Long),
+            BeadShape.Square => BeadMarks.CanceledDiameter(bead.Long),
+            BeadShape.Ring => BeadMarks.RunningDiameter(fraction),
+            _ => BeadMarks.BeadDiameter(bead.Size, bead.Long),
+        } / 2;
+        var x = before ? LabelWidth + radius : XOf(bead.StartTicks);
+        var endX = Math.Min(XOf(bead.EndTicks), clipX);
+        var usualX = XOf(bead.UsualEndTicks);
+        return new BeadShapeOnRow
+        {
+            X = x,
+            Radius = radius,
+            Left = x - radius,
+            Right = x + radius,
+            EndX = endX,
+            NodeX = Math.Min(usualX, clipX),
+            // A long run's thread turns long where its norm ends, when that is inside the thread.
+            Node = bead.HasNorm && bead.Long && usualX > x + BeadClustering.MinDistance / 2 && usualX < endX,
+            // A running run within its norm: where it is expected to end.
+            Ghost = bead.IsRunning && bead.HasNorm && !bead.Long && usualX > endX,
+            Thread = endX - x > BeadClustering.MinDistance / 2,
+            Running = bead.IsRunning,
+            ThreadFrom = before ? LabelWidth : x,
+            Fraction = fraction,
+        };
+    }
+
+    /// <summary>Whether a row speaks the words of its runs: every row on the strip, else the selected or highlighted row.</summary>
+    private bool SpeaksWords(BeadRow row) =>
+        Mode == BeadChartMode.Strip || ReferenceEquals(SelectedMark?.Row, row) || HighlightKey is { } key && row.Key == key;
+
+    /// <summary>
+    /// The words beside each mark drawn as one run, after its thread: the most concrete of the
+    /// bead's forms that fits before the next mark. A running run speaks its progress on the strip.
+    /// </summary>
+    private BeadLabel[] Words(BeadRow row, BeadRowCache cache)
+    {
+        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var labels = new List<BeadLabel>();
+        for (var m = 0; m < cache.Marks.Length; m++)
+        {
+            var mark = cache.Marks[m];
+            if (mark.IsRing && mark.Count > 1) continue;
+            var bead = row.Beads[mark.Anchor];
+            var shape = cache.Shapes[m];
+            var run = row.Runs[bead.Run].Run;
+            var forms = bead.IsRunning && cache.Mode == BeadChartMode.Strip
+                ? BeadWords.ProgressForms(bead)
+                : BeadWords.FinishedForms(bead, run.FailingStep?.StepId, run.Outcome == RunOutcome.Retry);
+            var x = Math.Max(shape.Right, shape.Ghost ? shape.NodeX : shape.EndX) + 6;
+            var limit = (m + 1 < cache.Marks.Length ? LeftOf(cache, m + 1) : XOf(cache.Clip)) - 4;
+            var strong = BeadWords.IsException(bead);
+            foreach (var form in forms)
+            {
+                var text = BeadMarks.Label(form, dpi, strong);
+                if (x + text.Width > limit) continue;
+                labels.Add(new BeadLabel(text, x));
+                break;
+            }
+        }
+        return [.. labels];
+    }
+
+    /// <summary>The left edge of a mark: its shape's, or its count puck's.</summary>
+    private static double LeftOf(BeadRowCache cache, int m) =>
+        cache.Marks[m] is { Count: > 1, IsRing: true } mark ? mark.X - BeadMarks.CountDiameter(mark.Count) / 2 : cache.Shapes[m].Left;
 
     // ---- Drawing -------------------------------------------------------------------------------
 
@@ -158,46 +246,27 @@ public sealed class BeadChart : FrameworkElement
                 dc.DrawRectangle(TimelineScale.Resource("SubtleFillColorSecondaryBrush", Brushes.Transparent), null, new Rect(0, y, ActualWidth, row.Height));
             if (row.Accent is { } accent && row.Kind == BeadRowKind.Server)
                 dc.DrawRectangle(accent, null, new Rect(0, y + 3, 3, row.Height - 6));
-
-            if (cache.TextVersion != _version)
-            {
-                cache.TextVersion = _version;
-                cache.Label = BeadMarks.Label(row.Label, dpi, strong: row.Kind != BeadRowKind.Job);
-                cache.Label.MaxTextWidth = Math.Max(1, LabelWidth - (row.Indent ? 28 : 12));
-                cache.Label.MaxLineCount = 1;
-                cache.Label.Trimming = TextTrimming.CharacterEllipsis;
-                cache.Note = row.ShortNote is { Length: > 0 } note ? BeadMarks.Label(note, dpi) : null;
-                cache.Sub = row.SubLabel is { Length: > 0 } sub && row.Height >= 36 ? BeadMarks.Label(sub, dpi) : null;
-                cache.TextWidth = cache.Label.Width;
-            }
-            BeadMarks.DrawLabel(dc, cache.Label!, row.Indent ? 20 : 8, cache.Sub is null ? mid : mid - 7);
-            if (cache.Sub is { } subLabel) BeadMarks.DrawLabel(dc, subLabel, row.Indent ? 20 : 8, mid + 7);
-            if (row.Kind == BeadRowKind.Band) DrawRidge(dc, row, cache, y);
+            DrawRidge(dc, row, cache, y);
+            DrawTexts(dc, row, cache, dpi, mid);
 
             if (row.ShowsMarks)
             {
+                // The threads first, the marks on top.
+                for (var m = 0; m < cache.Marks.Length; m++)
+                    if (!cache.Marks[m].IsRing) DrawThreads(dc, row.Beads[cache.Marks[m].Anchor], cache.Shapes[m], cache.Clip, mid);
                 for (var m = 0; m < cache.Marks.Length; m++)
                 {
                     var mark = cache.Marks[m];
                     var c = new Point(mark.X, mid);
-                    if (mark.Count > 1)
-                    {
+                    if (mark.IsRing)
                         BeadMarks.DrawCount(dc, c, mark.Count, dpi, mark.Notes.Badge);
-                    }
                     else
-                    {
-                        var shape = cache.Shapes[Math.Min(m, cache.Shapes.Length - 1)];
-                        if (shape.Thread)
-                            BeadMarks.DrawThread(dc, shape.X, shape.EndX, mid, shape.Running ? BeadThread.Running : row.Beads[mark.First].Long ? BeadThread.Long : BeadThread.Plain);
-                        if (shape.Ghost)
-                            BeadMarks.DrawThread(dc, shape.EndX, shape.NodeX, mid, BeadThread.Dotted);
-                        if (shape.Node || shape.Ghost)
-                            BeadMarks.DrawNode(dc, shape.NodeX, mid);
-                        DrawBead(dc, row.Beads[mark.First], c, shape.Fraction);
-                    }
+                        DrawBead(dc, row.Beads[mark.Anchor], c, cache.Shapes[m].Fraction);
                     if (selection is not null && ReferenceEquals(selection.Row, row) && mark.Contains(selection.Index))
-                        BeadMarks.DrawSelection(dc, c, mark.Count > 1 ? BeadMarks.CountDiameter(mark.Count) : BeadMarks.BeadDiameter(row.Beads[mark.First].Size, row.Beads[mark.First].Long));
+                        BeadMarks.DrawSelection(dc, c, mark.IsRing ? BeadMarks.CountDiameter(mark.Count) : 2 * cache.Shapes[m].Radius);
                 }
+                foreach (var label in cache.Labels)
+                    BeadMarks.DrawLabel(dc, label.Text, label.X, mid);
             }
             y += row.Height;
         }
@@ -209,7 +278,62 @@ public sealed class BeadChart : FrameworkElement
         }
     }
 
-    /// <summary>How many runs go on at once over the window, as a filled ridge; rebuilt only when the window or size changed.</summary>
+    /// <summary>
+    /// The label column: the row's name (in its own colour where it has one), under it the sub-label,
+    /// and a server's exception words beside the name when they fit, else under it.
+    /// </summary>
+    private void DrawTexts(DrawingContext dc, BeadRow row, BeadRowCache cache, double dpi, double mid)
+    {
+        var left = row.Indent ? 20.0 : 8.0;
+        var room = Math.Max(1, LabelWidth - left - 4);
+        if (cache.TextVersion != _version)
+        {
+            cache.TextVersion = _version;
+            cache.Label = ColumnText(row.Label, dpi, row.Kind != BeadRowKind.Job, row.LabelBrush, room);
+            cache.TextWidth = cache.Label.Width;
+            cache.Note = row.ShortNote is { Length: > 0 } note ? ColumnText(note, dpi, false, null, room) : null;
+            cache.Sub = row.SubLabel is { Length: > 0 } sub ? ColumnText(sub, dpi, false, null, room) : null;
+        }
+        var beside = cache.Note is { } n && cache.TextWidth + 8 + n.Width <= room;
+        var second = cache.Sub ?? (beside ? null : cache.Note);
+        BeadMarks.DrawLabel(dc, cache.Label!, left, second is null ? mid : mid - 6);
+        if (beside) BeadMarks.DrawLabel(dc, cache.Note!, left + cache.TextWidth + 8, second is null ? mid : mid - 6);
+        if (second is not null) BeadMarks.DrawLabel(dc, second, left, mid + 6);
+    }
+
+    /// <summary>One line of the label column, cut with an ellipsis at <paramref name="width"/>.</summary>
+    private static FormattedText ColumnText(string text, double dpi, bool strong, Brush? brush, double width) =>
+        new(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, strong ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
+            BeadMarks.LabelFontSize, brush ?? (strong ? BeadMarks.TextBrush : BeadMarks.SecondaryBrush), dpi)
+        {
+            MaxTextWidth = width,
+            MaxLineCount = 1,
+            Trimming = TextTrimming.CharacterEllipsis,
+        };
+
+    /// <summary>
+    /// A run's thread as the bead-marks sheet draws it: plain, or running, up to its norm, then long
+    /// (or running long) past a node, with a knot where a finished run ended inside the window; a
+    /// running run within its norm goes on dotted to a node where it is expected to end.
+    /// </summary>
+    private static void DrawThreads(DrawingContext dc, Bead bead, BeadShapeOnRow shape, long clip, double mid)
+    {
+        if (shape.Thread)
+        {
+            var longFrom = !bead.Long || shape.NodeX >= shape.EndX ? shape.EndX : shape.Node ? shape.NodeX : shape.ThreadFrom;
+            var (plain, past) = shape.Running ? (BeadThread.Running, BeadThread.RunningLong) : (BeadThread.Plain, BeadThread.Long);
+            if (longFrom > shape.ThreadFrom) BeadMarks.DrawThread(dc, shape.ThreadFrom, longFrom, mid, plain);
+            if (longFrom < shape.EndX) BeadMarks.DrawThread(dc, longFrom, shape.EndX, mid, past);
+            if (!shape.Running && bead.EndTicks <= clip) BeadMarks.DrawKnot(dc, shape.EndX, mid, bead.Long ? past : plain);
+        }
+        if (shape.Ghost)
+            BeadMarks.DrawThread(dc, shape.EndX, shape.NodeX, mid, BeadThread.Dotted);
+        if (shape.Node || shape.Ghost)
+            BeadMarks.DrawNode(dc, shape.NodeX, mid);
+    }
+
+    /// <summary>How many runs go on at once over the window, as a filled ridge against the row's scale; rebuilt only when the window or size changed.</summary>
     private void DrawRidge(DrawingContext dc, BeadRow row, BeadRowCache cache, double top)
     {
         if (row.Density is not { } density || density.Load.Length == 0) return;
@@ -285,14 +409,22 @@ public sealed class BeadChart : FrameworkElement
         return -1;
     }
 
+    /// <summary>The mark under <paramref name="x"/>: within reach of the edges of its count puck or of its run's own shape.</summary>
     private static int MarkNear(BeadRowCache cache, double x)
     {
         int best = -1;
-        var bestDistance = BeadClustering.HitReach;
+        var bestDistance = double.MaxValue;
         for (var m = 0; m < cache.Marks.Length; m++)
         {
-            var d = Math.Abs(cache.Marks[m].X - x);
-            if (d <= bestDistance) { best = m; bestDistance = d; }
+            var mark = cache.Marks[m];
+            var shape = cache.Shapes[m];
+            var (left, right) = mark.IsRing
+                ? (mark.X - BeadMarks.CountDiameter(mark.Count) / 2, mark.X + BeadMarks.CountDiameter(mark.Count) / 2)
+                : (shape.Left, shape.Right);
+            var d = x < left ? left - x : x > right ? x - right : 0;
+            // Nearest edge first, then nearest centre where marks overlap.
+            var score = d + Math.Abs(mark.X - x) / 1000;
+            if (d <= BeadClustering.HitReach / 2 && score < bestDistance) { best = m; bestDistance = score; }
         }
         return best;
     }
@@ -339,8 +471,18 @@ public sealed class BeadChart : FrameworkElement
         }
         else if (hit.Row.ShowsMarks && MarkNear(Layout(hit.Row), p.X) is var mark and >= 0)
         {
-            Select(hit.Row, mark, reveal: false);
-            if (e.ClickCount == 2) Execute(OpenCommand, null);
+            // A crowd of runs: a click lists them, a double-click zooms into them. One run: a double-click opens it.
+            var m = hit.Row.Cache!.Marks[mark];
+            if (e.ClickCount == 2)
+            {
+                if (m.IsRing) Execute(ZoomCommand, BeadZoom.IntoBucket(m.SpanStart, m.SpanEnd));
+                else Execute(OpenCommand, null);
+            }
+            else
+            {
+                Select(hit.Row, mark, reveal: false);
+                if (m.IsRing) Execute(OpenCommand, null);
+            }
         }
         e.Handled = true;
     }
@@ -480,14 +622,33 @@ public sealed class BeadChart : FrameworkElement
         }
     }
 
-    /// <summary>Opens the hover text of one bead for a snapshot run and returns it, placed where a pointer would open it.</summary>
+    /// <summary>
+    /// The hover text of one bead for a snapshot run, as an element laid out beside the bead in
+    /// <paramref name="root"/>'s coordinates, where a pointer would open it: rendered after the
+    /// root, it lands on the picture there.
+    /// </summary>
     public static FrameworkElement? HoverForSnapshot(FrameworkElement root, (BeadRow Row, int Index)? target)
     {
-        if (target is not { } t || Find(root) is not { } chart) return null;
+        if (target is not { } t || Find(root) is not { } chart || chart.Describe is not { } describe) return null;
         var mark = MarkOf(chart.Layout(t.Row), t.Index);
-        if (mark < 0) return null;
-        chart._hover = (t.Row, mark);
-        chart.ShowTip(chart._hover);
-        return chart._tip;
+        if (mark < 0 || describe(t.Row, t.Row.Cache!.Marks[mark]) is not { } content) return null;
+        return Placed(content, chart.TranslatePoint(new Point(t.Row.Cache.Marks[mark].X + 12, chart.TopOf(t.Row) + t.Row.Height), root));
+    }
+
+    /// <summary>Hover text on a card of its own, arranged at <paramref name="at"/>, for a snapshot picture.</summary>
+    internal static FrameworkElement Placed(object content, Point at)
+    {
+        var card = new Border
+        {
+            Background = BeadMarks.SurfaceBrush,
+            BorderBrush = TimelineScale.Resource("ControlStrokeColorDefaultBrush", Brushes.LightGray),
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(8, 6, 8, 6),
+            Child = content as UIElement ?? new TextBlock { Text = content.ToString(), MaxWidth = 520, TextWrapping = TextWrapping.Wrap },
+        };
+        TextElement.SetForeground(card, BeadMarks.TextBrush);
+        card.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        card.Arrange(new Rect(at, card.DesiredSize));
+        return card;
     }
 }

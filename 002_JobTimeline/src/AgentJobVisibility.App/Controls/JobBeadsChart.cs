@@ -13,7 +13,10 @@ public enum BeadZoomKind
 /// <summary>How the history timeline's lanes read.</summary>
 public enum BeadChartMode
 {
+    /// <summary>The History page: a crowd of runs is one count; the selected row speaks its runs' words.</summary>
     History,
+    /// <summary>The Running page: a crowd that holds a running run is drawn as that run, and every row speaks
+    /// its runs' words, a running run its progress against its norm.</summary>
     Strip,
 }
 

@@ -46,6 +46,8 @@ internal sealed class BeadRowCache
     public BeadMark[] Marks = [];
     public BeadShapeOnRow[] Shapes = [];
     public BeadLabel[] Labels = [];
+    /// <summary>Whether <see cref="Labels"/> were built: the row speaks the words of its runs.</summary>
+    public bool Words;
 
     public int TextVersion = -1;
     public double TextWidth;
