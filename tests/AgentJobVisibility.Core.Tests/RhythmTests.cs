@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace AgentJobVisibility.Core.Tests;
 
 /// <summary>The Rhythm page's analysis: the day fold, the overlaps and the words for a deviation.</summary>
@@ -51,6 +53,24 @@ public sealed class RhythmTests
 
         Assert.Equal("Tue 1 · started 5m late", FoldWords.Tag(scheduled.Groups[2], info, fold.Now));
         Assert.Equal("no run recorded", FoldWords.Tag(scheduled.Groups[1], info, fold.Now, withDay: false));
+    }
+
+    [Fact]
+    public void With_a_noon_origin_each_lane_is_named_by_the_two_days_it_spans()
+    {
+        var key = new JobKey("SQL01", "msdb", Guid.NewGuid());
+        var noon = Monday.AddHours(12);
+        var fold = DayFold.Fold(new FoldRequest
+        {
+            From = noon, To = noon.AddDays(3), Now = noon.AddDays(3), LaneBase = noon, OriginMinutes = 720,
+            Jobs = new Dictionary<JobKey, FoldJobInfo> { [key] = new() { Key = key, Name = "Night load", Server = "SQL01" } },
+            Actual = [new FoldActual { Key = key, Outcome = RunOutcome.Succeeded, Start = Monday.AddHours(25), End = Monday.AddHours(26) }],
+        });
+
+        Assert.Equal(["Mon 30 › Tue 1", "Tue 1 › Wed 2", "Wed 2 › Thu 3"],
+            Enumerable.Range(0, fold.Lanes).Select(l => FoldWords.LaneName(fold.LaneStart(l), fold.OriginMinutes, CultureInfo.InvariantCulture)));
+        // The run in the small hours of Tuesday is on the lane of Monday's night.
+        Assert.Equal(0, Assert.Single(fold.Jobs[key].Pieces).Lane);
     }
 
     [Fact]

@@ -98,6 +98,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
                     Group = sv.Server,
                     Keys = frequent.Select(j => j.Key).ToList(),
                     Fold = fold,
+                    Pieces = pieces,
                     Band = pieces.Count == 0 ? null : (pieces.Min(p => p.StartMinute), pieces.Max(p => p.EndMinute)),
                     Problems = frequent.SelectMany(j => j.Pieces
                         .Where(p => p.Instance.Has(FoldFlags.Problem)

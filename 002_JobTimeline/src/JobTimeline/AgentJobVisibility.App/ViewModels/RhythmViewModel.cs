@@ -467,7 +467,11 @@ public partial class RhythmViewModel : WorkspaceViewModel
         var s = input.Snapshot!;
         var output = new RhythmViewModel.Output { Input = input };
         var keys = input.Jobs.Select(j => j.Key).ToHashSet();
-        bool Wanted(JobRun run) => keys.Contains(run.Key);
+        // The jobs in the list, and the runs of jobs that are gone (from the local archive), filtered as
+        // MainViewModel.Matches(JobRun, …) filters runs.
+        bool Wanted(JobRun run) => keys.Contains(run.Key)
+            || s.Job(run.Key) is null && input.Kind is null && (input.Focus is not { Count: > 0 } focus || focus.Contains(run.Key))
+               && (input.Search.Length == 0 || run.JobName.Contains(input.Search, StringComparison.OrdinalIgnoreCase));
 
         if (input.NextWeek)
         {
@@ -511,7 +515,9 @@ public partial class RhythmViewModel : WorkspaceViewModel
                     Threshold = baseline is { HasBaseline: true } ? baseline.Threshold : null,
                     IsFrequent = input.FoldFrequent && input.Frequent.Contains(j.Key),
                 };
-            }),
+            }).Concat(input.Runs.Where(r => !keys.Contains(r.Key)).DistinctBy(r => r.Key).Select(r => KeyValuePair.Create(r.Key,
+                new FoldJobInfo { Key = r.Key, Name = r.Run.JobName, Server = r.Key.Server, HistoryStart = s.HistoryStart(r.Key) })))
+                .ToDictionary(),
             Actual = input.Runs
                 .Select(r => new FoldActual { Key = r.Key, Start = r.Start, End = r.End, Outcome = r.Run.Outcome, Source = r })
                 .Concat(input.Running.Select(r => new FoldActual
@@ -558,7 +564,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
 
         Lanes = fold.Lanes;
         LaneDates = Enumerable.Range(0, fold.Lanes).Select(fold.LaneStart).ToList();
-        Days = LaneDates.Select((day, lane) => new RhythmDay(lane, FoldWords.Day(day), day.Date == input.Now.Date)).ToList();
+        Days = LaneDates.Select((day, lane) => new RhythmDay(lane, FoldWords.LaneName(day, fold.OriginMinutes), day.Date == input.Now.Date)).ToList();
         ShowDays = fold.Lanes > 1;
         NowMinute = fold.NowLane >= 0 && fold.NowLane < fold.Lanes ? fold.NowMinute : null;
         NowLane = fold.NowLane;
@@ -578,7 +584,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
         if (output.Unscheduled > 0) parts.Add($"{output.Unscheduled} not in the schedule");
         parts.Add(input.FilterText);
         Summary = string.Join(" · ", parts);
-        EmptyText = fold.Jobs.Count == 0
+        EmptyText = input.Jobs.Count == 0
             ? input.HasFilter ? "No job matches the filter." : "The servers read have no jobs."
             : "";
 
