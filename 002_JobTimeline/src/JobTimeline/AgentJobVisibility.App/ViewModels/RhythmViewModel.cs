@@ -584,7 +584,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
         if (output.Unscheduled > 0) parts.Add($"{output.Unscheduled} not in the schedule");
         parts.Add(input.FilterText);
         Summary = string.Join(" · ", parts);
-        EmptyText = input.Jobs.Count == 0
+        EmptyText = input.Jobs.Count == 0 && fold.Jobs.Count == 0
             ? input.HasFilter ? "No job matches the filter." : "The servers read have no jobs."
             : "";
 
