@@ -204,7 +204,7 @@ public sealed class BeadChart : FrameworkElement
         for (var m = 0; m < cache.Marks.Length; m++)
         {
             var mark = cache.Marks[m];
-            if (mark.IsRing && mark.Count > 1) continue;
+            if (mark.IsRing) continue;
             var bead = row.Beads[mark.Anchor];
             var shape = cache.Shapes[m];
             var run = row.Runs[bead.Run].Run;
@@ -227,7 +227,7 @@ public sealed class BeadChart : FrameworkElement
 
     /// <summary>The left edge of a mark: its shape's, or its count puck's.</summary>
     private static double LeftOf(BeadRowCache cache, int m) =>
-        cache.Marks[m] is { Count: > 1, IsRing: true } mark ? mark.X - BeadMarks.CountDiameter(mark.Count) / 2 : cache.Shapes[m].Left;
+        cache.Marks[m] is { IsRing: true } mark ? mark.X - BeadMarks.CountDiameter(mark.Count) / 2 : cache.Shapes[m].Left;
 
     // ---- Drawing -------------------------------------------------------------------------------
 
@@ -636,7 +636,7 @@ public sealed class BeadChart : FrameworkElement
     }
 
     /// <summary>Hover text on a card of its own, arranged at <paramref name="at"/>, for a snapshot picture.</summary>
-    internal static FrameworkElement Placed(object content, Point at)
+    private static FrameworkElement Placed(object content, Point at)
     {
         var card = new Border
         {
