@@ -1,5 +1,6 @@
-// Stand-in for WPF-UI's theme dictionary: the theme brushes Job Timeline reads, for light and dark.
+// Stand-in for WPF-UI's theme dictionary: the theme brushes Job Timeline reads, for light and dark, and the check-box and radio-button styles that use them.
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace Wpf.Ui.Appearance;
@@ -9,7 +10,13 @@ public class ThemesDictionary : ResourceDictionary
 {
     private ApplicationTheme _theme;
 
-    public ThemesDictionary() => Fill();
+    public ThemesDictionary()
+    {
+        // Check boxes and radio buttons draw their labels straight on the window: they take its text colour.
+        foreach (var type in new[] { typeof(CheckBox), typeof(RadioButton) })
+            this[type] = new Style(type) { Setters = { new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextFillColorPrimaryBrush")) } };
+        Fill();
+    }
 
     public ApplicationTheme Theme
     {
@@ -30,9 +37,6 @@ public class ThemesDictionary : ResourceDictionary
         Set("TextFillColorSecondaryBrush", dark ? 0xC5FFFFFF : 0x9E000000);
         Set("SubtleFillColorSecondaryBrush", dark ? 0x0FFFFFFFu : 0x09000000u);
         Set("ApplicationBackgroundBrush", dark ? 0xFF202020 : 0xFFFAFAFA);
-        // Plain WPF lists, grids and text boxes draw on the system window colours: they follow too.
-        Set(SystemColors.WindowBrushKey, dark ? 0xFF2B2B2B : 0xFFFFFFFF);
-        Set(SystemColors.WindowTextBrushKey, dark ? 0xFFFFFFFF : 0xFF000000);
     }
 
     private void Set(object key, uint argb)

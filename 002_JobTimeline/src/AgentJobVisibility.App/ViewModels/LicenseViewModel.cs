@@ -101,7 +101,7 @@ public partial class LicenseViewModel : ObservableObject
         LicenseStatus.TrialExpired => "Trial expired",
         LicenseStatus.Expired => "License expired",
         LicenseStatus.Deactivated => "License deactivated",
-        LicenseStatus.Tampered => "Trial data damaged",
+        LicenseStatus.Tampered => _manager.State.Unreadable ? "License file unreadable" : "Trial data damaged",
         _ => "No valid license",
     };
 

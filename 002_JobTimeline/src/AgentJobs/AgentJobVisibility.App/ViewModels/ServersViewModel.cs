@@ -236,9 +236,11 @@ public partial class ServersViewModel : WorkspaceViewModel
 
         Summary = string.Join(" · ", parts);
 
-        var selected = SelectedRow?.Session;
+        // The grid clears the selection (and with it the pick) when it gets new rows: the same server keeps its pick.
+        var (selected, picked) = (SelectedRow?.Session, PickedZone);
         Rows = rows;
         SelectedRow = selected == null ? null : rows.FirstOrDefault(r => r.Session == selected);
+        if (selected != null && SelectedRow?.Session == selected) PickedZone = picked;
     }
 
     /// <summary>"Developer Edition (64-bit)" becomes "Developer".</summary>
