@@ -52,11 +52,11 @@ public sealed class RhythmSurface : FrameworkElement
     private readonly ToolTip _tip = new() { Placement = System.Windows.Controls.Primitives.PlacementMode.Relative };
     private object? _hover;
 
-    /// <summary>The keyboard's place: a row, and the minute of the mark it is on there (null: the row itself).</summary>
-    private (RhythmRow Row, double? Minute)? _current;
+    /// <summary>The keyboard's place: a row, and the mark it is on there with its minute (null: the row itself).</summary>
+    private (RhythmRow Row, RhythmCell? Cell, double? Minute)? _current;
 
-    /// <summary>A snapshot run's hover text, drawn on the surface itself so the captured picture holds it.</summary>
-    private (string Text, Point At)? _snapshotTip;
+    /// <summary>A snapshot run's hover minute; its text is drawn on the surface itself so the captured picture holds it.</summary>
+    private double? _snapshotMinute;
 
     public RhythmSurface()
     {
@@ -110,7 +110,7 @@ public sealed class RhythmSurface : FrameworkElement
         base.OnPropertyChanged(e);
         if (e.Property != RowsProperty || _current is not { } at) return;
         var row = RowList.FirstOrDefault(r => r.Kind == at.Row.Kind && r.Key == at.Row.Key && r.Group == at.Row.Group && r.Label == at.Row.Label);
-        _current = row is null ? null : (row, at.Minute);
+        _current = row is null ? null : (row, at.Cell, at.Minute);
     }
 
     private IReadOnlyList<RhythmRow> RowList => Rows ?? [];
@@ -255,7 +255,8 @@ public sealed class RhythmSurface : FrameworkElement
         foreach (var row in RowList)
         {
             var mid = top + row.Height / 2;
-            if (row.IsFocused || (row.Key is { } key && HighlightKeys?.Contains(key) == true) || ReferenceEquals(_current?.Row, row))
+            if (row.IsFocused || (row.Key is { } key && HighlightKeys?.Contains(key) == true)
+                || (HighlightKeys is { } highlight && row.Keys?.Any(highlight.Contains) == true) || ReferenceEquals(_current?.Row, row))
                 dc.DrawRectangle(subtle, null, new Rect(0, top, ActualWidth, row.Height));
             if (row.Accent is { } accent)
                 dc.DrawRectangle(accent, null, new Rect(0, top + 3, 3, row.Height - 6));
@@ -311,10 +312,12 @@ public sealed class RhythmSurface : FrameworkElement
             dc.DrawLine(line, new Point(0, top - 0.5), new Point(ActualWidth, top - 0.5));
         }
 
-        if (_snapshotTip is { } tip)
+        // A snapshot run's hover: the band's text at its minute, beside that minute under the band.
+        if (_snapshotMinute is { } minute && RowList.FirstOrDefault(r => r.Kind == RhythmRowKind.Band) is { } estate
+            && estate.DescribeMinute?.Invoke((int)minute) is { Length: > 0 } tip)
         {
-            var card = new FormattedText(tip.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, BeadMarks.TextBrush, dpi);
-            var at = new Point(Math.Min(tip.At.X, Math.Max(LabelWidth, ActualWidth - card.Width - 16)), tip.At.Y);
+            var card = new FormattedText(tip, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 12, BeadMarks.TextBrush, dpi);
+            var at = new Point(Math.Min(XOf(minute) + 12, Math.Max(LabelWidth, ActualWidth - card.Width - 16)), estate.Height);
             dc.DrawRectangle(BeadMarks.SurfaceBrush, line, new Rect(at.X, at.Y, card.Width + 16, card.Height + 12));
             dc.DrawText(card, new Point(at.X + 8, at.Y + 6));
         }
@@ -494,13 +497,17 @@ public sealed class RhythmSurface : FrameworkElement
         return null;
     }
 
-    /// <summary>The cell the keyboard is on, found again in the row's current cells by its minute.</summary>
+    /// <summary>The cell the keyboard is on: itself while the row's cells stand, else the nearest on its lane by its minute.</summary>
     private RhythmCell? CurrentCell()
     {
-        if (_current is not { Minute: { } minute } place) return null;
+        if (_current is not { Cell: { } cell, Minute: { } minute } place) return null;
         var cells = CellsOf(place.Row, TopOf(place.Row));
-        return cells.Count == 0 ? null : cells.MinBy(c => Math.Abs(MinuteAt(c.X) - minute));
+        return cells.Contains(cell) ? cell
+            : cells.OrderBy(c => c.Line != cell.Line).ThenBy(c => Math.Abs(MinuteAt(c.X) - minute)).FirstOrDefault();
     }
+
+    /// <summary>Puts the keyboard on a row's mark (or on the row itself).</summary>
+    private void MoveTo(RhythmRow row, RhythmCell? cell) => _current = (row, cell, cell is null ? null : MinuteAt(cell.X));
 
     // ---- Mouse ---------------------------------------------------------------------------------
 
@@ -523,7 +530,7 @@ public sealed class RhythmSurface : FrameworkElement
     /// <summary>A click or Enter on a mark: a slot focuses its row, one lane per day; a run is selected.</summary>
     private void Open(RhythmRow row, RhythmCell cell)
     {
-        _current = (row, MinuteAt(cell.X));
+        MoveTo(row, cell);
         if (cell.Kind is RhythmCellKind.Slot or RhythmCellKind.Bucket)
             Execute(RowClickCommand, row);
         else
@@ -587,8 +594,9 @@ public sealed class RhythmSurface : FrameworkElement
                 var next = index < 0 ? 0 : index + (key == Key.Down ? 1 : -1);
                 if (next < 0 || next >= rows.Count) return true;
                 var minute = _current?.Minute ?? PinnedMinute ?? middle;
-                var cells = CellsOf(rows[next], TopOf(rows[next]));
-                _current = (rows[next], cells.Count == 0 ? null : MinuteAt(cells.MinBy(c => Math.Abs(MinuteAt(c.X) - minute))!.X));
+                var top = TopOf(rows[next]);
+                MoveTo(rows[next], CellsOf(rows[next], top).MinBy(c => Math.Abs(MinuteAt(c.X) - minute)));
+                BringIntoView(new Rect(0, top, LabelWidth, rows[next].Height));
                 InvalidateVisual();
                 return true;
             }
@@ -603,7 +611,7 @@ public sealed class RhythmSurface : FrameworkElement
                 }
                 var cells = CellsOf(at.Row, TopOf(at.Row)).OrderBy(c => c.X).ThenBy(c => c.Line).ToList();
                 var next = cells.IndexOf(current) + step;
-                if (next >= 0 && next < cells.Count) _current = (at.Row, MinuteAt(cells[next].X));
+                if (next >= 0 && next < cells.Count) MoveTo(at.Row, cells[next]);
                 InvalidateVisual();
                 return true;
             }
@@ -625,14 +633,12 @@ public sealed class RhythmSurface : FrameworkElement
 
     // ---- Snapshot runs -------------------------------------------------------------------------
 
-    /// <summary>A snapshot run's hover: the band's text at a clock time ("HH:mm"), drawn on the surface beside that minute.</summary>
+    /// <summary>A snapshot run's hover: the band's text at a clock time ("HH:mm"), drawn on the surface beside that minute
+    /// as it is laid out and whenever its rows change.</summary>
     private void HoverForSnapshot()
     {
         if (SnapshotHover is not { } at || !TimeSpan.TryParse(at, CultureInfo.InvariantCulture, out var time)) return;
-        var minute = DayFold.MinuteOfDay(DateTime.Today + time, OriginMinutes);
-        var band = RowList.FirstOrDefault(r => r.Kind == RhythmRowKind.Band);
-        if (band?.DescribeMinute?.Invoke((int)minute) is not { Length: > 0 } text) return;
-        _snapshotTip = (text, new Point(XOf(minute) + 12, band.Height));
+        _snapshotMinute = DayFold.MinuteOfDay(DateTime.Today + time, OriginMinutes);
         InvalidateVisual();
     }
 

@@ -597,7 +597,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
                 Kind = RhythmRowKind.Server,
                 Height = 30,
                 Label = scope?.Label ?? server.Server,
-                SubLabel = $"{server.Jobs.Count} of {scope?.TotalJobs ?? server.Jobs.Count} jobs",
+                SubLabel = $"{server.Jobs.Count(j => input.Snapshot.JobsByKey.ContainsKey(j.Key))} of {scope?.TotalJobs ?? server.Jobs.Count} jobs",
                 Group = server.Server,
                 Accent = scope?.Color ?? Palette.Gray,
                 Max = server.Density?.Max,
