@@ -208,18 +208,22 @@ public sealed class BeadChart : FrameworkElement
             var bead = row.Beads[mark.Anchor];
             var shape = cache.Shapes[m];
             var run = row.Runs[bead.Run].Run;
-            var forms = bead.IsRunning && cache.Mode == BeadChartMode.Strip
+            var progress = bead.IsRunning && cache.Mode == BeadChartMode.Strip;
+            var forms = progress
                 ? BeadWords.ProgressForms(bead)
                 : BeadWords.FinishedForms(bead, run.FailingStep?.StepId, run.Outcome == RunOutcome.Retry);
-            var x = Math.Max(shape.Right, shape.Ghost ? shape.NodeX : shape.EndX) + 6;
+            // After the expected end's node when it is in view, else after the thread.
+            var x = Math.Max(shape.Right, shape.Ghost && shape.NodeX < XOf(cache.Clip) ? shape.NodeX : shape.EndX) + 6;
             var limit = (m + 1 < cache.Marks.Length ? LeftOf(cache, m + 1) : XOf(cache.Clip)) - 4;
             var strong = BeadWords.IsException(bead);
-            foreach (var form in forms)
+            var fits = forms.Select(form => BeadMarks.Label(form, dpi, strong)).FirstOrDefault(text => x + text.Width <= limit);
+            if (fits is not null)
+                labels.Add(new BeadLabel(fits, x));
+            else if (progress && forms.Count > 0)
             {
-                var text = BeadMarks.Label(form, dpi, strong);
-                if (x + text.Width > limit) continue;
-                labels.Add(new BeadLabel(text, x));
-                break;
+                // A running run on the strip always speaks: its shortest form, ending at the strip's right edge.
+                var shortest = forms.Select(form => BeadMarks.Label(form, dpi, strong)).MinBy(text => text.Width)!;
+                labels.Add(new BeadLabel(shortest, XOf(cache.Clip) - 4 - shortest.Width));
             }
         }
         return [.. labels];
@@ -448,14 +452,29 @@ public sealed class BeadChart : FrameworkElement
 
     private void FollowAnchor()
     {
-        if (Anchor is not { } anchor) return;
-        var row = RowList.FirstOrDefault(r => ReferenceEquals(r, anchor.Row));
-        if (row is null || ActualWidth <= 0) return;
-        var mark = MarkOf(Layout(row), anchor.Index);
+        if (Anchor is { } anchor) Reselect(anchor.Row, anchor.Index, anchor.Reveal);
+    }
+
+    /// <summary>Selects the mark that holds a run of a row, where the row is shown and the run stands in the window.</summary>
+    private void Reselect(BeadRow row, int index, bool reveal)
+    {
+        if (ActualWidth <= 0 || !RowList.Any(r => ReferenceEquals(r, row))) return;
+        var mark = MarkOf(Layout(row), index);
         if (mark < 0) return;
         var m = row.Cache!.Marks[mark];
-        SelectedMark = new BeadSelection(row, anchor.Index, m.First, m.Count, m.SpanStart, m.SpanEnd);
-        if (anchor.Reveal) BringIntoView(new Rect(Math.Max(0, m.X - 40), TopOf(row), 80, row.Height));
+        SelectedMark = new BeadSelection(row, index, m.First, m.Count, m.SpanStart, m.SpanEnd);
+        if (reveal) BringIntoView(new Rect(Math.Max(0, m.X - 40), TopOf(row), 80, row.Height));
+    }
+
+    /// <summary>A new window or new rows: the selected run, or else the anchor, is found again in the new layout.</summary>
+    protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.Property != FromProperty && e.Property != ToProperty && e.Property != RowsProperty) return;
+        if (SelectedMark is { } selected && RowList.Any(r => ReferenceEquals(r, selected.Row)))
+            Reselect(selected.Row, selected.Index, reveal: false);
+        else
+            FollowAnchor();
     }
 
     // ---- Mouse ---------------------------------------------------------------------------------
@@ -475,7 +494,8 @@ public sealed class BeadChart : FrameworkElement
             var m = hit.Row.Cache!.Marks[mark];
             if (e.ClickCount == 2)
             {
-                if (m.IsRing) Execute(ZoomCommand, BeadZoom.IntoBucket(m.SpanStart, m.SpanEnd));
+                // A crowd pinned at the left edge: the part of it inside the window.
+                if (m.IsRing) Execute(ZoomCommand, BeadZoom.IntoBucket(Math.Max(m.SpanStart, From.Ticks), m.SpanEnd));
                 else Execute(OpenCommand, null);
             }
             else

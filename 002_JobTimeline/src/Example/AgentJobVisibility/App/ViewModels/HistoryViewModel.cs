@@ -406,7 +406,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
         }
         if (byKeyboard is true && mark.Count > 1 && _cardOpen && ShowBucket)
         {
-            Zoom(BeadZoom.IntoBucket(mark.SpanStart, mark.SpanEnd));
+            Zoom(BeadZoom.IntoBucket(Math.Max(mark.SpanStart, From.Ticks), mark.SpanEnd));   // a crowd pinned at the left edge: its part inside the window
             return;
         }
 
@@ -1466,7 +1466,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
             if (SwitchValue("AJV_SNAPSHOT_ZOOM") == "1" && SelectedMark is { } mark)
             {
                 var bead = mark.Row.Beads[mark.Index];
-                Zoom(mark.Count > 1 ? BeadZoom.IntoBucket(mark.SpanStart, mark.SpanEnd)
+                Zoom(mark.Count > 1 ? BeadZoom.IntoBucket(Math.Max(mark.SpanStart, From.Ticks), mark.SpanEnd)
                     : new BeadZoom(new DateTime(bead.StartTicks).AddHours(-1), new DateTime(bead.EndTicks).AddHours(1), BeadZoomKind.Jump));
             }
             await Task.Delay(300);
