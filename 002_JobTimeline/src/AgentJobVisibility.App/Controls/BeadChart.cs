@@ -216,15 +216,12 @@ public sealed class BeadChart : FrameworkElement
             var x = Math.Max(shape.Right, shape.Ghost && shape.NodeX < XOf(cache.Clip) ? shape.NodeX : shape.EndX) + 6;
             var limit = (m + 1 < cache.Marks.Length ? LeftOf(cache, m + 1) : XOf(cache.Clip)) - 4;
             var strong = BeadWords.IsException(bead);
-            var fits = forms.Select(form => BeadMarks.Label(form, dpi, strong)).FirstOrDefault(text => x + text.Width <= limit);
-            if (fits is not null)
+            var texts = forms.Select(form => BeadMarks.Label(form, dpi, strong)).ToList();
+            if (texts.FirstOrDefault(text => x + text.Width <= limit) is { } fits)
                 labels.Add(new BeadLabel(fits, x));
-            else if (progress && forms.Count > 0)
-            {
+            else if (progress && texts.MinBy(text => text.Width) is { } shortest)
                 // A running run on the strip always speaks: its shortest form, ending at the strip's right edge.
-                var shortest = forms.Select(form => BeadMarks.Label(form, dpi, strong)).MinBy(text => text.Width)!;
                 labels.Add(new BeadLabel(shortest, XOf(cache.Clip) - 4 - shortest.Width));
-            }
         }
         return [.. labels];
     }
