@@ -1,4 +1,4 @@
-// Stand-in for WPF-UI's theme dictionary: the theme brushes Job Timeline reads, for light and dark, and the check-box and radio-button styles that use them.
+// Stand-in for WPF-UI's theme dictionary: the theme brushes Job Timeline reads, for light and dark, and the check-box, radio-button and tooltip styles that use them.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -14,7 +14,10 @@ public class ThemesDictionary : ResourceDictionary
     {
         // Check boxes and radio buttons draw their labels straight on the window: they take its text colour.
         foreach (var type in new[] { typeof(CheckBox), typeof(RadioButton) })
-            this[type] = new Style(type) { Setters = { new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextFillColorPrimaryBrush")) } };
+            this[type] = new Style(type) { Setters = { Themed(Control.ForegroundProperty, "TextFillColorPrimaryBrush") } };
+        // A tooltip is a card of the theme, with its text.
+        this[typeof(ToolTip)] = new Style(typeof(ToolTip)) { Setters = { Themed(Control.ForegroundProperty, "TextFillColorPrimaryBrush"),
+            Themed(Control.BackgroundProperty, "ApplicationBackgroundBrush"), Themed(Control.BorderBrushProperty, "ControlStrokeColorDefaultBrush") } };
         Fill();
     }
 
@@ -38,6 +41,8 @@ public class ThemesDictionary : ResourceDictionary
         Set("SubtleFillColorSecondaryBrush", dark ? 0x0FFFFFFFu : 0x09000000u);
         Set("ApplicationBackgroundBrush", dark ? 0xFF202020 : 0xFFFAFAFA);
     }
+
+    private static Setter Themed(DependencyProperty property, string key) => new(property, new DynamicResourceExtension(key));
 
     private void Set(object key, uint argb)
     {
