@@ -44,7 +44,7 @@ public class ThemesDictionary : ResourceDictionary
 
     private static Setter Themed(DependencyProperty property, string key) => new(property, new DynamicResourceExtension(key));
 
-    private void Set(object key, uint argb)
+    private void Set(string key, uint argb)
     {
         var brush = new SolidColorBrush(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
         brush.Freeze();
