@@ -33,7 +33,10 @@ public sealed class DiagnosticsAndSettingsTests
     [Fact]
     public void An_anonymised_report_replaces_every_name_the_same_way_wherever_it_appears()
     {
-        var report = DiagnosticsReport.Build(TwoServers(), anonymise: true);
+        var input = TwoServers();
+        // A contained session keys its jobs under the group's msdb, not the msdb it queries.
+        input.Servers[0].Snapshot!.Sources.Add(JobSource.Contained("PayrollAG", null, "msdb"));
+        var report = DiagnosticsReport.Build(input, anonymise: true);
 
         foreach (var name in RealNames)
             Assert.DoesNotContain(name, report, StringComparison.OrdinalIgnoreCase);
@@ -43,6 +46,10 @@ public sealed class DiagnosticsAndSettingsTests
         Assert.Equal(2, Regex.Matches(report, @"AG1 .* Host2, Host3 +Host2 ").Count);
         Assert.Equal(2, Regex.Matches(report, "login Login2").Count);
         Assert.Contains("this computer   : Host1", report);
+
+        // A contained group's two databases, met before the group's name, stay one group.
+        var names = new NameMap(enabled: true);
+        Assert.Equal(["Db1_msdb", "Db1_master"], new[] { names.Database("SalesAG_msdb"), names.Database("SalesAG_master") });
     }
 
     [Fact]

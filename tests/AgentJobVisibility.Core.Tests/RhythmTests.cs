@@ -98,5 +98,16 @@ public sealed class RhythmTests
 
         // Per server, jobs on different servers are not compared.
         Assert.Empty(OverlapAnalyzer.AnalyzePerServer([backup, checkDb, alone], Monday, Monday.AddDays(1), TimeSpan.Zero).Pairs);
+
+        // On the day fold a run that overruns into the same job's next run overlaps it; only the piece itself is left out.
+        var fold = DayFold.Fold(new FoldRequest
+        {
+            From = Monday, To = Monday.AddDays(1), Now = Monday.AddDays(1), LaneBase = Monday,
+            Jobs = new Dictionary<JobKey, FoldJobInfo> { [backup.Key] = new() { Key = backup.Key, Name = "Backup", Server = "SQL01" } },
+            Actual = [new FoldActual { Key = backup.Key, Outcome = RunOutcome.Succeeded, Start = Monday.AddHours(1), End = Monday.AddHours(3) },
+                      new FoldActual { Key = backup.Key, Outcome = RunOutcome.Succeeded, Start = Monday.AddHours(2), End = Monday.AddHours(4) }],
+        });
+        var pieces = fold.Jobs[backup.Key].Pieces.OrderBy(p => p.StartMinute).ToList();
+        Assert.Same(pieces[1], Assert.Single(fold.OverlappingPieces(pieces[0])));
     }
 }

@@ -317,7 +317,7 @@ public sealed class NameMap
             if (_maps.TryGetValue("AG", out var agMap) && agMap.TryGetValue(stem, out var knownAg))
                 return knownAg + suffix;
 
-            var placeholder = Placeholder("Db", name, scrub: false) + suffix;
+            var placeholder = Placeholder("Db", stem, scrub: false) + suffix;
             Scrub(name, placeholder);
             return placeholder;
         }

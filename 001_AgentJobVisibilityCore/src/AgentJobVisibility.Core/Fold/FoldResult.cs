@@ -169,7 +169,7 @@ public sealed class FoldResult
         {
             if (other.StartMinute >= piece.EndMinute)
                 break; // Start-sorted: nothing later starts inside it.
-            if (other.EndMinute > piece.StartMinute && other.Key != piece.Key)
+            if (other.EndMinute > piece.StartMinute && other != piece)
                 yield return other;
         }
     }

@@ -295,7 +295,7 @@ public static class DiagnosticsReport
                 var scope = src.ScopeFor(snap.ServerName);
                 return new[]
                 {
-                    names.Database(src.QueryDatabase), src.QueryDatabase.Equals(src.Database, StringComparison.OrdinalIgnoreCase) ? "-" : src.Database,
+                    names.Database(src.QueryDatabase), src.QueryDatabase.Equals(src.Database, StringComparison.OrdinalIgnoreCase) ? "-" : names.Database(src.Database),
                     src.AvailabilityGroup is null ? "-" : names.Ag(src.AvailabilityGroup), names.Scope(scope),
                     snap.FailedSources.Contains(src.Database) ? "FAILED" : "loaded",
                     snap.Jobs.Count(j => j.Source == src).ToString(CultureInfo.InvariantCulture),
