@@ -473,12 +473,11 @@ public partial class MainViewModel : ObservableObject
             if (!ConnectionDialog.CheckReady(Owner, info, "Add servers")) continue;
             /// Names table aliases, Great lake table and such, typed into
             /// the server box anyway.  A server name has no brackets.
-            if (info.Server.Contains('[') || info.Server.Contains(' ')
-                || info.Server.Count(c => c == '.') > 1)
+            if (info.Server.Contains('[') || info.Server.Contains(' '))
             {
                 DialogService.ShowErrorAsync("Server name",
                     $"“{info.Server}” is not a server name.  " +
-                    "Only one dot of a server name is allowed, and no spaces or brackets: those name table aliases and Great lake tables, not servers.");
+                    "A server name has no spaces or brackets: those name table aliases and Great lake tables, not servers.");
                 continue;
             }
             RememberConnection(info);

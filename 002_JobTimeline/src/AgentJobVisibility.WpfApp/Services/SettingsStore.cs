@@ -320,6 +320,7 @@ public static class SettingsStore
                             File.Move(temp, FilePath, overwrite: true);
                         }
                     }
+                    SaveWarning = null;
                 }
                 finally
                 {
@@ -328,9 +329,10 @@ public static class SettingsStore
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Losing a setting is better than a crash on close.
+            // Losing a setting is better than a crash on close, but the user is told.
+            SaveWarning = $"The settings could not be saved: {ex.Message} The tool tries again at the next change; until a save goes through, what was changed here is lost when it closes.";
         }
     }
 }

@@ -35,7 +35,7 @@ public sealed class VelopackUpdateService : IUpdateService
         {
             var platform = new UpdateOptions { ExplicitChannel = channel };
             // Only a feed configured by an administrator (for example a SharePoint or
-            // any other private HTTPS URL) uses the plain HTTP source.
+            // any other private HTTPS URL) uses the plain web source.
             IUpdateSource source = FeedUrl.StartsWith("https://github.com/", StringComparison.OrdinalIgnoreCase)
                 ? new GithubSource(FeedUrl, null, prerelease)
                 : new SimpleWebSource(FeedUrl);
@@ -51,12 +51,12 @@ public sealed class VelopackUpdateService : IUpdateService
     public string FeedUrl { get; }
 
     /// <summary>
-    /// Requires an HTTPS or HTTP URI that can be used as a feed. Private HTTP
+    /// Requires an HTTPS URI that can be used as a feed. Private HTTPS
     /// endpoints then use <see cref="SimpleWebSource"/>.
     /// </summary>
     public static bool IsFeedUrl(string? value) =>
         Uri.TryCreate(value?.Trim(), UriKind.Absolute, out var uri)
-        && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
+        && uri.Scheme == Uri.UriSchemeHttps;
 
     public bool IsSupported
     {
@@ -115,7 +115,7 @@ public sealed class VelopackUpdateService : IUpdateService
                 continue;
             }
 
-            if (info is null || string.Equals(info.TargetFullRelease.Version.ToString(), skipVersion, StringComparison.OrdinalIgnoreCase))
+            if (info is null || info.TargetFullRelease.Version <= mgr.CurrentVersion || string.Equals(info.TargetFullRelease.Version.ToString(), skipVersion, StringComparison.OrdinalIgnoreCase))
                 continue;
             if (best is null || info.TargetFullRelease.Version > best.TargetFullRelease.Version)
             {
