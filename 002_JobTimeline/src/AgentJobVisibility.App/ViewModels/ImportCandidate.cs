@@ -106,7 +106,7 @@ public partial class ImportCandidate : ObservableObject
 
     private void AlsoFoundIn(string source)
     {
-        if (Source.Contains(source, System.StringComparison.OrdinalIgnoreCase))
+        if (Source.Split(", ").Contains(source, System.StringComparer.OrdinalIgnoreCase))
         {
             return;
         }

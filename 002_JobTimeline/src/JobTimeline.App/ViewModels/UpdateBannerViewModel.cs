@@ -164,8 +164,8 @@ public partial class UpdateBannerViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            Show(UpdateState.Available, InfoBarSeverity.Informational,
-                 $"RalteVia Job Timeline {_update.Version} is available", "The download was cancelled.");
+            // Only Later cancels: the banner stays closed, as Later leaves an available update.
+            State = UpdateState.Hidden;
         }
         catch (Exception ex)
         {

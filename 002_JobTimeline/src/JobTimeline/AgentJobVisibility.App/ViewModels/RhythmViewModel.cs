@@ -110,7 +110,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
 
     [ObservableProperty] private int? _previewLane;
 
-    [ObservableProperty] private int _originMinutes;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ManyDays))] private int _originMinutes;
 
     [ObservableProperty] private double? _pinnedMinute;
 

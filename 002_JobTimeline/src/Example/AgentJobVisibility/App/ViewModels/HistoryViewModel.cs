@@ -894,7 +894,7 @@ public partial class HistoryViewModel : WorkspaceViewModel
                 Kind = BeadRowKind.Server,
                 Height = 26,
                 Label = build.Label,
-                Note = BeadWords.Exceptions(notables, shortForm: true),
+                Note = BeadWords.Exceptions(notables),
                 ShortNote = BeadWords.Exceptions(notables, shortForm: true),
                 Accent = build.Color,
                 Group = build.Scope,
