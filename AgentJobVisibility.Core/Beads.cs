@@ -68,14 +68,14 @@ public readonly struct Bead
     /// Whether the key has a usual time.
     public bool HasNorm => _hasNorm;
 
-    public long EndTicks => StartTicks + (long)DurationSeconds * TimeSpan.TicksPerSecond;
+    public long EndTicks => StartTicks + DurationSeconds * TimeSpan.TicksPerSecond;
     /// The ring is the run still in flight.
     public bool IsRunning => Shape == BeadShape.Ring;
     /// 1.0 is the usual, whatever the units.
     public double Ratio => _medianMs <= 0 ? 0 : _durationSeconds * 1000.0 / _medianMs;
 
     /// Where the key's runs usually end.
-    public long UsualEndTicks => StartTicks + _medianMs * (long)TimeSpan.TicksPerMillisecond;
+    public long UsualEndTicks => StartTicks + _medianMs * TimeSpan.TicksPerMillisecond;
 
     /// <summary>
     /// The flag the run carries - diamond is Failed, square is Canceled, ring is Running.

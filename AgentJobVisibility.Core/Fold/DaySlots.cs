@@ -22,7 +22,7 @@ internal static class DaySlots
     public static void Build(FoldJob job, FoldResult fold, FoldRequest r)
     {
         if (job.Info.IsFrequent || job.Instances.Count == 0) return;
-        TimeSpan origin = TimeSpan.FromMinutes((long)fold.OriginMinutes);
+        TimeSpan origin = TimeSpan.FromMinutes(fold.OriginMinutes);
 
         // Each projected run earns the slot at its own minute. The ghosts that are past are passed over unless their
         // run is in the window or still going: they have no spot to fit to.
@@ -92,7 +92,7 @@ internal static class DaySlots
             for (int t = 0; t < spots; t++)
             {
                 double move = min - slots[t].Minute;
-                int wrap = move > 720 ? -1440 : move < -720 ? 1440 : 0;
+                int wrap = move > 720 ? -DayFold.MinutesPerDay : move < -720 ? DayFold.MinutesPerDay : 0;
                 if (Math.Abs(move + wrap) > best) continue;
                 best = Math.Abs(move + wrap);
                 near = slots[t];
@@ -271,7 +271,7 @@ internal static class DaySlots
             {
                 List<(double, double)>? cut = i.Pieces[p].Overlaps;
                 if (cut is null) continue;
-                double offset = anchor + p * 1440;   // each piece is a day further on
+                double offset = anchor + p * DayFold.MinutesPerDay;   // each piece is a day further on
                 foreach (var (f, u) in cut)
                 {
                     (steps ??= new()).Add((offset + f, 1));
