@@ -292,7 +292,7 @@ public partial class App : Application
             if (Main.ActiveView != WorkspaceView.Rhythm
                 && Environment.GetEnvironmentVariable("AJV_SNAPSHOT_KEYS") is { Length: > 0 } keys)
             {
-                BeadChart.PressForSnapshot(((ContentControl)window).Content as FrameworkElement, keys);
+                BeadChart.PressForSnapshot(window.Content as FrameworkElement, keys);
                 await System.Threading.Tasks.Task.Delay(600);
             }
             if (Main.ActiveView == WorkspaceView.Rhythm)
@@ -306,7 +306,7 @@ public partial class App : Application
             if (Environment.GetEnvironmentVariable("AJV_SNAPSHOT_SCROLL") is { Length: > 0 } y
                 && double.TryParse(y, out var scrollTo))
             {
-                var viewer = FindScrollViewers(((ContentControl)window).Content as DependencyObject)
+                var viewer = FindScrollViewers(window.Content as DependencyObject)
                     .FirstOrDefault(v => v.IsVisible && v.ScrollableHeight > 0);
                 if (viewer != null)
                 {
@@ -316,7 +316,7 @@ public partial class App : Application
                 }
             }
 
-            var root = (FrameworkElement)((ContentControl)window).Content;
+            var root = (FrameworkElement)window.Content;
             int width = windowWidth > 0 ? windowWidth : 1540, height = windowHeight > 0 ? windowHeight : 940;
             var page = (Environment.GetEnvironmentVariable("AJV_SNAPSHOT_PAGE") ?? "").ToLowerInvariant();
             // The import dialog is shown as its own window, so the window snapshot

@@ -32,7 +32,7 @@ internal sealed class BeadNormLines : FrameworkElement
 
         // Lines scale by duration, so a chip's bar, line and ridge read true to
         // one scale.
-        var widest = Math.Max(1, Math.Max((double)bead.DurationSeconds, bead.MedianSeconds));
+        var widest = Math.Max(1, Math.Max(bead.DurationSeconds, bead.MedianSeconds));
         _normLength = Math.Max(4, bead.MedianSeconds / widest * Reach);
         _runLength = Math.Max(4, bead.DurationSeconds / widest * Reach);
         _nodeAt = Math.Min(_normLength, _runLength);

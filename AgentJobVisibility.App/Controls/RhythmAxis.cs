@@ -50,7 +50,7 @@ public sealed class RhythmAxis : FrameworkElement
     /// </summary>
     public static readonly DependencyProperty ViewEndMinuteProperty =
         DependencyProperty.Register(nameof(ViewEndMinute), typeof(double), typeof(RhythmAxis),
-            new FrameworkPropertyMetadata(1440.0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(RhythmScale.MinutesPerDay, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender));
 
     /// <summary>
     /// The arrow's minute — where "now" is <i>within the day</i>; null hides it.
@@ -191,14 +191,14 @@ public sealed class RhythmAxis : FrameworkElement
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         base.OnMouseLeftButtonDown(e);
-        if (e.ClickCount == 2) { ViewStartMinute = 0; ViewEndMinute = 1440; e.Handled = true; return; }
+        if (e.ClickCount == 2) { ViewStartMinute = 0; ViewEndMinute = RhythmScale.MinutesPerDay; e.Handled = true; return; }
         var plotWidth = ActualWidth - LabelWidth;
         var x = e.GetPosition(this).X;
         if (plotWidth <= 10 || x < LabelWidth || x > ActualWidth) return;
 
         // A single click pins the minute under the pointer (4.27).
         PinnedMinute = Math.Clamp(RhythmScale.Minute(x, LabelWidth, plotWidth,
-            ViewStartMinute, ViewEndMinute), 0, 1440);
+            ViewStartMinute, ViewEndMinute), 0, RhythmScale.MinutesPerDay);
         e.Handled = true;
     }
 

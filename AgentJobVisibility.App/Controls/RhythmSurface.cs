@@ -36,7 +36,7 @@ public sealed class RhythmSurface : FrameworkElement
     public static readonly DependencyProperty RowDoubleClickCommandProperty = Register(nameof(RowDoubleClickCommand), typeof(ICommand), null);
     public static readonly DependencyProperty UnpinCommandProperty = Register(nameof(UnpinCommand), typeof(ICommand), null);
     public static readonly DependencyProperty ViewStartProperty = TwoWay(nameof(ViewStart), typeof(double), 0.0);
-    public static readonly DependencyProperty ViewEndProperty = TwoWay(nameof(ViewEnd), typeof(double), 1440.0);
+    public static readonly DependencyProperty ViewEndProperty = TwoWay(nameof(ViewEnd), typeof(double), RhythmScale.MinutesPerDay);
     public static readonly DependencyProperty PinnedMinuteProperty = TwoWay(nameof(PinnedMinute), typeof(double?), null);
     public static readonly DependencyProperty SelectedInstanceProperty = TwoWay(nameof(SelectedInstance), typeof(FoldInstance), null);
 

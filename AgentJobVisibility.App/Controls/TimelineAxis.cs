@@ -28,11 +28,11 @@ public sealed class TimelineAxis : FrameworkElement
 
     public static readonly DependencyProperty ZoomCommandProperty = DependencyProperty.Register(
         nameof(ZoomCommand), typeof(System.Windows.Input.ICommand), typeof(TimelineAxis),
-        new FrameworkPropertyMetadata((PropertyChangedCallback?)null));
+        new FrameworkPropertyMetadata(null));
 
     public static readonly DependencyProperty ResetZoomCommandProperty = DependencyProperty.Register(
         nameof(ResetZoomCommand), typeof(System.Windows.Input.ICommand), typeof(TimelineAxis),
-        new FrameworkPropertyMetadata((PropertyChangedCallback?)null));
+        new FrameworkPropertyMetadata(null));
 
     /// <summary>A drag this short is a click, not a zoom - the pointer wobbles between the two by a pixel or two.</summary>
     private const double MinDrag = 6;

@@ -206,18 +206,18 @@ public static class SettingsStore
                 var text = File.ReadAllText(path);
                 var settings = JsonSerializer.Deserialize<AppSettings>(text, JsonDefaults.Options);
                 return settings == null
-                    ? ((AppSettings?)null, "it is empty", true)
+                    ? (null, "it is empty", true)
                     : (settings, null, false);
             }
             catch (JsonException ex)
             {
-                return ((AppSettings?)null, ex.Message, true);
+                return (null, ex.Message, true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // SharePoint locks the file while syncing it; nothing must fail because of that.
                 if (attempt >= 3)
-                    return ((AppSettings?)null, ex.Message, false);
+                    return (null, ex.Message, false);
                 Thread.Sleep(200);
             }
         }

@@ -225,10 +225,10 @@ public partial class ReplicasViewModel : WorkspaceViewModel
         };
 
         var (jobState, jobBrush) = finding is null
-            ? (Text: "", Brush: (System.Windows.Media.Brush)Palette.Transparent)
+            ? (Text: "", Brush: Palette.Transparent)
             : copy is null
-                ? replica?.IsCompared == true ? ("No job of this name", (System.Windows.Media.Brush)Palette.Red) : ("Not compared", (System.Windows.Media.Brush)Palette.Gray)
-                : copy.Job.Enabled ? ("Enabled", (System.Windows.Media.Brush)Palette.Green) : ("Disabled", (System.Windows.Media.Brush)Palette.Gray);
+                ? replica?.IsCompared == true ? ("No job of this name", Palette.Red) : ("Not compared", Palette.Gray)
+                : copy.Job.Enabled ? ("Enabled", Palette.Green) : ("Disabled", Palette.Gray);
 
         return new ReplicaRow
         {

@@ -191,7 +191,7 @@ public partial class RhythmViewModel
     {
         _presetAfterOriginChange = null;
         ViewStart = 0;
-        ViewEnd = 1440;
+        ViewEnd = DayFold.MinutesPerDay;
     }
 
     [RelayCommand]

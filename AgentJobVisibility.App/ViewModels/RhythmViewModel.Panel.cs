@@ -180,7 +180,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
             CursorGroups = Array.Empty<RhythmSliceGroup>();
             return;
         }
-        double min = Math.Clamp(pin, 0, 1440);
+        double min = Math.Clamp(pin, 0, DayFold.MinutesPerDay);
         string at = RhythmScale.Label(min, f.OriginMinutes);
         CursorTitle = IsolatedLane is { } b && b < f.Lanes
             ? $"At {at} on {f.MomentOf(b, min):ddd d MMM}"

@@ -187,7 +187,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
         {
             var run = day.Run;
             var kind = run is not null ? FoldWords.KindOf(run)
-                : day.Ghost.Has(FoldFlags.Missed) ? FoldDeviationKind.Missed : (FoldDeviationKind?)null;
+                : day.Ghost.Has(FoldFlags.Missed) ? FoldDeviationKind.Missed : null;
             var futureChip = run is null && day.IsPredicted && day.Ghost.Start > fold.DueCutoff;
             lines.Add(new RhythmCardLine
             {

@@ -89,7 +89,7 @@ public partial class RhythmViewModel : WorkspaceViewModel
 
     // View state.
     [ObservableProperty] private double _viewStart;
-    [ObservableProperty] private double _viewEnd = 1440;
+    [ObservableProperty] private double _viewEnd = DayFold.MinutesPerDay;
     [ObservableProperty] private bool _showPanel;
 
     [ObservableProperty] private int? _isolatedLane;
