@@ -9,13 +9,13 @@ public sealed class FoldPiece
 {
     public required FoldInstance Instance { get; init; }
     public JobKey Key => Instance.Key;
-    /// <summary>Absolute lane; -1 when the lane rule is off (§40) and everything is lane 0.</summary>
+    /// <summary>Absolute lane; -1 when the lane rule is off and everything is lane 0.</summary>
     public int Lane { get; init; }
     /// <summary>Minutes from the lane's origin (<see cref="FoldResult.OriginMinutes"/>); may run past
-    /// 1,440, where the next lane's stub draws the rest (§39).</summary>
+    /// 1,440, where the next lane's stub draws the rest.</summary>
     public double StartMinute { get; init; }
     public double EndMinute { get; init; }
-    /// <summary>Intervals already claimed for this piece's species: every yield, chosen once (§40).</summary>
+    /// <summary>Intervals already claimed for this piece's species: every yield, chosen once.</summary>
     public List<(double Start, double End)>? Overlaps { get; internal set; }
 }
 
@@ -27,20 +27,20 @@ public sealed class FoldJob
     public List<FoldInstance> Instances { get; } = new();
     public List<FoldPiece> Pieces { get; } = new();
     /// <summary>Minutes from the lane origin to each instance's first start — the timechart's default
-    /// order, and the year's (§40). <see cref="double.MaxValue"/> when the job has no instances.</summary>
+    /// order, and the year's. <see cref="double.MaxValue"/> when the job has no instances.</summary>
     public double FirstStartMinute { get; internal set; } = double.MaxValue;
-    /// <summary>Lane offsets the fold stacked this job to — local only (§49): a refold from a later
+    /// <summary>Lane offsets the fold stacked this job to — local only: a refold from a later
     /// snapshot recomputes, since no earlier clock's stacking survives its genuine collisions.</summary>
     public int[] LaneOffsets { get; internal set; } = Array.Empty<int>();
-    /// <summary>The job's drawn spans on its line, in order — the run slots a reserved selection marks
-    /// (DESIGN §80). Measured like a projection: what the job looks like, not who can change it; a
+    /// <summary>The job's drawn spans on its line, in order — the run slots a reserved selection marks.
+    /// Measured like a projection: what the job looks like, not who can change it; a
     /// five-minute bead beside an eight-hour bar is still its own span.</summary>
     public List<FoldSlot> Slots { get; } = new();
     public int DeviationCount { get; internal set; }
     public bool HasRunning { get; internal set; }
 }
 
-/// <summary>Per-minute count grid across a whole day — the density view's shape (§40), one lane.</summary>
+/// <summary>Per-minute count grid across a whole day — the density view's shape, one lane.</summary>
 public sealed class FoldDensity
 {
     public FoldDensity(int lanes)
@@ -73,9 +73,9 @@ public sealed class FoldDensity
 }
 
 /// <summary>
-/// One server's molecule (DESIGN §49): its comb and the jobs whose instances ran there, lanes
-/// stacked locally. The molecule view (before §51) showed the file's servers; the drill when that
-/// mode was cut lives on here — the scope, when the cost cap invites it back (§52).
+/// One server's molecule: its comb and the jobs whose instances ran there, lanes
+/// stacked locally. The molecule view showed the file's servers; the drill when that
+/// mode was cut lives on here — the scope, when the cost cap invites it back.
 /// </summary>
 public sealed class FoldServer
 {
@@ -88,7 +88,7 @@ public sealed class FoldServer
 
 /// <summary>
 /// The timechart's whole input. Per job per lane, never per day — the lane argument considered
-/// and refused (DESIGN §40) — and the field is what the cap sees: a year of one server's
+/// and refused — and the field is what the cap sees: a year of one server's
 /// history at most, never the estate.
 /// </summary>
 public sealed class FoldResult
@@ -96,10 +96,10 @@ public sealed class FoldResult
     public required DateTime From { get; init; }
     public required DateTime To { get; init; }
     /// <summary>The snapshot's clock at capture: a starting instance's resolved end shows how late
-    /// it is past this, with consistent units (DESIGN §44) — never DateTime.UtcNow.</summary>
+    /// it is past this, with consistent units — never DateTime.UtcNow.</summary>
     public DateTime Now { get; init; }
     /// <summary>The local minute of day the day is drawn at — attached, deliberately unvalidated;
-    /// the production path is zero on both (defensive code is the fossil way, DESIGN §50).</summary>
+    /// the production path is zero on both (defensive code is the fossil way).</summary>
     public int OriginMinutes { get; init; }
     /// <summary>The actual-day base (<see cref="DayFold.ActualLaneBase"/>): an estate lane is a day
     /// and not <c>From.AddDays(lane)</c> — the clock rule's floor day drops out of <c>From</c> but
@@ -108,14 +108,14 @@ public sealed class FoldResult
     public required DateTime LaneBase { get; init; }
     public int Lanes { get; init; }
     /// <summary>The estate density grid — every yield, the scope's own truth every level reaches for the
-    /// count from; per-server grids are gone (DESIGN §51), the drill when that mode was cut lives on
-    /// per server (§52).</summary>
+    /// count from; per-server grids are gone, the drill when that mode was cut lives on
+    /// per server.</summary>
     public FoldDensity? Estate { get; init; }
-    /// <summary>Molecules in file order (DESIGN §49).</summary>
+    /// <summary>Molecules in file order.</summary>
     public List<FoldServer> Servers { get; } = new();
     public Dictionary<JobKey, FoldJob> Jobs { get; } = new();
     /// <summary>Pieces per absolute lane, start-sorted — the nearby cone's day. Empty when the lane
-    /// rule is off; no lane beyond <see cref="Lanes"/> (DESIGN §39, §40).</summary>
+    /// rule is off; no lane beyond <see cref="Lanes"/>.</summary>
     public List<FoldPiece>[] LanePieces { get; init; } = Array.Empty<List<FoldPiece>>();
     public double NowMinute { get; init; }
     public int NowLane { get; init; }
@@ -158,7 +158,7 @@ public sealed class FoldResult
     public int DaysDue(double minute, DateTime cutoff) => Moments(minute).Count(t => t <= cutoff);
 
     /// <summary>The pieces whose deviation box crosses this piece's — nothing to do with sharing a
-    /// job, and never with the piece itself (DESIGN §55): a heartbeat crosses its own
+    /// job, and never with the piece itself: a heartbeat crosses its own
     /// five-minute line past six minutes while it draws no box. Consecutive overruns qualify too — a
     /// daily job's day boxes glue end to end on its row.</summary>
     public IEnumerable<FoldPiece> OverlappingPieces(FoldPiece piece)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace AgentJobVisibility.Core;
 
 /// <summary>
-/// How one keypress moves through the beads (DESIGN §70) — the exceptions in time order, across every
+/// How one keypress moves through the beads — the exceptions in time order, across every
 /// row, with the rows between covered by a jump to their first or last exception. Pure: read
 /// data passed in, for the testable part the screen lacks — a few needless allocations behind a
 /// bound call cost nothing here — and identical across the app's frame backends.

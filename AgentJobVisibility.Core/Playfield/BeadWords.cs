@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace AgentJobVisibility.Core;
 
 /// <summary>
-/// The words a bead's shape speaks on a frame too narrow for legend and key (DESIGN §70): a digest
+/// The words a bead's shape speaks on a frame too narrow for legend and key: a digest
 /// of the state the client already holds, preferring the most concrete form that fits. A
 /// <see cref="IReadOnlyList{String}"/> is the form ladder, most concrete first — the most verbose it
 /// can afford, a frame falls back until one fits; the scalar functions are the most verbose of
@@ -12,7 +12,7 @@ namespace AgentJobVisibility.Core;
 /// </summary>
 public static class BeadWords
 {
-    /// <summary>How a finished bead speaks, most concrete first (DESIGN §70): <paramref name="failingStep"/>
+    /// <summary>How a finished bead speaks, most concrete first: <paramref name="failingStep"/>
     /// and <paramref name="retried"/> are known only to a loaded detail — the diamond names the step
     /// that ended the run, the square says a child ran again rather than that the run was ended. The
     /// checked shapes keep the general form: a problem that was retried hid a diamond of its own the
@@ -51,7 +51,7 @@ public static class BeadWords
         return new[] { took };
     }
 
-    /// <summary>How a <see cref="BeadShape.Ring"/> speaks, most verbose first (§70): the running verb
+    /// <summary>How a <see cref="BeadShape.Ring"/> speaks, most verbose first: the running verb
     /// with its norm, then the verb alone, then the bare time.</summary>
     public static IReadOnlyList<string> RunningForms(Bead bead, IFormatProvider? culture = null)
     {
@@ -75,7 +75,7 @@ public static class BeadWords
     public static string Running(Bead bead, IFormatProvider? culture = null) => RunningForms(bead, culture)[0];
 
     /// <summary>How far a still-running bead has got, against its usual time — the most verbose of
-    /// <see cref="ProgressForms"/> (DESIGN §70).</summary>
+    /// <see cref="ProgressForms"/>.</summary>
     public static string Progress(Bead bead, IFormatProvider? culture = null) => ProgressForms(bead, culture)[0];
 
     /// <summary>Every form of the bead's progress, most verbose first: how far, and the same in minute
@@ -114,11 +114,11 @@ public static class BeadWords
     }
 
     /// <summary>Whether a bead stands for something for the day's digest — problems and the longer-than-norm,
-    /// not the people (DESIGN §70).</summary>
+    /// not the people.</summary>
     public static bool IsException(Bead bead) =>
         bead.Shape is BeadShape.Diamond or BeadShape.Square || bead.Long;
 
-    /// <summary>The digest form (DESIGN §70). <paramref name="shortForm"/> names the longer-than-norm
+    /// <summary>The digest form. <paramref name="shortForm"/> names the longer-than-norm
     /// count in one word.</summary>
     public static string Exceptions(BeadCounts counts, bool shortForm = false)
     {
@@ -136,7 +136,7 @@ public static class BeadWords
         return parts.Count > 0 ? string.Join(" · ", parts) : "no problems";
     }
 
-    /// <summary>The density stamp's form (§70): without <paramref name="withDay"/>, "peak 3 at 00:05"; for a span across
+    /// <summary>The density stamp's form: without <paramref name="withDay"/>, "peak 3 at 00:05"; for a span across
     /// more than one day, "peak 3, Thu 5 Jun 02:20".</summary>
     public static string Peak(int jobs, DateTime at, bool withDay, IFormatProvider? culture = null) =>
         jobs <= 0 ? "nothing ran"
