@@ -7,7 +7,7 @@ namespace AgentJobVisibility.App.Controls;
 /// <summary>
 /// Baseline vs actual as two end-capped lines and two labels — the
 /// <c>normLines</c> motif in the prototype. Only the shared start marks the
-/// node; each line ends in its own dot (§5.6).
+/// node; each line ends in its own dot.
 /// </summary>
 internal sealed class BeadNormLines : FrameworkElement
 {
@@ -16,7 +16,7 @@ internal sealed class BeadNormLines : FrameworkElement
 
     /// <summary>
     /// How far the strokes step in from the card's divider, so the first mark
-    /// sits in line with the node over it rather than under its edge (§5.6).
+    /// sits in line with the node over it rather than under its edge.
     /// </summary>
     private const double Origin = 9;
 

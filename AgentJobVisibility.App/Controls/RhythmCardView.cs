@@ -8,8 +8,8 @@ namespace AgentJobVisibility.App.Controls;
 /// One procedural line of a detail card — the shared grammar's mark, time and
 /// either the prototype's day/start/min columns or the fold's situation. Lines
 /// are laid out in one column when the card carries <see cref="RhythmCard.Lines"/>,
-/// so real cards read like the prototype: `Thu  21:00   39 min  ✗` (§5.1, §5.4).
-/// Carried words always come straight from the model (§5).
+/// so real cards read like the prototype: `Thu  21:00   39 min  ✗`.
+/// Carried words always come straight from the model.
 /// </summary>
 public sealed class RhythmCardLine
 {
@@ -20,7 +20,7 @@ public sealed class RhythmCardLine
     /// <summary>Lane 0–3 for a lane dot, -1 when the line has no lane dot; colour is the app's lane palette.</summary>
     public int Lane { get; init; } = -1;
 
-    /// <summary>The mark's size — the grammar's two sizes; medians and times are the big ones (§5.1).</summary>
+    /// <summary>The mark's size — the grammar's two sizes; medians and times are the big ones.</summary>
     public BeadSize Size { get; init; }
 
     /// <summary>A procedural tell the mark doesn't carry — drawn as a quiet tint behind the line.</summary>
@@ -30,7 +30,7 @@ public sealed class RhythmCardLine
 
 public sealed class RhythmCard
 {
-    /// <summary>The job name, shown up front as the card's heading (§5.4).</summary>
+    /// <summary>The job name, shown up front as the card's heading.</summary>
     public string Title { get; init; } = "";
 
     /// <summary>The title's continuation at regular weight — an @server suffix, drawn after the bold name.</summary>
@@ -41,7 +41,7 @@ public sealed class RhythmCard
 }
 
 /// <summary>
-/// The detail card drawn into detail canvases (§5.4): material card, hairline
+/// The detail card drawn into detail canvases: material card, hairline
 /// shadow, small-caps title, indented mark rows with lane dots, hairline, footer.
 /// One routine across all four surfaces — cards, nodes, hovers and day pulls.
 /// </summary>
@@ -51,7 +51,7 @@ public sealed class RhythmCardView : FrameworkElement
     private static readonly Typeface Semibold = new(
         new FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
 
-    // The shared procedural grammar (§5.1): every line sits on one 18px row,
+    // The shared procedural grammar: every line sits on one 18px row,
     // its mark rendered at the app's restrained colour roles.
     private const double LineHeight = 18;
     private const double MarkColumn = 18;
@@ -75,7 +75,7 @@ public sealed class RhythmCardView : FrameworkElement
 
     /// <summary>
     /// A sentence measures to the pixel like a structured line, so a long prose
-    /// sentence can't stretch its column and widen every stroke behind it (§5.3).
+    /// sentence can't stretch its column and widen every stroke behind it.
     /// </summary>
     private const double WrapWidth = 520;
 
@@ -88,7 +88,7 @@ public sealed class RhythmCardView : FrameworkElement
     {
         var layout = new Layout();
 
-        // The chart's own type voice, through the app's semantic roles (§5.5).
+        // The chart's own type voice, through the app's semantic roles.
         var primary = BeadMarks.TextBrush;
         var secondary = BeadMarks.SecondaryBrush;
 
@@ -100,7 +100,7 @@ public sealed class RhythmCardView : FrameworkElement
         if (layout.Footer is not null) layout.Footer.MaxTextWidth = WrapWidth;
 
         // Line columns: marks get a fixed lane (18px); day, time and text align
-        // down one column so the numbers line up (§5.1).
+        // down one column so the numbers line up.
         double line = 0.0, dayWidth = 0.0, startWidth = 0.0;
         foreach (var l in card.Lines)
         {
@@ -135,7 +135,7 @@ public sealed class RhythmCardView : FrameworkElement
 
     /// <summary>
     /// A card with the prototype's presentation: a soft material surface, a
-    /// hairline border, and a two-layer shadow (§5.4). This is the form the
+    /// hairline border, and a two-layer shadow. This is the form the
     /// detail surfaces show — content alone is the building block.
     /// </summary>
     public const double FramePadding = 10;

@@ -46,10 +46,10 @@ public sealed class RhythmRow
     public JobKey? Key { get; init; }
 
     // Shared over several jobs; the curve and info are their union, and the
-    // marks are placed on a lane per minute (§9.2), not suspended vertically.
+    // marks are placed on a lane per minute, not suspended vertically.
     public IReadOnlyList<JobKey>? Keys { get; init; }
 
-    /// <summary>Parallel instances per minute per lane (§9.2 "height means how many ran").</summary>
+    /// <summary>Parallel instances per minute per lane ("height means how many ran").</summary>
     public int[]? Max { get; init; }
     public int[][]? PerLane { get; init; }
     public IReadOnlyList<(int Minute, double Weight)>? Comb { get; init; }
@@ -61,7 +61,7 @@ public sealed class RhythmRow
 
     /// <summary>
     /// Pieces this lane drew, when one job owns several lanes (the pattern
-    /// bucket, #68) — so its tooltip hit-tests the right runs.
+    /// bucket) — so its tooltip hit-tests the right runs.
     /// </summary>
     public IReadOnlyList<FoldPiece>? Pieces { get; init; }
 
@@ -71,10 +71,10 @@ public sealed class RhythmRow
     /// <summary>Gap rows mark the shared midnight span instead of a label.</summary>
     public (double Start, double End)? Band { get; init; }
 
-    /// <summary>Why a row is red, for its tooltip: which run, which cause (§9.2).</summary>
+    /// <summary>Why a row is red, for its tooltip: which run, which cause.</summary>
     public IReadOnlyList<RhythmProblem>? Problems { get; init; }
 
-    /// <summary>Renders one instance — the same canonical tooltip Day uses (§21).</summary>
+    /// <summary>Renders one instance — the same canonical tooltip Day uses.</summary>
     public Func<FoldInstance, string>? DescribeInstance { get; init; }
     public Func<IReadOnlyList<FoldSlot>, RhythmCard>? DescribeSlots { get; init; }
 
@@ -88,6 +88,6 @@ public sealed class RhythmRow
     internal RidgeCache? Cache { get; set; }
 
     // The row's measured view, reused by draw, hit-test and tooltip no matter
-    // how many of them ask per frame (§15.1).
+    // how many of them ask per frame.
     internal object? Layout { get; set; }
 }

@@ -5,7 +5,7 @@ using AgentJobVisibility.Core;
 namespace AgentJobVisibility.App.Controls;
 
 /// <summary>
-/// The procedural family's time scale and pigments (§6).
+/// The procedural family's time scale and pigments.
 ///
 /// The family lays instances out on one linear minute axis of a single day,
 /// with helpers for zooming, panning, gridline steps and shared frozen brushes
@@ -24,7 +24,7 @@ internal static class RhythmScale
     public static double Minute(double x, double labelWidth, double plot, double start, double end)
         => start + (x - labelWidth) / plot * (end - start);
 
-    /// <summary>Axis timestamps always wear the five-character 24-hour form (§6.1).</summary>
+    /// <summary>Axis timestamps always wear the five-character 24-hour form.</summary>
     public static string Label(double minute, int origin)
     {
         var m = ((int)Math.Round(minute) + origin) % 1440;
@@ -97,7 +97,7 @@ internal static class RhythmScale
     public static double Step(double start, double end, double plot)
     {
         // TimelineScale works in real dates; one calendar day stands in for the
-        // axis's minute offset, so the same step ladder serves both (§6.3).
+        // axis's minute offset, so the same step ladder serves both.
         var day = DateTime.Today;
         return TimelineScale.Step(day.AddMinutes(start), day.AddMinutes(end), plot, 70).TotalMinutes;
     }
