@@ -424,11 +424,11 @@ public static class DayFold
             {
                 if (p.Instance.IsProjected || !ReferenceEquals(p.Instance.Pieces[0], p)) continue;
                 var m = (int)Math.Round(p.StartMinute) % MinutesPerDay;
-                if (!starts.TryGetValue(m, out var lanes2)) starts[m] = lanes2 = [];
-                lanes2.Add(p.Lane);
+                if (!starts.TryGetValue(m, out var startLanes)) starts[m] = startLanes = [];
+                startLanes.Add(p.Lane);
             }
         }
-        foreach (var (m, lanes2) in starts.OrderBy(kv => kv.Key))
-            server.Comb.Add((m, Math.Min(1.0, (double)lanes2.Count / Math.Max(1, lanes))));
+        foreach (var (m, startLanes) in starts.OrderBy(kv => kv.Key))
+            server.Comb.Add((m, Math.Min(1.0, (double)startLanes.Count / Math.Max(1, lanes))));
     }
 }
