@@ -1106,18 +1106,18 @@ public partial class HistoryViewModel : WorkspaceViewModel
     private void StepProblem(bool forward)
     {
         var rows = Rows;
-        var books = new (Bead[] Beads, BeadNotables Notables)[rows.Count];
+        var walkRows = new (Bead[] Beads, BeadNotables Notables)[rows.Count];
         BeadWalk.Place? current = null;
         for (int i = 0; i < rows.Count; i++)
         {
-            books[i] = rows[i].ShowsMarks ? (rows[i].Beads, rows[i].Notables) : ([], BeadNotables.Empty);
+            walkRows[i] = rows[i].ShowsMarks ? (rows[i].Beads, rows[i].Notables) : ([], BeadNotables.Empty);
             if (SelectedMark is { } m && ReferenceEquals(m.Row, rows[i]))
             {
                 current = new BeadWalk.Place(i, m.Index);   // the bead the footer shows; a merged mark is its first
             }
         }
 
-        var place = BeadWalk.Step(books, current, forward) ?? BeadWalk.Step(books, null, forward);
+        var place = BeadWalk.Step(walkRows, current, forward) ?? BeadWalk.Step(walkRows, null, forward);
         if (place is not { } p)
         {
             StatusText = "No failed, canceled, long or running run in this period.";
@@ -1521,8 +1521,8 @@ public partial class HistoryViewModel : WorkspaceViewModel
             "running" => BeadNote.Running,
             _ => (BeadNote?)null,
         };
-        var books = rows.Select(r => r.ShowsMarks ? (r.Beads, r.Notables) : ([], BeadNotables.Empty)).ToList();
-        for (var at = BeadWalk.Step(books, null, forward: true); at is { } p; at = BeadWalk.Step(books, p, forward: true))
+        var walkRows = rows.Select(r => r.ShowsMarks ? (r.Beads, r.Notables) : ([], BeadNotables.Empty)).ToList();
+        for (var at = BeadWalk.Step(walkRows, null, forward: true); at is { } p; at = BeadWalk.Step(walkRows, p, forward: true))
         {
             if (like is null || rows[p.Row].Beads[p.Bead].Note == like)
             {

@@ -158,8 +158,8 @@ public partial class RhythmViewModel : WorkspaceViewModel
         _restoringSelection = true;
         try
         {
-            SelectedBusy = selectedBusyPeriod is { } sb2
-                ? BusyRows.FirstOrDefault(r => r.Period.Start == sb2.day && r.Period.Server == sb2.server) : null;
+            SelectedBusy = selectedBusyPeriod is { } busy
+                ? BusyRows.FirstOrDefault(r => r.Period.Start == busy.day && r.Period.Server == busy.server) : null;
             // Restore by key, not by row: the rows are rebuilt above.
             var (charting, notTo) = selectedPair;
             SelectedPair = charting != default || notTo != default
