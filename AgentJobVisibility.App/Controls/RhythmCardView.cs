@@ -101,7 +101,7 @@ public sealed class RhythmCardView : FrameworkElement
 
         // Line columns: marks get a fixed lane (18px); day, time and text align
         // down one column so the numbers line up.
-        double line = 0.0, dayWidth = 0.0, startWidth = 0.0;
+        double line = 0.0;
         foreach (var l in card.Lines)
         {
             var day = Text(l.Day, 11.5, primary, dpi);

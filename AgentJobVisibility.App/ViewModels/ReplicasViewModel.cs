@@ -225,7 +225,7 @@ public partial class ReplicasViewModel : WorkspaceViewModel
         };
 
         var (jobState, jobBrush) = finding is null
-            ? (Text: "", Brush: Palette.Transparent)
+            ? ("", Palette.Transparent)
             : copy is null
                 ? replica?.IsCompared == true ? ("No job of this name", Palette.Red) : ("Not compared", Palette.Gray)
                 : copy.Job.Enabled ? ("Enabled", Palette.Green) : ("Disabled", Palette.Gray);

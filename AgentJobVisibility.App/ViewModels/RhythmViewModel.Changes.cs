@@ -75,16 +75,16 @@ public partial class RhythmViewModel : WorkspaceViewModel
 
     partial void OnSelectedInstanceChanged(FoldInstance? value) => ShowDetails(value);
 
-    partial void OnHighlightKeysChanged(IReadOnlySet<JobKey> value)
+    partial void OnHighlightKeysChanged(IReadOnlySet<JobKey>? value)
     {
         // In "only deviations" mode the selection IS the filter:
         // rebuild immediately.
         if (OnlyDeviations) BuildRows();
     }
 
-    partial void OnTimeBaseWarningChanged(string? value) => OnPropertyChanged(nameof(HasWarning));
+    partial void OnTimeBaseWarningChanged(string value) => OnPropertyChanged(nameof(HasWarning));
 
-    partial void OnEmptyTextChanged(string? value) => OnPropertyChanged(nameof(IsEmptyView));
+    partial void OnEmptyTextChanged(string value) => OnPropertyChanged(nameof(IsEmptyView));
 
     // --- clicking a row selects the overlap across servers --------------
 
