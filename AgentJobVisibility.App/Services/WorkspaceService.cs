@@ -345,7 +345,7 @@ public partial class WorkspaceService : ObservableObject
         {
             foreach (string scope in session.Snapshot.LoadedScopes)
             {
-                int Rank(ServerSession s) => (s.IsStale ? 0 : 2) + (s.IsPrimaryFor(scope) != false ? 1 : 0);
+                int Rank(ServerSession s) => (s.IsStale ? 0 : 2) + (s.IsPrimaryFor(scope) ? 1 : 0);
 
                 if (!byScope.TryGetValue(scope, out var holder) || Rank(session) > Rank(holder))
                     byScope[scope] = session;
