@@ -406,7 +406,7 @@ internal sealed class BeadMarkSheet : Border
             }
             dc.DrawRectangle(BeadMarks.RunningBrush, null, new Rect(col0 + 671, stripRow, 2, 78));   // the now line
 
-            const double group = 30; // 18 px of breath between marks, per 1.13
+            const double group = 30; // 18 px of breath between marks
             for (int r = 0; r < 3; r++)
             {
                 double row = stripRow + r * rowHeight + rowHeight / 2;

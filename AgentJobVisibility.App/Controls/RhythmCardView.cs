@@ -112,7 +112,7 @@ public sealed class RhythmCardView : FrameworkElement
             layout.StartWidth = Math.Max(layout.StartWidth, start.WidthIncludingTrailingWhitespace);
             line = Math.Max(line, text.WidthIncludingTrailingWhitespace);
         }
-        var columnsWidth = 18 + layout.DayWidth + ColumnGap + layout.StartWidth + ColumnGap + line + 6;
+        var columnsWidth = MarkColumn + layout.DayWidth + ColumnGap + layout.StartWidth + ColumnGap + line + 6;
         var titleWidth = (layout.Title?.WidthIncludingTrailingWhitespace ?? 0)
             + (layout.Rest?.WidthIncludingTrailingWhitespace ?? 0);
         layout.Width = Math.Ceiling(Math.Max(Math.Max(columnsWidth, titleWidth),
@@ -120,9 +120,9 @@ public sealed class RhythmCardView : FrameworkElement
         // Measured heights, not font metrics: a wrapped subtitle is as tall as
         // it draws, so the card never reports less and never spills.
         layout.SubtitleHeight = layout.Subtitle is null ? 0 : Math.Ceiling(layout.Subtitle.Height) + 1;
-        layout.Height = (layout.Title is null && layout.Rest is null ? 0 : 18)
+        layout.Height = (layout.Title is null && layout.Rest is null ? 0 : LineHeight)
             + layout.SubtitleHeight
-            + (layout.Lines.Count > 0 ? 7 + layout.Lines.Count * 18 : 0)
+            + (layout.Lines.Count > 0 ? 7 + layout.Lines.Count * LineHeight : 0)
             + (layout.Footer is null ? 0 : Math.Ceiling(layout.Footer.Height) + 4);
         return layout;
     }
@@ -167,7 +167,7 @@ public sealed class RhythmCardView : FrameworkElement
             if (layout.Title is not null) dc.DrawText(layout.Title, new Point(x, y));
             if (layout.Rest is not null) dc.DrawText(layout.Rest,
                 new Point(x + (layout.Title?.WidthIncludingTrailingWhitespace ?? 0), y));
-            y += 18;
+            y += LineHeight;
         }
 
         if (layout.Subtitle is not null)
@@ -189,15 +189,15 @@ public sealed class RhythmCardView : FrameworkElement
                 var (day, start, text) = layout.Lines[i];
                 if (row.Deviates)
                     dc.DrawRoundedRectangle(wash, null,
-                        new Rect(x - 4, y, layout.Width + 8, 18), 3, 3);
+                        new Rect(x - 4, y, layout.Width + 8, LineHeight), 3, 3);
                 // The mark centres on the row; the text centres its own box in it.
                 var anchorY = y + LineHeight / 2;
                 DrawMark(dc, row, new Point(x + 7, anchorY));
-                var inkTop = y + (18 - day.Height) / 2;
+                var inkTop = y + (LineHeight - day.Height) / 2;
                 dc.DrawText(day, new Point(x + MarkColumn, inkTop));
                 dc.DrawText(start, new Point(x + MarkColumn + layout.DayWidth + ColumnGap, inkTop));
                 dc.DrawText(text, new Point(x + MarkColumn + layout.DayWidth + ColumnGap + layout.StartWidth + ColumnGap, inkTop));
-                y += 18;
+                y += LineHeight;
             }
         }
 
